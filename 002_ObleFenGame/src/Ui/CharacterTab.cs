@@ -1,0 +1,4 @@
+namespace ObleFen.Game.Ui;
+
+/// <summary>Which page the character window shows.</summary>
+public enum CharacterTab { Profile, Kills }

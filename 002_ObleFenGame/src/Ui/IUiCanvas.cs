@@ -1,0 +1,36 @@
+using ObleFen.Net.Wire;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace ObleFen.Game.Ui;
+
+public interface IUiCanvas : ITextCanvas
+{
+    void DrawNineSlice(string key, Rectangle rect, Color color, Rectangle? clip = null);
+    void Border(Rectangle rect, Color color, int thickness = 2);
+    void TextCentered(string text, int x, int y, Color color, int scale);
+    void TextShadowed(string text, int x, int y, Color color, float alpha, int scale = 1);
+    void TextShadowedClipped(string text, int x, int y, Color color, float alpha, Rectangle bounds, int scale = 1);
+    /// <summary>
+    /// Unlike the members below, every canvas must implement this one.
+    /// </summary>
+    bool DrawPortrait(string key, Rectangle frame, Color color);
+    void FillPlaceholder(Rectangle bounds, Color color);
+
+    /// <summary>
+    /// A false return means nothing was drawn. These defaults let a canvas leave out item icons,
+    /// plain icons, sprites and avatar portraits without overriding them.
+    /// </summary>
+    public bool DrawItemIcon(string key, int tier, Rectangle rect, Color tint, Rectangle? clip = null) => false;
+    /// <summary>
+    /// The default draws nothing, and this method has no result to report it.
+    /// </summary>
+    public void DrawSkillIcon(string key, int tier, Rectangle rect)
+    {
+    }
+
+    public bool DrawIcon(string key, Rectangle rect, Color color, Rectangle? clip = null) => false;
+    public bool DrawSprite(string key, Point origin, Color tint) => false;
+
+    public bool DrawAvatarPortrait(string bodyKey, string headKey, Rectangle frame, Color color) => false;
+}
