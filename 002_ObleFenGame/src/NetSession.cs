@@ -197,7 +197,7 @@ public sealed class NetSession : IDisposable
     public void Login(string email, string password, bool remember = false)
     {
         // Ignored while a restore is still running or a previous sign-out still needs retrying.
-        if (Auth.State == AuthState.Restoring || SignOutNeedsRetry) return;
+        if (Auth.State == AuthState.Authenticating || SignOutNeedsRetry) return;
 
         SignedOut = false;
         _email = email;
@@ -212,7 +212,7 @@ public sealed class NetSession : IDisposable
     // fade-in (SignedOut) before the worker is scheduled. Pump later clears SigningOut.
     public void SignOut()
     {
-        if (SigningOut || Auth.State == AuthState.Restoring) return;
+        if (SigningOut || Auth.State == AuthState.Authenticating) return;
 
         SigningOut = true;
         SignedOut = true;
@@ -239,7 +239,7 @@ public sealed class NetSession : IDisposable
     public void CreateCharacter(string name, string bodyModel, string head)
     {
         // Repeated submits while a create is in flight are ignored.
-        if (Auth.State == AuthState.Creating) return;
+        if (Auth.State == AuthState.CreatePending) return;
 
         Auth.OnCreateSubmit();
         PostAuth(AuthResultKind.Create, "createCharacter", new { token = Auth.Token, name, bodyModel, head });
@@ -352,12 +352,12 @@ public sealed class NetSession : IDisposable
         }
 
         // Reconnect continues only after the restore has finished and no connection is running.
-        // Any outcome other than Choosing with the remembered character, including a failed
+        // Any outcome other than SelectingCharacter with the remembered character, including a failed
         // restore, returns to login.
-        if (Disconnect.Reconnecting && Auth.State != AuthState.Restoring && !Started)
+        if (Disconnect.Reconnecting && Auth.State != AuthState.Authenticating && !Started)
         {
             var saved = Auth.Characters.FirstOrDefault(c => c.Name == _reconnectCharacter);
-            if (Auth.State == AuthState.Choosing && saved != null)
+            if (Auth.State == AuthState.SelectingCharacter && saved != null)
                 EnterWorld(saved);
             else
                 ReturnToLogin();
@@ -466,7 +466,7 @@ public sealed class NetSession : IDisposable
 
                 // The world is created once, and the message that completed boot is not also
                 // passed to it, since the branches below are skipped.
-                if (World == null && Flow is { State: BootState.Ready, Character: { } c, Map: { } map })
+                if (World == null && Flow is { State: BootState.InWorld, Character: { } c, Map: { } map })
                 {
                     // Avatar boot finished: switch the session over to game-time chat/position handling.
                     // Windows come from the server window registry.

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace ObleFen.Assets.Pak;
 
 /// <summary>One packed sprite: atlas page, position/size, original-content offset, optional nine-slice insets, and the tight cel-alpha bounds.</summary>
@@ -10,4 +12,8 @@ public sealed record PakSprite(
     /// equality.
     /// </summary>
     public SpriteContentBounds? ContentBounds { get; init; }
+
+    /// <summary>All four nine-slice insets are set; derived, so the manifest does not carry it.</summary>
+    [JsonIgnore]
+    public bool HasInsets => Left is not null && Right is not null && Top is not null && Bottom is not null;
 }

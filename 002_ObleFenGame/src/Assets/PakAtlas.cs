@@ -271,7 +271,7 @@ public sealed class PakAtlas : IDisposable
 
     /// <summary>Draw a sprite so its registration point lands at (x, y) — (-RegX, -RegY)
     /// defines its visual top-left. False when the key is not in the atlas.</summary>
-    public bool DrawAnchored(SpriteBatch batch, string key, int x, int y, Color color)
+    public bool DrawAnchored(SpriteBatch batch, string key, int x, int y, Color? color = null)
     {
         if (!_pak.Manifest.Sprites.TryGetValue(key, out var s)) return false;
         var texture = _pages[s.Atlas];
@@ -279,7 +279,7 @@ public sealed class PakAtlas : IDisposable
         // For example, RegX 16 and RegY 40 drawn at (100, 100) put the rect's top-left at (84,
         // 60).
         batch.Draw(texture, new Vector2(x - s.RegX, y - s.RegY),
-                   new Rectangle(s.X, s.Y, s.W, s.H), color);
+                   new Rectangle(s.X, s.Y, s.W, s.H), color ?? Color.White);
         return true;
     }
 

@@ -45,7 +45,7 @@ public sealed class BattleHudDemoScene : IScene
         _measureLabel = ui.Font.Measure;
         _flow.Note("Aldric defends.");
         _flow.Note("Elara used Greater Healing on Aldric and healed him for 35. The restorative light spreads across the party.");
-        _flow.Chat.Append(ChatTab.All, new(1, "Dire Rat attacked Aldric for 12 damage.", null, 0xFF4500));
+        _flow.Chat.Append(ChatTab.Battle, new(1, "Dire Rat attacked Aldric for 12 damage.", null, 0xFF4500));
         _flow.Note("You picked up " + DemoFixtures.Potion.Item + ".");
     }
 
@@ -157,14 +157,14 @@ public sealed class BattleHudDemoScene : IScene
     private BattleMenu Menu() => new(_flow, _party, _consumables);
 
     /// <summary>
-    /// Builds a 26-field ';'-separated record. Status is field 18, owner 19, x and y 21 and 22, and
+    /// Builds a 26-field ':'-separated record. Status is field 18, owner 19, x and y 21 and 22, and
     /// magic defence is last.
     /// </summary>
     private static string Rec(
         string cls, string name, int lvl, int hp, int maxHp, int sp, int maxSp,
         int str, int aim, int intel, string owner, int def, int mdef, int x, int y,
         string status) =>
-    string.Join('\u003b',
+    string.Join(':',
     [
         cls, name, lvl, hp, maxHp, sp, maxSp, 0, 0,
         str, aim, intel, "", "", "", "", "", "", status, owner, def, x, y, "*", "", mdef
@@ -221,7 +221,7 @@ public sealed class BattleHudDemoScene : IScene
             ["town", "", "", "L1", "", "", "Riverwatch",
             "||||||||||", string.Join('|', new string[20]), "", ""]));
         var world = new WorldFlow(
-            ServerWindowCatalog.Registrations, Player, "0", "0", "1", map, 16);
+            ServerWindowCatalog.Registrations, Player, "0", "0", "1", map, 16, 0);
         // Only Aldric carries a skill list; Elara's entry exercises a hireling without skills.
         world.Handle("zHirelings", "system.script", """
             {"hirelings":[

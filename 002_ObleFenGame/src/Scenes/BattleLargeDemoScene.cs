@@ -65,7 +65,7 @@ public sealed class BattleLargeDemoScene : IScene, IDisposable
         var (x, y) = BattleState.PixelOf(col, row);
         // Same field order as the HUD demo record, with facing and size appended as fields 26 and
         // 27.
-        return string.Join('\u003b',
+        return string.Join(':',
         [
             sprite, name, 12, hp, hp, 40, 40, 0, 0, 18, 12, 12, "", "", "", "", "", "",
             "", owner, 10, x, y, "*", "", 10, facing, size

@@ -164,7 +164,7 @@ public sealed partial class BattleScene : IScene, IDisposable
                 BattlePlaybackResult result = default;
                 // Superseded ops are skipped in the same frame and cost no ticks; the loop starts
                 // at most one other op per frame.
-                while (_flow.TryAdvancePlayback(ref result))
+                while (_flow.TryAdvancePlayback(out result))
                 {
                     if (result.Operation is BattleOp.Superseded)
                     {
@@ -689,8 +689,8 @@ public sealed partial class BattleScene : IScene, IDisposable
                 foreach (var reach in movement.Reachable)
                 {
                     // Movement cells are 1-based; tile drawing takes 0-based columns and rows.
-                    FillTile(batch, reach.Col - 1, reach.Row - 1, Color.White * 0.08f);
-                    DrawTileOutline(batch, reach.Col - 1, reach.Row - 1, Color.White * 0.35f);
+                    FillTile(batch, reach.X - 1, reach.Y - 1, Color.White * 0.08f);
+                    DrawTileOutline(batch, reach.X - 1, reach.Y - 1, Color.White * 0.35f);
                 }
                 foreach (var step in _hoverPath)
                 {
@@ -904,6 +904,21 @@ public sealed partial class BattleScene : IScene, IDisposable
         // entity has that component.
         int footOffset = bodyFrame is null ? 0 : _world.Get<SkillBodyAnimation>(entity).FootOffset;
         return (frame, bodyFrame, footOffset);
+    }
+
+    /// <summary>
+    /// Plates follow the drawn sprites. The unit whose turn plays is always named, the hovered one
+    /// is named by the target card, and the player's own units claim room before the rest.
+    /// </summary>
+    private void UpdateUnitLabels()
+    {
+        _unitLabelLayouts.Clear();
+        foreach (var (slot, entity) in _entities)
+            _unitLabelLayouts[slot] = UnitLabelLayout(entity);
+        var state = _flow.DisplayState;
+        var own = state.Combatants.Where(c => c.Owner == _flow.UserName).Select(c => c.Slot).ToArray();
+        _unitLabels = BattleUnitLabelVisibility.Calculate(state, 1, _measureLabel,
+            [_flow.PlaybackSlot], [_hoverUi.Target?.Target.Slot ?? 0], own);
     }
 
     /// <summary>Label layout from the bounds of the combatant's drawn sprite.</summary>

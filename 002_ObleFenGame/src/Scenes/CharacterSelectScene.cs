@@ -27,7 +27,7 @@ public sealed class CharacterSelectScene : IScene
     /// <summary>Sign-out and a won login race return to sign-in; zone load navigates once.</summary>
     public IScene NextScene() =>
         _session.SignedOut ? new LoginScene(_session, _ui) :
-        _session.Flow.State == BootState.InGame ? new WorldScene(_session, _ui) :
+        _session.Flow.State == BootState.InWorld ? new WorldScene(_session, _ui) :
         _session.Auth.State == AuthState.Creating ? new CreateScene(_session, _ui) : this;
 
     public void Update(KeyTracker keys, PointerTracker pointer)
@@ -43,10 +43,10 @@ public sealed class CharacterSelectScene : IScene
         }
         bool activate = keys.Pressed(Keys.Enter) ||
             _session.Auth.Characters.Count == 0 && pointer.Clicked && CreateButtonBounds.Contains(_mouse);
-        // Acts only while Selecting, so a repeated Enter during EnteringWorld does nothing. With
+        // Acts only while SelectingCharacter, so a repeated Enter during Launching does nothing. With
         // characters present, Enter plays the first one; with none, Enter or a click on the create
         // button begins creation.
-        if (activate && _session.Auth.State == AuthState.Selecting)
+        if (activate && _session.Auth.State == AuthState.SelectingCharacter)
         if (_session.Auth.Characters.Count > 0) _session.EnterWorld(_session.Auth.Characters[0]);
         else _session.Auth.BeginCreate();
     }
@@ -64,7 +64,7 @@ public sealed class CharacterSelectScene : IScene
         // Only slot 0 can hold a character; the others are drawn locked.
         DrawUsableSlot(canvas, SlotBounds(0), characters.Count > 0 ? characters[0] : null);
         DrawLockedSlots(canvas);
-        bool entering = _session.Auth.State == AuthState.EnteringWorld;
+        bool entering = _session.Auth.State == AuthState.Launching;
         // An error outranks the entering message; when neither applies the idle hint goes to the
         // hints strip instead of the status line.
         string status = _session.Error is { } error ? "Error: " + error :
@@ -89,7 +89,7 @@ public sealed class CharacterSelectScene : IScene
             return;
         }
         AuthChrome.Button(canvas, _ui.Font, CreateButtonBounds, "+  CREATE CHARACTER",
-            _session.Auth.State == AuthState.Selecting, _mouse);
+            _session.Auth.State == AuthState.SelectingCharacter, _mouse);
     }
     private static Rectangle SignOutBounds => new(464, 680, 160, 36);
     /// <summary>

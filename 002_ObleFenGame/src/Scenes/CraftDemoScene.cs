@@ -19,9 +19,9 @@ public sealed class CraftDemoScene : IScene
     public CraftDemoScene(UiContext ui, bool nearBench)
     {
         _ui = ui;
-        _window = new CraftWindow(ui, material: null);
+        _window = new CraftWindow(ui, preferences: null);
         _window.Show();
-        CraftSnapshot? snapshot = LoadSnapshot(out string notice);
+        CraftSnapshot? snapshot = LoadSnapshot(out string notice) ?? CraftSnapshot.Parse(DemoFixtures.Read("craft-sample"));
         // Case-insensitive, so bench names differing only in case count once; empty names are
         // skipped below.
         HashSet<string> benches = new(StringComparer.OrdinalIgnoreCase);

@@ -40,7 +40,7 @@ public sealed class CreateScene : IScene
     private static Rectangle RowBounds(int row) => new(FormBounds.X + 132, FormBounds.Y + 58 + row * 54, FormBounds.Width - 156, 30);
 
     public IScene NextScene() =>
-        _session.Auth.State == AuthState.Selecting ? new CharacterSelectScene(_session, _ui) : this;
+        _session.Auth.State == AuthState.SelectingCharacter ? new CharacterSelectScene(_session, _ui) : this;
 
     public void Update(KeyTracker keys, PointerTracker pointer)
     {
@@ -62,7 +62,7 @@ public sealed class CreateScene : IScene
         if (_row == RowBody) Cycle(keys, ref _body, Bodies.Length);
         else if (_row == RowHead) Cycle(keys, ref _head, Heads.Length);
 
-        // Needs at least 3 characters and fires only while Creating, so Enter during Submitting
+        // Needs at least 3 characters and fires only while Creating, so Enter during CreatePending
         // sends nothing more.
         if (keys.Pressed(Keys.Enter) && _name.Length >= 3 && _session.Auth.State == AuthState.Creating)
         _session.CreateCharacter(_name, Bodies[_body], Heads[_head]);
@@ -95,8 +95,8 @@ public sealed class CreateScene : IScene
         DrawPreview(canvas, preview);
         UiChrome.Hints(canvas, _ui.Font, new(form.X + 14, form.Bottom + 8, previewWell.Right - form.X - 28, 32),
             "UP/DOWN row · LEFT/RIGHT change · ENTER create · ESC back");
-        // The Submitting message takes precedence over a creation error.
-        string status = _session.Auth.State == AuthState.Submitting ? "Creating..." : _session.Auth.CreationError ?? "";
+        // The CreatePending message takes precedence over a creation error.
+        string status = _session.Auth.State == AuthState.CreatePending ? "Creating..." : _session.Auth.CreationError ?? "";
         AuthChrome.Status(canvas, status, form.Bottom + 56, _session.Auth.CreationError is not null);
     }
 

@@ -34,18 +34,18 @@ public sealed class JournalDemoScene : IScene, IDisposable
                 {
                     // Quests 1 and 2 have fixed names, later ones are numbered ("The Road Ahead
                     // 3"); only quest 2 is complete, with no objectives, the rest stand at 3 of 5.
-                    key = $"quest_{i}", name = i switch { 1 => "Slime Trouble", 2 => "The Lost Ring", _ => $"The Road Ahead {i}" },
-                    description = i switch
+                    name = $"quest_{i}", title = i switch { 1 => "Slime Trouble", 2 => "The Lost Ring", _ => $"The Road Ahead {i}" },
+                    journal_text = i switch
                     {
                         1 => "The path to the old mill is overrun with slimes. Clear them out so the villagers can bring their grain to town again.",
                         2 => "Milo's ring is safely in your bag. Return to him at the forge.",
                         _ => "Find the scout beyond the bridge and ask about the missing caravan.",
                     } + (state == "journal-long" ? string.Concat(Enumerable.Repeat(" The road winds through the hills, past the ruined tower and into the woods.", 24)) : ""),
-                    complete = i == 2, questgiver = i == 2 ? "Milo" : "Chres",
-                    reward = new object[] { new { kind = "gold", payload = "50", choice_group = 0 },
+                    turn_in_ready = i == 2, npc_name = i == 2 ? "Milo" : "Chres",
+                    rewards = new object[] { new { kind = "gold", payload = "50", choice_group = 0 },
                         new { kind = "craft_xp", payload = "Smith/10", choice_group = 0 }, DemoFixtures.Reward("potion", 3) },
                     objectives = i == 2 ? Array.Empty<object>()
-                        : [new { type = i == 1 ? "Slimes" : "Talk to the scout", current = 3, required = 5 }],
+                        : [new { label = i == 1 ? "Slimes" : "Talk to the scout", progress = 3, count = 5 }],
                 },
             });
         // Goes through the same zQuests handler as server traffic; the Select and RequestAbandon
@@ -71,7 +71,7 @@ public sealed class JournalDemoScene : IScene, IDisposable
         if (keys.Pressed(Microsoft.Xna.Framework.Input.Keys.Escape)) _windows.Focused?.Close();
         // While a window owns the pointer the bar gets a default pointer, so clicks on the journal
         // don't also reach the bar.
-        if (_bar.Update(keys, _windows.PointerOwned ? default : pointer) == CommandId.Journal) _window.Toggle();
+        if (_bar.Update(keys, _windows.PointerOwned ? default : pointer) == CommandId.Quests) _window.Toggle();
     }
 
     public void OnTextInput(char character) { }

@@ -31,10 +31,10 @@ public sealed class LoginScene : IScene
     }
 
     /// <summary>
-    /// The scene stays current until the auth state reaches Authenticated; a failed or pending
+    /// The scene stays current until the auth state reaches SelectingCharacter; a failed or pending
     /// sign-in keeps the form on screen.
     /// </summary>
-    public IScene NextScene() => _session.Auth.State == AuthState.Authenticated
+    public IScene NextScene() => _session.Auth.State == AuthState.SelectingCharacter
         ? new CharacterSelectScene(_session, _ui)
         : this;
 
@@ -55,7 +55,7 @@ public sealed class LoginScene : IScene
         if (pointer.Clicked)
         {
             if (RememberBounds.Contains(_mouse) && _session.CanRemember &&
-                _session.Auth.State != AuthState.Pending) _remember = !_remember;
+                _session.Auth.State != AuthState.Authenticating) _remember = !_remember;
         }
         if (TextField.Clicked(pointer, EmailBounds)) _passwordActive = false;
         if (TextField.Clicked(pointer, PasswordBounds)) _passwordActive = true;
@@ -110,8 +110,8 @@ public sealed class LoginScene : IScene
         var (status, error) = _session.SigningOut ? ("Signing out...", false) :
             _session.Auth.State switch
             {
-                AuthState.Pending => ("Signing in...", false),
-                AuthState.Failed => ("Error: " + (_session.Auth.AuthError ?? "login failed"), true),
+                AuthState.Authenticating => ("Signing in...", false),
+                AuthState.AuthFailed => ("Error: " + (_session.Auth.AuthError ?? "login failed"), true),
                 _ => ("", false),
             };
         AuthChrome.Status(canvas, status, panel.Bottom + 28, error);
@@ -129,13 +129,13 @@ public sealed class LoginScene : IScene
     private static Rectangle SignInBounds => new(PanelBounds.Center.X - 80, PanelBounds.Y + 152, 160, 36);
     private static Rectangle RememberBounds => new(PanelBounds.X + 20, PanelBounds.Y + 194,
         PanelBounds.Width - 40, 24);
-    private bool CanRetrySignOut => !_session.SigningOut && _session.Auth.State != AuthState.Pending;
+    private bool CanRetrySignOut => !_session.SigningOut && _session.Auth.State != AuthState.Authenticating;
     /// <summary>
     /// The only email check is for an '@'. Sign-in also stays disabled while a request is pending
     /// or a sign-out retry is outstanding.
     /// </summary>
     private bool CanSignIn => _email.Contains('@') && _password.Length > 0 &&
-        _session.Auth.State != AuthState.Pending && !_session.SignOutNeedsRetry;
+        _session.Auth.State != AuthState.Authenticating && !_session.SignOutNeedsRetry;
     /// <summary>
     /// Returns a reference to the backing field, so assignments through it edit the email or
     /// password in place.
@@ -146,6 +146,6 @@ public sealed class LoginScene : IScene
         Rectangle bounds, bool active)
     {
         AuthChrome.FormRow(canvas, content, bounds.Y, label, active);
-        TextField.Draw(canvas, _ui.Font, bounds, value, active, AuthChrome.Ink, fixedWidth: true);
+        TextField.Draw(canvas, _ui.Font, bounds, value, active, AuthChrome.Ink);
     }
 }

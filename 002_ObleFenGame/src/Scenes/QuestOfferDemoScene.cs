@@ -69,7 +69,7 @@ public sealed class QuestOfferDemoScene : IScene
         theme.DrawNineSlice(batch, "ui.button.normal", button, Color.White);
         _ui.TextCentered(batch, "Quest", button.Center.X, button.Center.Y - 6, Color.White);
         // Drawn last so the dialog sits over the backdrop and the NPC marker.
-        _window.Draw(batch, _flow, dlg: true);
+        _window.Draw(batch, _flow, hoverAllowed: true);
     }
 
     private static readonly string OneQuest = DemoFixtures.Read("quest-offer");

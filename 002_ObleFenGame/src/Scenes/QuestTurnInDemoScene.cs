@@ -128,7 +128,7 @@ public sealed class QuestTurnInDemoScene : IScene
         var npc = new Rectangle(100, 578, 72, 22);
         canvas.DrawNineSlice("ui.button.normal", npc, Color.White);
         canvas.TextCentered("Turn In", npc.Center.X, npc.Y + 5, Color.White);
-        _window.Draw(canvas, _flow, dlg: true);
+        _window.Draw(canvas, _flow, hoverAllowed: true);
         // The notice is drawn after the dialog so it stays on top.
         _notice.Draw(canvas, _flow);
     }

@@ -5,6 +5,7 @@ using ObleFen.Game.Ui;
 using ObleFen.Game.WorldSim;
 using ObleFen.Net.Session;
 using ObleFen.Net.Wire;
+using ObleFen.Net.Workbench;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -421,7 +422,7 @@ public sealed class WorldScene : IScene, IDisposable
                 case CommandId.Map:
                     _map.Toggle();
                     break;
-                case CommandId.Journal:
+                case CommandId.Quests:
                     _journal.Toggle();
                     break;
             }
@@ -554,7 +555,7 @@ public sealed class WorldScene : IScene, IDisposable
                         _windows.PointerFor(_inventory, pointer),
                         inventoryKeys,
                         _windows.Focused == _inventory,
-                        itemDragActive: false);
+                        textActive: false);
                     if (inventoryIntent is not null) _session.Send(inventoryIntent);
                 }
                 RequestHoveredItemInfo();
@@ -607,7 +608,7 @@ public sealed class WorldScene : IScene, IDisposable
             _windows.PointerFor(_inventory, pointer),
             keys,
             focused == _inventory,
-            itemDragActive: false);
+            textActive: false);
         if (inventoryIntent is not null) _session.Send(inventoryIntent);
 
         OutgoingMessage? hirelingIntent = _hireling.Update(
@@ -615,7 +616,7 @@ public sealed class WorldScene : IScene, IDisposable
             focused == _hireling);
         if (hirelingIntent is not null) _session.Send(hirelingIntent);
         if (_skills.Update(_windows.PointerFor(_skills, pointer), keys, focused == _skills) is { } back)
-            _session.Send(WorldFlow.BuildBookUse(back.Row, back.Column));
+            _session.Send(WorldFlow.BuildBookUse(back.Item1, back.Item2));
         if (focused == _craft && _craft.Update(pointer) is { } recipe)
         {
             // The old craft notice is cleared and the window refreshed before the request goes
@@ -840,10 +841,10 @@ public sealed class WorldScene : IScene, IDisposable
                 _exitPending = true;
                 _session.Send(_flow.BuildObjectExit(item.Slot));
                 break;
-            case SalaObjectKind.Advertisement:  // billboard → sign dialogue
+            case SalaObjectKind.Sign:  // billboard → sign dialogue
                 _session.Send(_flow.BuildReadSign(item.Slot));
                 break;
-            case SalaObjectKind.MailBox:
+            case SalaObjectKind.Mailbox:
                 _session.Send(_flow.BuildOpenMailbox(item.Slot));
                 break;
             case SalaObjectKind.AdventureBook:
@@ -872,7 +873,7 @@ public sealed class WorldScene : IScene, IDisposable
             // The first peer found on the tile gets the menu.
             if (WorldAnchor.TileOf(peer.X, peer.Y) != tile)
                 continue;
-            _contextMenu.Open(ContextTarget.Avatar, peer.Name, pointer.X, pointer.Y);
+            _contextMenu.Open(ContextTarget.Player, peer.Name, pointer.X, pointer.Y);
             return;
         }
         // No open-world action is offered yet.
@@ -913,7 +914,7 @@ public sealed class WorldScene : IScene, IDisposable
 
     private void DispatchContext(ContextChoice choice)
     {
-        if (choice.Action == ContextAction.Pm)
+        if (choice.Action == ContextAction.Whisper)
         {
             // The whisper command is prefilled and chat is left open for the message text.
             _chat.BeginInput($"/pm {choice.Name} ");
@@ -921,7 +922,7 @@ public sealed class WorldScene : IScene, IDisposable
         }
         // The other actions have no implementation; the notice says so
         // rather than letting the click vanish.
-        _flow.Chat.Append(ChatTab.Normal,
+        _flow.Chat.Append(ChatTab.Local,
             new ChatLine(0xFF, $"{choice.Action} {choice.Name}: not available yet."));
     }
 
@@ -1035,7 +1036,7 @@ public sealed class WorldScene : IScene, IDisposable
             // the other warms, these are warmed again on every tick.
             for (int row = 1; row <= BenchFootprint.Rows(bench); row++)
                 for (int col = 1; col <= 3; col++)
-                    keys.Add($"{BenchFootprint.Station(bench).SpritePrefix}-{row}-{col}");
+                    keys.Add($"{BenchFootprint.Station(bench).Name}-{row}-{col}");
             atlas.Warm(keys, []);
         }
         foreach (MapNpc npc in _flow.MapNpcs)
@@ -1054,7 +1055,7 @@ public sealed class WorldScene : IScene, IDisposable
 
     private static void DrawBenchRow(IWorldCanvas canvas, Bench bench, int row)
     {
-        string station = BenchFootprint.Station(bench).SpritePrefix;
+        string station = BenchFootprint.Station(bench).Name;
         for (int col = 1; col <= 3; col++)
         {
             int anchorX = bench.X + (col - 2) * TileSize;
@@ -1232,7 +1233,7 @@ public sealed class WorldScene : IScene, IDisposable
             // Without an atlas nothing is drawn; with one, these kinds paint
             // from the tile layers instead.
             if (!canvas.HasAtlas ||
-                SalaInteraction.ClassifyObject(item.Name) is SalaObjectKind.Door or SalaObjectKind.Exit)
+                SalaInteraction.ClassifyObject(item.Name) is SalaObjectKind.Exit)
                 continue;
             string key = item.Name;
             drawables.Add((item.Y, () =>

@@ -1,5 +1,4 @@
 using System.Globalization;
-using ObleFen.Net.RemoteClient;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using static ObleFen.Game.Ui.UiTheme;

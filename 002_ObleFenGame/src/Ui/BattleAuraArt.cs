@@ -2,6 +2,7 @@ namespace ObleFen.Game.Ui;
 
 using ObleFen.Game.WorldSim;
 using ObleFen.Net.Session;
+using ObleFen.Net.Wire;
 using Microsoft.Xna.Framework;
 
 /// <summary>

@@ -11,22 +11,24 @@ public sealed class BattleEffectTextLayout
     private readonly int _lineHeight;
     private readonly int _maxScroll;
     private readonly bool _anchorAtTop;
+    private readonly bool _shadowed;
 
     /// <summary>Wrap every selected description individually and clamp the scroll.</summary>
     public BattleEffectTextLayout(
         IEnumerable<string> descriptions, Rectangle area, BitmapFont font,
-        int scroll = 0, bool anchorAtTop = false) : this(descriptions.SelectMany(text => font.Wrap(text, area.Width - 24)).ToArray(),
-            area, font.LineHeight, scroll, anchorAtTop) { }
+        int scroll = 0, bool anchorAtTop = false, bool shadowed = false) : this(descriptions.SelectMany(text => font.Wrap(text, area.Width - 24)).ToArray(),
+            area, font.LineHeight, scroll, anchorAtTop, shadowed) { }
 
     /// <summary>
     /// Lines come from wrapping each description on its own at the area width minus 24 (the 12 px
     /// text inset on each side), so two descriptions never share a line.
     /// </summary>
-    private BattleEffectTextLayout(IReadOnlyList<string> lines, Rectangle area, int lineHeight, int scroll, bool anchorAtTop)
+    private BattleEffectTextLayout(IReadOnlyList<string> lines, Rectangle area, int lineHeight, int scroll, bool anchorAtTop, bool shadowed)
     {
         _area = area;
         _lineHeight = lineHeight;
         _anchorAtTop = anchorAtTop;
+        _shadowed = shadowed;
         Lines = lines;
         // 20 px covers the 10 px top and bottom padding, and at least one line always shows;
         // height 120 with 16 px lines gives 6.
@@ -55,7 +57,7 @@ public sealed class BattleEffectTextLayout
     /// </summary>
     internal BattleEffectTextLayout ScrolledTo(int scroll) =>
         Math.Clamp(scroll, 0, _maxScroll) == Scroll ? this
-            : new BattleEffectTextLayout(Lines, _area, _lineHeight, scroll, _anchorAtTop);
+            : new BattleEffectTextLayout(Lines, _area, _lineHeight, scroll, _anchorAtTop, _shadowed);
 
     /// <summary>Draw the wrapped visible window through a sprite-batch canvas.</summary>
     public void Draw(SpriteBatch batch, UiContext ui) => Draw(new SpriteBatchUiCanvas(ui, batch));
@@ -73,16 +75,22 @@ public sealed class BattleEffectTextLayout
         var y = Bounds.Y + 10;
         foreach (var line in VisibleLines)
         {
-            canvas.Text(line, Bounds.X + 12, y, Color.White);
+            Line(canvas, line, y, Color.White);
             y += _lineHeight;
         }
         if (Scrollable)
-            canvas.Text("Wheel: scroll effects", Bounds.X + 12, y, UiTheme.GoldTint);
+            Line(canvas, "Wheel: scroll effects", y, UiTheme.GoldTint);
+    }
+
+    private void Line(IUiCanvas canvas, string text, int y, Color color)
+    {
+        if (_shadowed) canvas.TextShadowed(text, Bounds.X + 12, y, color, 1f);
+        else canvas.Text(text, Bounds.X + 12, y, color);
     }
 }
 
 /// <summary>Retained effect-description text for battle action panels.</summary>
-internal sealed class BattleEffectTextView(BitmapFont font, bool anchorAtTop = false)
+internal sealed class BattleEffectTextView(BitmapFont font, bool anchorAtTop = false, bool shadowed = false)
 {
     private IReadOnlyList<BattleEffect>? _effects;
     private Range _selection;
@@ -125,7 +133,7 @@ internal sealed class BattleEffectTextView(BitmapFont font, bool anchorAtTop = f
         var scroll = reset ? 0 : (Layout?.Scroll ?? 0) - scrollDelta * 3;
         // A new selection or area needs rewrapping; otherwise only the visible window moves.
         Layout = changedSelection || area != _area || Layout is null
-            ? new(Descriptions, area, font, scroll, anchorAtTop)
+            ? new(Descriptions, area, font, scroll, anchorAtTop, shadowed)
             : Layout.ScrolledTo(scroll);
         _area = area;
     }

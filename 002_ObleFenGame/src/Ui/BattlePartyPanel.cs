@@ -110,8 +110,8 @@ public sealed class BattlePartyPanel
         _haveVitals = true;
         // The tooltip gets effects only while a pip or the overflow box is hovered; otherwise it
         // receives null.
-        _ = _tooltip.Update(hovered is not null ? HoverTarget.Effects : null, hovered ?? Range.All, layout.PartyTooltipBounds,
-            scrollDelta, offerLabels: true);
+        _tooltip.Update(hovered is not null ? HoverTarget.Effects : null, hovered ?? Range.All, layout.PartyTooltipBounds,
+            scrollDelta, reset: false, resetOnTextChange: true);
     }
 
     private Range? UpdateHover(Point mouse, BattleState state, BattleHudLayout layout)
@@ -182,7 +182,7 @@ public sealed class BattlePartyPanel
         var box = layout.PartyTitleBounds;
         canvas.DrawNineSlice("ui.title_bar", box, Color.White * ChromeAlpha,
             new WindowTitleBar(box).TitleBounds);
-        canvas.TextShadowedClipped("PARTY", box.X + 8, box.Y + 5, UiTheme.GoldTint, box: box);
+        canvas.TextShadowedClipped("PARTY", box.X + 8, box.Y + 5, UiTheme.GoldTint, 1f, box);
     }
 
     private void DrawSlot(IUiCanvas canvas, Rectangle box, Combatant c, bool active)
@@ -225,7 +225,7 @@ public sealed class BattlePartyPanel
         if (effects.Count > visible)
         {
             var box = layout.PartyEffectBox(row, visible, overflow: true);
-            canvas.TextClipped($"+{effects.Count - visible}", box.X, box.Y, UiTheme.GoldTint * dim, box: box);
+            canvas.TextClipped($"+{effects.Count - visible}", box.X, box.Y, UiTheme.GoldTint * dim, bounds: box);
         }
     }
 

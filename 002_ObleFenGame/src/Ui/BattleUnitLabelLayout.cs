@@ -103,7 +103,7 @@ public readonly struct BattleUnitLabelLayout
             plate.X + 4,
             plate.Y + 2,
             combatant.IsMob ? Color.Salmon : Color.White,
-            clip: plate);
+            1f, plate);
     }
 
     /// <summary>Draws just the HP pip, when there is one to draw.</summary>

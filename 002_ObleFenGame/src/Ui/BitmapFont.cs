@@ -250,9 +250,9 @@ internal readonly struct BitmapTextCanvas : ITextCanvas
         _batch = batch;
     }
 
-    public void Text(string text, int x, int y, Color color, int scale)
-        => _font.Draw(_batch, text, x, y, color, scale);
+    public void Text(string text, int x, int y, Color? color = null, int scale = 1)
+        => _font.Draw(_batch, text, x, y, color ?? Color.White, scale);
 
-    public void TextClipped(string text, int x, int y, Color color, Rectangle bounds, int scale)
+    public void TextClipped(string text, int x, int y, Color color, Rectangle bounds, int scale = 1)
         => _font.DrawClipped(_batch, text, x, y, color, bounds, scale);
 }

@@ -1,4 +1,3 @@
-using ObleFen.Game.Ui.Widgets;
 using ObleFen.Net.Session;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

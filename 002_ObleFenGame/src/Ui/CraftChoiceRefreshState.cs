@@ -1,4 +1,4 @@
 namespace ObleFen.Game.Ui;
 
 /// <summary>Freshness of the crafting choices shown to the player.</summary>
-internal enum CraftChoiceRefreshState { Current, Stale, Awaiting, Retrying }
+internal enum CraftChoiceRefreshState { None, Current, Stale, Awaiting, Retrying }

@@ -14,6 +14,7 @@ namespace ObleFen.Game.Ui;
 public sealed class CraftModel
 {
     private readonly CraftPreferences _preferences;
+    public CraftModel(CraftPreferences? preferences) => _preferences = preferences ?? new();
     private IReadOnlyList<CraftSection> _allSections = Array.Empty<CraftSection>();
     public bool ShowOnlyUnlocked
     {

@@ -299,7 +299,7 @@ public sealed class CraftWindow : IWindow, IKeyboardTarget
         // The rarity label and an 8 px gap come out of the name box, never below 0. For example, a
         // 300 px box with a 60 px label leaves 232 px.
         var nameWidth = Math.Max(0, name.Width - labelWidth - (label.Length > 0 ? separatorWidth : 0));
-        var productName = UiTextLayout.Fit(recipe.Product, nameWidth, _ui.Font.Measure, 1, forceSuffix: false);
+        var productName = UiTextLayout.Fit(recipe.Product, nameWidth, _ui.Font.Measure, 1, hasMore: false);
         Text(canvas, productName, new Rectangle(name.X, name.Y, nameWidth, name.Height), Color.White, clip);
         // The label follows the fitted name, not the full box, so it sits right after the text.
         if (label.Length > 0) Text(canvas, label, new Rectangle(name.X + _ui.Font.Measure(productName) + separatorWidth,

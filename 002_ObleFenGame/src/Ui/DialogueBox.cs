@@ -82,7 +82,7 @@ public sealed class DialogueBox
         }
 
         if (line.SpriteKey is { } body && _atlas is { } warmAtlas)
-            _ = warmAtlas.Warm(line.HeadKey is { } head ? new[] { body, head } : new[] { body }, Array.Empty<string>());
+            warmAtlas.Warm(line.HeadKey is { } head ? new[] { body, head } : new[] { body }, Array.Empty<string>());
 
         // The speaker's own lines put the portrait on the left; everyone else's go on the right.
         _portraitBounds = new(line.IsSelf ? Bounds.Left + ContentInset : Bounds.Right - ContentInset - PortraitSize,

@@ -13,10 +13,10 @@ public interface ITextCanvas
     /// Unclipped; scale is an integer multiplier. Use TextClipped where the text must stay inside a
     /// rect.
     /// </summary>
-    void Text(string text, int x, int y, Color color, int scale);
+    void Text(string text, int x, int y, Color? color = null, int scale = 1);
 
     /// <summary>One line clipped INTERIOR-only to a rect (Flash TextField + UIMask; INPUT_FX_DISPATCH.md §5.1)
     /// — a long value can never bleed past the mask edge. Implementations that cannot clip fall back to
     /// <see cref="Text"/> (no clip configured rule).</summary>
-    void TextClipped(string text, int x, int y, Color color, Rectangle bounds, int scale);
+    void TextClipped(string text, int x, int y, Color color, Rectangle bounds, int scale = 1);
 }

@@ -63,7 +63,7 @@ public sealed class InventoryPanel : IWindow, IKeyboardTarget
     private Point _mouse;
     private Point _titleMouse = new(-1, -1);
     private PointerTracker _pointer = new();
-    private readonly InventoryPreferences _preferences = new();
+    private readonly InventoryPreferences _preferences;
     private IReadOnlyList<ItemDetailRow> _detailRows = [];
     /// <summary>
     /// Arrow keys are claimed only when the grid would consume them (pointer over the window, or
@@ -81,7 +81,9 @@ public sealed class InventoryPanel : IWindow, IKeyboardTarget
     public string DetailTierCategory { get; private set; } = "";
     public IReadOnlyList<string> DetailNameLines { get; private set; } = [];
 
-    public InventoryPanel(UiContext context) { _context = context; _inventory = new(context.Session!); }
+    /// <summary>Without its own preferences the panel uses the saved ones, so the bag row persists.</summary>
+    public InventoryPanel(UiContext context, InventoryViewModel inventory, InventoryPreferences? preferences = null)
+    { _context = context; _inventory = inventory; _preferences = preferences ?? context.InventoryPreferences; }
 
     public string Key => "inventory";
     public bool Open { get; private set; }
@@ -233,7 +235,7 @@ public sealed class InventoryPanel : IWindow, IKeyboardTarget
     public bool ConsumesArrows(PointerTracker pointer, bool focused, bool textActive)
         => Open && focused && !textActive && (Bounds.Contains(pointer.X, pointer.Y) || _gridKeyboardFocus && !pointer.Clicked);
 
-    public OutgoingMessage? HandleInput(PointerTracker pointer, KeyTracker keys, bool focused, bool textActive)
+    public OutgoingMessage? HandleInput(PointerTracker pointer, KeyTracker keys, bool focused, bool textActive = false)
     {
         // Set before the early return, so title hover clears whenever the window is closed,
         // unfocused or behind text entry.
@@ -375,7 +377,7 @@ public sealed class InventoryPanel : IWindow, IKeyboardTarget
         canvas.TextClipped(SlotCounter, SlotCounterBounds.X, TextY(SlotCounterBounds), UiChrome.Muted, SlotCounterBounds);
         Button(canvas, SortButton, "Sort", true);
         Button(canvas, BagsButton, "Bags", true);
-        if (BagsVisible) BagSlotRow.Draw(_context, canvas, BagOrigin, "BAGS", _bags, _hoverBagSlot, focused: true);
+        if (BagsVisible) BagSlotRow.Draw(_context, canvas, BagOrigin, "BAGS", _bags, _hoverBagSlot, interactive: true);
         canvas.DrawNineSlice(FenceArt.Divider, new(GridBounds.X, GridBounds.Y - 6, GridBounds.Width, 3));
         // Only the visible rows are walked, and never past capacity.
         for (int slot = _scrollRow * Columns; slot < Math.Min(_capacity, (_scrollRow + VisibleRows) * Columns); slot++)
@@ -403,7 +405,7 @@ public sealed class InventoryPanel : IWindow, IKeyboardTarget
 
     private void DrawDetail(IUiCanvas canvas)
     {
-        UiChrome.DataWell(canvas, DetailBounds, overlay: false);
+        UiChrome.DataWell(canvas, DetailBounds, selected: false);
         var item = _inventory.Selected;
         if (item is null) { canvas.Text("Select an item to inspect it.", DetailBounds.X + 8, DetailBounds.Y + 14, UiChrome.Muted); return; }
 

@@ -12,11 +12,11 @@ public static class ItemCell
     private static readonly Color StackInk = new(224, 200, 120);
 
     public static void Draw(UiContext ui, SpriteBatch batch, Rectangle cell, string bareName, int count,
-        ItemCatalogData? catalog, Color tint, bool equipped = false)
+        ItemCatalogData? catalog, Color? tint = null, bool equipped = false)
         => Draw(ui, new SpriteBatchUiCanvas(ui, batch), cell, bareName, count, catalog, tint, equipped);
 
     public static void Draw(UiContext ui, IUiCanvas canvas, Rectangle cell, string bareName, int count,
-        ItemCatalogData? catalog, Color tint, bool equipped = false)
+        ItemCatalogData? catalog, Color? tint = null, bool equipped = false)
     {
         string key = ItemSprites.Key(catalog);
         int frame = ItemSprites.FrameTier(catalog);

@@ -193,7 +193,7 @@ public sealed class ItemDragController
         // Only a known category other than "container" is refused; the comparison ignores case.
         if (category.Length > 0 && !string.Equals(category, BagCategory, StringComparison.OrdinalIgnoreCase))
         {
-            _flow.Chat.Append(ChatTab.Game, new ChatLine(0xFF,
+            _flow.Chat.Append(ChatTab.System, new ChatLine(0xFF,
                 "* " + Bag.BareName(bare) + " is not a bag."));
             return;
         }

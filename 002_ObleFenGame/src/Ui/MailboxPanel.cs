@@ -545,7 +545,7 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
             Rectangle row = Layout.Field(field);
             Label(canvas, labels[field], new Rectangle(Layout.Main.X, row.Y + 5, 58, 20), UiChrome.Muted);
             TextField.Draw(canvas, _ui.Font, row, values[field], _focus == field, multiline: field == FieldBody,
-                showCaret: field != FieldItem);
+                caret: field != FieldItem);
         }
         Label(canvas, $"Fee: {MailFee} gold · arrives in 1-10 min",
             new Rectangle(Layout.Main.X, Layout.Field(TotalFields - 1).Bottom + 8, Layout.Main.Width, 20), UiTheme.GoldTint);
@@ -568,7 +568,7 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
 
     void Button(IUiCanvas canvas, Rectangle rect, string text, bool active = false, bool primary = false)
         => UiChrome.Button(canvas, _ui.Font, rect, Fit(text, rect.Width - 12), _mouse, enabled: true,
-            accent: active || primary ? UiTheme.GoldTint : null, active: active);
+            accent: active || primary ? UiTheme.GoldTint : null, selected: active);
 
     string Fit(string text, int width)
     {

@@ -364,7 +364,7 @@ public sealed class MarketWindow : IServerWindow, IWindow, IKeyboardTarget
             var placeholder = _search.Length == 0 && !SearchFocused;
             TextField.Draw(canvas, _ui.Font, layout.Search,
                           placeholder ? "search name…" : _search, SearchFocused,
-                          placeholder ? UiChrome.Muted : Color.White, drawChrome: true, truncateAtCaret: false);
+                          placeholder ? UiChrome.Muted : Color.White);
             foreach (var chip in layout.Filters)
             {
                 var chosen = chip.IsTier ? _tier == chip.Value : _category == chip.Value;

@@ -222,7 +222,7 @@ public sealed class PartyPanel
         var bar = new Rectangle(PanelLeft + 6, Top + 3, PanelWidth - 12, TitleH - 4);
         canvas.DrawNineSlice(
             "ui.title_bar", bar, Color.White * chrome,
-            source: new Rectangle(bar.X, bar.Y, bar.Width - ChevronRect.Width - 4, bar.Height));
+            clip: new Rectangle(bar.X, bar.Y, bar.Width - ChevronRect.Width - 4, bar.Height));
         canvas.TextShadowed(
             "HIRELINGS", bar.X + 8, bar.Y + 3, UiTheme.GoldTint, content);
         canvas.DrawNineSlice("ui.slot.filled", ChevronRect, Color.White * chrome);

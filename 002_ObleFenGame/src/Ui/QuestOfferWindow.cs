@@ -59,16 +59,16 @@ public sealed class QuestOfferWindow : QuestPageWindow, IServerWindow
             var selected = Selected(offer);
             var model = _models.Update(selected);
             var result = Page.Update(pointer, keys, Bounds, model, offer.Count, Refusal());
-            if (result.closed)
+            if (result.Close)
             {
                 Close();
             }
-            else if (result.clicked && !_feature.Pending)
+            else if (result.Primary && !_feature.Pending)
             {
                 // With an empty offer nothing is selected, so nothing is sent.
                 return selected?.Name;
             }
-            else if (result.selected is { } selectedIndex && selectedIndex != _selected)
+            else if (result.Row is { } selectedIndex && selectedIndex != _selected)
             {
                 _selected = selectedIndex;
                 // The cache is refreshed at once so that Draw, which only reads it, shows the new

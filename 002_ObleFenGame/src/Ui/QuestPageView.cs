@@ -113,7 +113,7 @@ public sealed class QuestPageView
         // be picked.
         QuestPageEntry? rewardHover = layout.Entries.FirstOrDefault(
             e => e.Reward is not null && layout.IsVisible(e.Rect) && e.Rect.Contains(_mouse));
-        HoveredItem = rewardHover?.Reward!.Reward.Kind == "item" ? Bag.BareName(rewardHover.Reward.Reward.SplitPayload().ItemId) : null;
+        HoveredItem = rewardHover?.Reward!.Reward.Kind == "item" ? Bag.BareName(rewardHover.Reward.Reward.SplitPayload().Name) : null;
 
         // Enter counts as the primary action whether or not anything was clicked.
         if (keys.Pressed(Keys.Enter)) return (null, null, true, false);
@@ -126,7 +126,7 @@ public sealed class QuestPageView
             if (layout.ListRow(i) is { } row && row.Contains(_mouse))
                 return (i, null, false, false);
         // Only choice rewards report an index. A click on a fixed reward returns no action.
-        int? reward = rewardHover?.Reward?.IsChoice == true ? rewardHover.Reward.Index : null;
+        int? reward = rewardHover?.Reward?.Reward.IsChoice == true ? rewardHover.Reward.Index : null;
         return (null, reward, false, false);
     }
 
@@ -160,7 +160,7 @@ public sealed class QuestPageView
             canvas.DrawIcon("ui.icon.quests", layout.PortraitFallback);
         var nameBounds = layout.NpcNameBounds;
         canvas.TextShadowedClipped(UiTextLayout.Fit(page?.Title ?? "Quest", nameBounds.Width, ui.Font.Measure),
-            nameBounds.X, nameBounds.Y, UiTheme.ParchmentInk, clip: nameBounds);
+            nameBounds.X, nameBounds.Y, UiTheme.ParchmentInk, 1f, nameBounds);
     }
 
     private void DrawRewards(IUiCanvas canvas, WorldFlow flow, QuestPageLayout layout, QuestTurnInDialogue? dialogue, bool hoverAllowed)
@@ -226,7 +226,7 @@ public sealed class QuestPageView
                         objective.Progress >= objective.Count ? UiTheme.ObjectiveCompleteTint : UiTheme.GoldTint,
                         clip: layout.Body);
                 canvas.TextClipped($"{objective.Progress} / {objective.Count}", track.Right + 10, entry.Rect.Y,
-                    UiTheme.ParchmentHeadingInk, clip: layout.Body);
+                    UiTheme.ParchmentHeadingInk, bounds: layout.Body);
             }
             else if (!entry.IsCountedObjective)
             {
@@ -386,6 +386,13 @@ public sealed class QuestTurnInNoticeWindow : IServerWindow, IWindow, IKeyboardT
     private WorldFlow _flow;
     private readonly QuestTurnInFeature _feature;
     private Point _mouse;
+
+    public QuestTurnInNoticeWindow(UiContext ui, WorldFlow flow)
+    {
+        _ui = ui;
+        _flow = flow;
+        _feature = flow.WindowFeatures.Get<QuestTurnInFeature>();
+    }
 
     public bool Open => _feature.Notice.Open;
     public string Key => "questturninnotice";

@@ -19,7 +19,7 @@ public sealed class QuestTurnInWindow : QuestPageWindow, IServerWindow
     }
 
     private QuestTurnInWindow(UiContext ui, WorldFlow flow, QuestTurnInFeature feature)
-        : base(ui, closeOnClickOutside: false, feature)
+        : base(ui, false, feature)
     {
         _flow = flow;
         _feature = feature;

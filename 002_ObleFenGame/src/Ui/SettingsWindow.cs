@@ -9,6 +9,18 @@ public sealed partial class SettingsWindow : IWindow, IKeyboardTarget
 {
     private UiContext ui;
     private readonly (string Name, InputAction[] Actions)[] _contexts;
+
+    public SettingsWindow(UiContext ui)
+    {
+        this.ui = ui;
+        // One tab per context, in the order the actions are declared: "world" shows as "World".
+        _contexts = InputMap.ControlsActions.GroupBy(action => action.Context)
+            .Select(group => (char.ToUpperInvariant(group.Key[0]) + group.Key[1..], group.ToArray())).ToArray();
+    }
+
+    /// <summary>A slot is waiting for a key, so every key belongs to this window.</summary>
+    public bool CapturingInput => _capture is not null;
+
     /// <summary>
     /// Every Keys value is reported as bound, so this window claims all keys.
     /// </summary>
@@ -113,8 +125,8 @@ public sealed partial class SettingsWindow : IWindow, IKeyboardTarget
                     // A conflicting reset is forced with Reset. A conflicting key is forced with
                     // TryBind.
                     bool replaced = _resetting
-                        ? Map.Reset(slot.ActionId, acceptConflicts: true)
-                        : Map.TryBind(slot.ActionId, slot.Slot, _candidate, acceptConflicts: true);
+                        ? Map.Reset(slot.ActionId, swap: true)
+                        : Map.TryBind(slot.ActionId, slot.Slot, _candidate, swap: true);
                     if (replaced)
                     {
                         CancelCapture();

@@ -1,7 +1,5 @@
-using ObleFen.Game.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using KeyTracker = ObleFen.Game.Input.KeyTracker;
 using CommandBarPanel = ObleFen.Game.Ui.CommandBarPanel;
 
 namespace ObleFen.Game.Ui;

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using KeyTracker = ObleFen.Game.Input.KeyTracker;
 
 namespace ObleFen.Game.Ui;
 
@@ -69,7 +68,7 @@ public sealed class SystemMenuPanel
     /// a click on Settings, or on Logout when not in battle, returns the
     /// action and closes the menu.
     /// </summary>
-    public SystemMenuAction? Update(Input.KeyTracker keys, Input.PointerTracker pointer, bool inBattle)
+    public SystemMenuAction? Update(KeyTracker keys, PointerTracker pointer, bool inBattle)
     {
         if (!Open)
             return null;

@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using ObleFen.Game.Input;
 
 namespace ObleFen.Game.Ui;
 
@@ -13,7 +12,7 @@ public static class TextField
     /// Append one printable character, honouring the char limit and an
     /// optional allow-list.
     /// </summary>
-    public static string Input(string value, char character, int limit,
+    public static string Input(string value, char character, int limit = int.MaxValue,
         Func<char, bool>? accepts = null)
     {
         // Backspace removes the last character.
@@ -34,7 +33,7 @@ public static class TextField
     /// Apply a clipboard paste to one focused field.
     /// </summary>
     public static string Paste(string value, KeyTracker keys, bool focused,
-        ITextClipboard clipboard, int limit, Func<char, bool>? accepts = null)
+        ITextClipboard clipboard, int limit = int.MaxValue, Func<char, bool>? accepts = null)
     {
         // Paste applies only on the frame the shortcut is pressed, and only to the focused field.
         if (!focused || !PastePressed(keys, OperatingSystem.IsMacOS()))
@@ -68,7 +67,7 @@ public static class TextField
                 || keys.Down(Microsoft.Xna.Framework.Input.Keys.RightControl));
 
     /// <summary>A click inside the box gives it focus.</summary>
-    public static bool Clicked(Input.PointerTracker pointer, Rectangle bounds) =>
+    public static bool Clicked(PointerTracker pointer, Rectangle bounds) =>
         pointer.Clicked && bounds.Contains(pointer.X, pointer.Y);
 
     /// <summary>

@@ -102,7 +102,7 @@ public sealed class UiTheme
         string spriteKey,
         int macroTier,
         Rectangle rect,
-        Color tint,
+        Color? tint = null,
         Rectangle? clip = null
     )
     {

@@ -31,6 +31,16 @@ public abstract partial class VaultPanel : IServerWindow, IWindow, IKeyboardTarg
     private readonly VaultGridPane _vault;
     private readonly VaultGridPane _bag;
 
+    protected VaultPanel(UiContext ui, VaultViewModel model, WorldFlow flow)
+    {
+        _ui = ui;
+        _model = model;
+        _flow = flow;
+        _gold = new VaultGoldPane(model);
+        _vault = new VaultGridPane(ui, model, bag: false);
+        _bag = new VaultGridPane(ui, model, bag: true);
+    }
+
     private Point _mouse;
     private Point _titleMouse;
     private Grab? _grab;
@@ -136,7 +146,7 @@ public abstract partial class VaultPanel : IServerWindow, IWindow, IKeyboardTarg
     public OutgoingMessage? DropFittedBag(string container, int slot, Point destination) =>
         Open && BagGridBounds.Contains(destination) ? _model.UnfitBag(container, slot) : null;
 
-    public OutgoingMessage? HandleInput(PointerTracker pointer, KeyTracker keys, bool focused, bool typing)
+    public OutgoingMessage? HandleInput(PointerTracker pointer, KeyTracker keys, bool focused, bool typing = false)
     {
         // Runs before anything else, so a close or open from the model this frame is seen before
         // input is read.
@@ -409,8 +419,8 @@ public abstract partial class VaultPanel : IServerWindow, IWindow, IKeyboardTarg
             BagsButton,
             "Bags",
             _mouse,
-            active: true,
-            activeColor: UiTheme.GoldTint);
+            selected: true,
+            accent: UiTheme.GoldTint);
         if (BagsVisible)
         {
             BagSlotRow.Draw(

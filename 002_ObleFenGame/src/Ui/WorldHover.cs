@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using ObleFen.Net.Entity;
 using ObleFen.Net.Session;
 
 namespace ObleFen.Game.Ui;

@@ -265,5 +265,5 @@ public record struct BlockerMarker(string Sprite);
 public record struct DaggerTrailPiece(
     int CasterSlot,
     string Shape,
-    int Tick,
-    bool Fading);
+    int Tick = 0,
+    bool Fading = false);

@@ -76,8 +76,8 @@ public sealed class DaggerTrailSystem
                 var shape = Shape(first, second);
                 if (shape.Length == 0)
                     continue;
-                if (!emitted.Add((cell.X, cell.Y, shape))) continue;
-                var (x, y) = BattleState.PixelOf(cell.X, cell.Y);
+                if (!emitted.Add((cell.Col, cell.Row, shape))) continue;
+                var (x, y) = BattleState.PixelOf(cell.Col, cell.Row);
                 world.Create(new Position(x, y + GroundCenterOffsetY), new DaggerTrailPiece(trail.CasterSlot, shape));
             }
         }

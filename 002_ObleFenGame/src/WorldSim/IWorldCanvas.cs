@@ -33,7 +33,7 @@ public interface IWorldCanvas
     bool DrawScaled(string key, Rectangle destination, Color color);
     void FillWorldRect(Rectangle rect, Color color);
     int MeasureText(string text);
-    void TextCentered(string text, int x, int y, Color color, int scale);
+    void TextCentered(string text, int x, int y, Color color, int scale = 1);
     /// <summary>
     /// Falls back to a single stretch when the sprite carries no insets.
     /// </summary>

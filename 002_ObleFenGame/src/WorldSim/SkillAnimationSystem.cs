@@ -1,6 +1,6 @@
 using Arch.Core;
 using ObleFen.Net.Session;
-using ObleFen.Net.Session.BattleOp;
+using static ObleFen.Net.Session.BattleOp;
 using System.Collections.Frozen;
 
 namespace ObleFen.Game.WorldSim;

@@ -1,4 +1,3 @@
-using ObleFen.World;
 using MonoGame.Framework.Utilities;
 
 namespace ObleFen.Game.WorldSim;

@@ -1,5 +1,3 @@
-using ObleFen.World;
-
 namespace ObleFen.Game.WorldSim;
 
 /// <summary>A projectile layer travelling between tile centers.</summary>

@@ -1,6 +1,5 @@
 using ObleFen.Assets;
 using ObleFen.Game.Ui;
-using ObleFen.World;
 using ObleFen.Net.Session;
 using System.Linq;
 

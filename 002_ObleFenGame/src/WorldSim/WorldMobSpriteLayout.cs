@@ -1,4 +1,3 @@
-using ObleFen.World;
 using Microsoft.Xna.Framework;
 
 namespace ObleFen.Game.WorldSim;

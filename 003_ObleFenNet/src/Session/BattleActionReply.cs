@@ -20,7 +20,7 @@ public sealed record BattleActionReply(
     public const string RecoveryStatus = "state";
 
     /// <summary>The reply's actor prompt, with a synthetic sequence.</summary>
-    public BattleOp.Nxt ToPrompt() => new BattleOp.Nxt(Slot, Moves, Range, Sequence: -1);
+    public BattleOp.Nxt ToPrompt() => new BattleOp.Nxt(Slot, Moves, Range, Revision: -1);
 
     /// <summary>
     /// Malformed JSON and missing required fields never throw here. Both become ProtocolError

@@ -97,7 +97,7 @@ internal sealed class BattleLogNarrator
                 if (_previousChatTab is null)
                 {
                     _previousChatTab = Chat.Active;
-                    Chat.SetActive(ChatTab.Combat);
+                    Chat.SetActive(ChatTab.Battle);
                     AppendLog("Battle started.");
                 }
                 break;
@@ -323,7 +323,7 @@ internal sealed class BattleLogNarrator
         _log.Add(line);
         // The log keeps the newest 50 lines; the chat tab still receives every line.
         if (_log.Count > 50) _log.RemoveAt(0);
-        Chat.Append(ChatTab.Combat, new(1, line, null, rgb));
+        Chat.Append(ChatTab.Battle, new(1, line, null, rgb));
     }
 
     private sealed record PendingEffect(string Caster, string Name, bool Item, string Target);

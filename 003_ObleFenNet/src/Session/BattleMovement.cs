@@ -182,7 +182,7 @@ public sealed class BattleMovement
     /// Whether every cell of a <paramref name="size"/>-square footprint anchored at <paramref name="anchor"/> is in bounds and not blocked.
     /// </summary>
     private static bool Fits((int X, int Y) anchor, int size, int cols, int rows, Func<int, int, bool> blocked) =>
-        BattleFootprint.Cells(anchor, size).All(cell => cell.X >= 1 && cell.X <= cols && cell.Y >= 1 && cell.Y <= rows && !blocked(cell.X, cell.Y));
+        BattleFootprint.Cells(anchor, size).All(cell => cell.Col >= 1 && cell.Col <= cols && cell.Row >= 1 && cell.Row <= rows && !blocked(cell.Col, cell.Row));
 
     /// <summary>
     /// The cells stepped over from where the move begins.

@@ -16,7 +16,7 @@ public sealed record StatLine(
     int? Iv,
     int? Ev,
     int? EvCap,
-    bool IsFixed);
+    bool IsFixed = false);
 
 /// <summary>
 /// Builds the stat block from a tracked hireling. The wire genetics/training are

@@ -72,7 +72,7 @@ public sealed class HirelingView
             Vary("aim", "Crit", "aim", s?.Aim ?? Hireling.Aim, v?.Aim, t?.Aim),
             Vary("eva", "Evasion", "evasion", s?.Evasion, v?.Evasion, t?.Evasion),
             Vary("hp", "Health", "hp", s?.Hp ?? Hireling.MaxHp, v?.Hp, t?.Hp),
-            new StatLine("speed", "Speed", "", Hireling.Speed, null, null, null, integer: true),
+            new StatLine("speed", "Speed", "", Hireling.Speed, null, null, null, IsFixed: true),
         ];
     }
 

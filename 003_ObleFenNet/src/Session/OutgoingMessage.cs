@@ -28,7 +28,7 @@ public static class OutgoingMessageExtensions
     {
         Subject = message.Subject,
         SenderId = senderId,
-        Recipients = new ab<string>(message.Recipient),
+        Recipients = [message.Recipient],
         Content = new LString(message.WireContent),
     };
 }

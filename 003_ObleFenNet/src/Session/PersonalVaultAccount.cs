@@ -26,6 +26,16 @@ internal sealed class PersonalVaultAccount : VaultAccount
     public override OutgoingMessage GoldTransfer(bool deposit, int amount) =>
         deposit ? BankRequests.Deposit(State.MapId, amount) : BankRequests.Withdraw(State.MapId, amount);
     public override OutgoingMessage RefreshBalance() => BankRequests.Balance(State.MapId);
+    /// <summary>
+    /// A balance is the banker's spoken answer to RefreshBalance, or the BalanceReturned figure
+    /// sent when the bank opens.
+    /// </summary>
+    public override bool HasBalance(string subject, string content) => subject switch
+    {
+        "sqa" => BankBalanceMessage.Parse(content) is not null,
+        "BalanceReturned" => int.TryParse(content, out _),
+        _ => false,
+    };
 
     /// <summary>
     /// Adds this vault's own refusal texts to the shared deposit refusal. Every match is exact, so

@@ -1,5 +1,6 @@
 using ObleFen.Net.Wire;
 using ObleFen.Net;
+using ObleFen.Net.Workbench;
 
 namespace ObleFen.Net.Session;
 

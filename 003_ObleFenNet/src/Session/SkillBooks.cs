@@ -43,8 +43,6 @@ public sealed class SkillBookExpansion
     }
 }
 
-public sealed record HeldBook(int Slot, string Name, string TargetSkill, string Tier, int Count);
-
 public sealed record ApplicableBook(int InvSlot, string Name, int Count);
 
 public static class SkillBooks

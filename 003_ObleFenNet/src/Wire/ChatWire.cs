@@ -11,7 +11,7 @@ public static class ChatWire
     private const string SpeechSeparator = " says \"";
 
     /// <summary>Splits a rebroadcast speech line back into sender and text; null for anything else.</summary>
-    public static (string Sender, string Text)? ParseSpeech(string content)
+    public static (string Name, string Text)? ParseSpeech(string content)
     {
         var separator = content.IndexOf(SpeechSeparator, StringComparison.Ordinal);
         var textStart = separator + SpeechSeparator.Length;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ObleFen.Core;
 
 namespace ObleFen.Net.Wire;
 

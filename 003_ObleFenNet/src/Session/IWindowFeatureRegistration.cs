@@ -1,0 +1,7 @@
+namespace ObleFen.Net.Session;
+
+/// <summary>Builds one server-window feature for a world.</summary>
+public interface IWindowFeatureRegistration
+{
+    IServerWindowFeature CreateFeature(WindowFeatureContext context);
+}
