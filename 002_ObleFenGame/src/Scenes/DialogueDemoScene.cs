@@ -30,7 +30,7 @@ public sealed class DialogueDemoScene : IScene, IDisposable
         // so the body scroll bars get exercised.
         flow.Handle("NPCText", "system.script", "Old Guide says \""
             + string.Join("\n\n", Enumerable.Repeat("The road leads north, past the old tower. Stay close to your companions and watch for trouble along the way.", 4)) + "\"");
-        flow.Chat.SetActive(ChatTab.System);
+        flow.Chat.SetActive(ChatTab.Local);
         // The flow is filled before the scene is built, so its contents are present from the first
         // frame.
         _scene = new(_session, ui, flow);
