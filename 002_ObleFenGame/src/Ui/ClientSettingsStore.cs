@@ -26,7 +26,8 @@ public sealed class ClientSettingsStore : IDisposable
 
     /// <summary>The per-user file: settings.json under the FENVOFEN folder of the user's config directory.</summary>
     public static string DefaultPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FENVOFEN", "settings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "FENVOFEN", "settings.json");
 
     /// <summary>A missing or unreadable file starts from defaults, which replace it at the next save.</summary>
     public static ClientSettingsStore Open(ILogger<ClientSettingsStore> logger, string? path = null)
