@@ -19,7 +19,7 @@ sealed class Account(string email, string password, params Character[] character
     }
 }
 
-sealed class Character(string name, string body, string head)
+sealed partial class Character(string name, string body, string head)
 {
     public string Name { get; } = name;
     public string Body { get; } = body;
@@ -29,4 +29,13 @@ sealed class Character(string name, string body, string head)
     public int Y { get; set; } = StandInMap.Town.SpawnY;
     public char Dir { get; set; } = 'S';
     public int Gold { get; set; } = 100;
+    public Inventory Items { get; } = Seeded();
+
+    private static Inventory Seeded()
+    {
+        var items = new Inventory();
+        items.Give("Healing Potion", 3);
+        items.Give("Iron Ore", 4);
+        return items;
+    }
 }

@@ -11,7 +11,7 @@ using ObleFen.Net.Wire;
 
 namespace ObleFen.GameServer;
 
-public sealed class StandInServer : IDisposable
+public sealed partial class StandInServer : IDisposable
 {
     /// <summary>The MUS error code (InvalidPassword) a refused logon is answered with.</summary>
     public const int LogonRefused = unchecked((int)0x800414A4);
@@ -303,6 +303,12 @@ public sealed class StandInServer : IDisposable
                     }
                 foreach (var (reply, text) in moved) Push(link, reply, text);
                 break;
+            default:
+                // Each area of the world answers its own subjects (StandInServer.<Area>.cs).
+                _ = World(link, self, subject, content) || Trade(link, self, subject, content)
+                    || Vault(link, self, subject, content) || Craft(link, self, subject, content)
+                    || Party(link, self, subject, content) || Battle(link, self, subject, content);
+                break;
         }
     }
 
@@ -316,7 +322,7 @@ public sealed class StandInServer : IDisposable
             [
                 ("Server Response", $"!!!{self.Name}::{self.Body}-{self.Head}:{map.Id}-x{self.X}y{self.Y}:20/20#10/10#0/30"),
                 ("zCurrency", $$"""{"cash":0,"gold":{{self.Gold}}}"""),
-                ("zInventory", """{"capacity":30,"items":[]}"""),
+                ("zInventory", self.Items.Json()),
                 ("zStats", """{"mob_kills":0,"by_mob":[]}"""),
                 ("zQuests", """{"quests":[]}"""),
                 ("zCraft", """{"profession":"","craftLevel":0,"xpTotal":0,"queued":false,"recipes":{}}"""),

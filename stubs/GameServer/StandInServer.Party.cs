@@ -1,0 +1,8 @@
+// Stand-in for the game's server: the Party subjects of PROTOCOL.md §3c-3d.
+namespace ObleFen.GameServer;
+
+public sealed partial class StandInServer
+{
+    /// <summary>True when the subject is one of this area's.</summary>
+    private bool Party(Link link, Character self, string subject, string content) => false;
+}
