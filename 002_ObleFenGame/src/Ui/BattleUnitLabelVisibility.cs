@@ -32,7 +32,7 @@ public readonly struct BattleUnitLabelVisibility
         ReadOnlySpan<int> pinned, ReadOnlySpan<int> muted, ReadOnlySpan<int> preferred)
     {
         var fighters = state.Combatants.ToArray();
-        var names = new bool[fighters.Length == 0 ? 0 : fighters[^1].Slot + 1];
+        var names = new bool[fighters.Length == 0 ? 0 : fighters.Max(f => f.Slot) + 1];
         var placed = new List<Rectangle>();
         for (int pass = 0; pass < 3; pass++)
             foreach (var fighter in fighters)
