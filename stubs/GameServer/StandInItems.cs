@@ -5,8 +5,9 @@ using System.Text.Json;
 namespace ObleFen.GameServer;
 
 /// <param name="Price">What a vendor asks; it pays half.</param>
+/// <param name="BagCapacity">The slots a bag (category container) adds to the container it is fitted to.</param>
 public sealed record ItemDef(string Name, string Category, string Tier, bool Stackable, int Price,
-    string EffectKind = "", int EffectAmount = 0, string TargetSkill = "", string EquipSlot = "");
+    string EffectKind = "", int EffectAmount = 0, string TargetSkill = "", string EquipSlot = "", int BagCapacity = 0);
 
 public static class StandInItems
 {
@@ -19,8 +20,9 @@ public static class StandInItems
         new("Rat Tail", "quest", "common", true, 0),
         new("Iron Sword", "weapon", "common", false, 40, EquipSlot: "weapon"),
         new("Iron Sword +1", "weapon", "uncommon", false, 80, EquipSlot: "weapon"),
-        new("Leather Armor", "armor", "common", false, 30, EquipSlot: "body"),
+        new("Leather Armor", "armor", "common", false, 30, EquipSlot: "armor"),
         new("Book of Cleave", "book", "common", false, 60, TargetSkill: "Cleave"),
+        new("Rucksack", "container", "common", false, 25, BagCapacity: 10),
     }.ToDictionary(d => d.Name);
 
     public static ItemDef Def(string item) => ByName.TryGetValue(item, out var def) ? def : new(item, "misc", "common", true, 1);

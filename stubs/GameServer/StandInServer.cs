@@ -21,6 +21,7 @@ public sealed partial class StandInServer : IDisposable
     [
         new("hero@example.com", "hero", new Character("Hero", "MaleGBod", "Head1")),
         new("vera@example.com", "vera", new Character("Vera", "MaleGBod", "Head2")),
+        new("new@example.com", "new"),
     ];
     private readonly Dictionary<string, Link> _online = new(StringComparer.Ordinal);
     private readonly Dictionary<string, HashSet<Link>> _groups = new(StringComparer.Ordinal);
@@ -123,7 +124,7 @@ public sealed partial class StandInServer : IDisposable
 
     private (int, object) Logout(string token)
     {
-        Owner(token)?.Tokens.Remove(token);
+        Owner(token)?.Revoked.Add(token);
         return (200, new { });
     }
 
@@ -138,7 +139,7 @@ public sealed partial class StandInServer : IDisposable
         return (200, new { token, character = Summary(character) });
     }
 
-    private Account? Owner(string token) => _accounts.FirstOrDefault(a => a.Tokens.Contains(token));
+    private Account? Owner(string token) => _accounts.FirstOrDefault(a => a.Owns(token));
 
     private static (int, object) Roster(Account account, string token) =>
         (200, new { token, characters = account.Characters.Select(Summary).ToArray() });
@@ -220,7 +221,7 @@ public sealed partial class StandInServer : IDisposable
         Link? previous = null;
         lock (_gate)
         {
-            character = _accounts.Where(a => a.Tokens.Contains(password))
+            character = _accounts.Where(a => a.Owns(password))
                 .SelectMany(a => a.Characters).FirstOrDefault(c => c.Name == user);
             if (character != null)
             {
@@ -296,11 +297,7 @@ public sealed partial class StandInServer : IDisposable
                 lock (_gate)
                     if (dash > 0 && content[..dash] == self.Map && int.TryParse(content[(dash + 1)..], out var slot)
                         && StandInMap.ById[self.Map].Exits.TryGetValue(slot, out var exit))
-                    {
-                        (self.Map, self.X, self.Y) = (exit.Map, exit.X, exit.Y);
-                        var map = StandInMap.ById[exit.Map];
-                        moved = [("nMp", $"{map.Id}-{exit.X}-{exit.Y}"), ("MapFile2", MapFile(self, map)), .. MapParts(map)];
-                    }
+                        moved = Arrive(self, StandInMap.ById[exit.Map], exit.X, exit.Y);
                 foreach (var (reply, text) in moved) Push(link, reply, text);
                 break;
             default:
@@ -321,23 +318,26 @@ public sealed partial class StandInServer : IDisposable
             return
             [
                 ("Server Response", $"!!!{self.Name}::{self.Body}-{self.Head}:{map.Id}-x{self.X}y{self.Y}:20/20#10/10#0/30"),
-                ("zCurrency", $$"""{"cash":0,"gold":{{self.Gold}}}"""),
+                ("zCurrency", Currency(self)),
                 ("zInventory", self.Items.Json()),
                 ("zStats", """{"mob_kills":0,"by_mob":[]}"""),
-                ("zQuests", """{"quests":[]}"""),
-                ("zCraft", """{"profession":"","craftLevel":0,"xpTotal":0,"queued":false,"recipes":{}}"""),
-                ("zHirelings", """{"hirelings":[]}"""),
+                ("zQuests", QuestsJson(self, ActiveQuests(self))),
+                ("zCraft", CraftJson(self)),
+                ("zHirelings", PartyJson(self.Hirelings)),
                 .. MapParts(map),
                 ("MapFile", MapFile(self, map)),
             ];
         }
     }
 
-    private static (string Subject, string Text)[] MapParts(StandInMap map) =>
-        [("zGeometry", map.Geometry), ("MapNpcs", map.Npcs), ("Benches", map.Benches), ("GroundHirelings", map.GroundHirelings)];
+    private (string Subject, string Text)[] MapParts(StandInMap map) =>
+        [("zGeometry", map.Geometry), ("MapNpcs", map.Npcs), ("Benches", map.Benches), ("GroundHirelings", GroundBlob(map))];
 
-    /// <summary>Field 9 lists the other characters online on the map. Called under the lock.</summary>
-    private string MapFile(Character self, StandInMap map) => map.MapFile(string.Concat(_online.Values
+    /// <summary>The zCurrency payload. Called under the lock.</summary>
+    private static string Currency(Character c) => $$"""{"cash":{{c.Cash}},"gold":{{c.Gold}}}""";
+
+    /// <summary>Field 7 lists the mobs left standing, field 9 the other characters online on the map. Called under the lock.</summary>
+    private string MapFile(Character self, StandInMap map) => (map with { Mobs = LiveMobs(map) }).MapFile(string.Concat(_online.Values
         .Select(l => l.Character!).Where(c => c != self && c.Map == map.Id)
         .Select(c => $"[{c.Name}*{AvatarWire.BuildAvatar(c.Body, c.X, c.Y, c.Head, c.Dir)}:{c.Name}::::^Good^")));
 
