@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using ObleFen.Net.City;
 using ObleFen.Net.Session;
+using ObleFen.Tests.Server;
 using Xunit;
 
 namespace ObleFen.Tests.Net;
@@ -58,15 +59,6 @@ public sealed class RememberedLoginTests : IDisposable
         _server.LogoutStatus = 200;
         Assert.False((await client.SignOutAsync(default)).State.SignOutPending);
         Assert.Empty(_vault.Secrets);
-    }
-
-    private sealed class MemoryVault : ICredentialVault
-    {
-        public Dictionary<string, string> Secrets { get; } = [];
-        public bool CheckAvailability() => true;
-        public string? Read(string email) => Secrets.GetValueOrDefault(email);
-        public void Write(string email, string token) => Secrets[email] = token;
-        public void Delete(string email) => Secrets.Remove(email);
     }
 
     /// <summary>The sign-in server on 127.0.0.1: login issues tok1, a restore with tok1 rotates it to tok2.</summary>
