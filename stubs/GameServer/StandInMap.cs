@@ -11,11 +11,12 @@ public sealed record StandInMap(string Id, string Name, int SpawnX, int SpawnY, 
     public const int Cols = 17, Rows = 12;
 
     /// <summary>Spawn on tile (8,6): the Old Guide two tiles west offers every NPC service, the squire
-    /// two tiles east can be recruited, the rat stands south, the objects one row up the north side,
-    /// the benches to the south and the exit (slot 4) on the east edge.</summary>
+    /// two tiles east can be recruited, the rat stands south, the objects one row up the north side (the
+    /// sign clear of the guide's service buttons), the benches to the south and the exit (slot 4) on the
+    /// east edge.</summary>
     public static readonly StandInMap Town = new("x5y5", "Town", 272, 192,
         Mobs: "Rat:272:224:40:40",
-        Objects: "mailbox:144:128|sign:208:128|adventurebook:272:128|exit:528:192",
+        Objects: "mailbox:144:128|sign:80:128|adventurebook:272:128|exit:528:192",
         Exits: new Dictionary<int, (string, int, int)> { [4] = ("x6y5", 48, 192) },
         Npcs: "Wizard:208:192:guide:Old Guide:dialogue,vendor,banker,market,quest_giver,quest_ender",
         Benches: "Blacksmith:144:320|Enhancement:400:320",
