@@ -19,16 +19,18 @@ public sealed class RememberedLoginClient(HttpClient http, ICredentialVault vaul
     private string _token = "";
     private bool _signOutPending;
 
-    /// <summary>Signs in with the token remembered for the email; a null value when none is.</summary>
+    /// <summary>Signs in with the token remembered for the email, else (a reconnect) with the token of
+    /// this run's sign-in to that email; a null value when there is neither.</summary>
     public Task<RememberedLoginResult<AuthHttpResult?>> RestoreAsync(string email, CancellationToken cancellationToken) =>
         Run<AuthHttpResult?>(async available =>
         {
-            var token = available && email.Length > 0 ? vault.Read(email) : null;
-            if (string.IsNullOrEmpty(token)) return null;
+            var remembered = available && email.Length > 0 ? vault.Read(email) : null;
+            var token = string.IsNullOrEmpty(remembered) ? email.Length > 0 && email == _email ? _token : "" : remembered;
+            if (token.Length == 0) return null;
             var result = await AuthHttp.PostAsync(http, "restore", new { email, token }, cancellationToken).ConfigureAwait(false);
             // A refused token is forgotten; an unreachable server keeps it for the next try.
             if (result.Status is 401 or 403) vault.Delete(email);
-            else SignedIn(email, result, remember: true, available);
+            else SignedIn(email, result, remember: !string.IsNullOrEmpty(remembered), available);
             return result;
         }, cancellationToken);
 

@@ -61,7 +61,7 @@ public class SessionTests
     {
         using var standIn = new StandIn();
         var session = standIn.Session();
-        session.Login("hero@example.com", "hero", remember: true);
+        session.Login("hero@example.com", "hero");
         StandIn.Until(session, () => session.Auth.State == AuthState.SelectingCharacter);
         session.EnterWorld(session.Auth.Characters[0]);
         StandIn.Until(session, () => session.World != null);
