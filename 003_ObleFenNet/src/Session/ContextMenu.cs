@@ -22,7 +22,7 @@ public static class ContextMenu
     /// </summary>
     public static ContextMenuEntry Entry(ContextAction action) => action switch
     {
-        ContextAction.Whisper => new ContextMenuEntry(action, "Whisper", false, "Coming with the chat rework"),
+        ContextAction.Whisper => new ContextMenuEntry(action, "Whisper", true, null),
         ContextAction.Duel => new ContextMenuEntry(action, "Duel", true, null),
         ContextAction.Spectate => new ContextMenuEntry(action, "Spectate", true, null),
         ContextAction.AddFriend => new ContextMenuEntry(action, "Add friend", false, "Coming with Social"),
