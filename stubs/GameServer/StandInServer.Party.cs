@@ -89,14 +89,14 @@ public sealed partial class StandInServer
             switch (subject)
             {
                 case "world/openService" when content.EndsWith("-quest_giver", StringComparison.Ordinal):
-                    if (QuestNpc(self, "quest_giver", content) != null)
+                    if (ServiceNpc(self, "quest_giver", content[..^"-quest_giver".Length]) != null)
                         Reply("QuestOffer", QuestsJson(self, StandInQuest.All.Where(q => !self.Quests.ContainsKey(q.Name) && !self.QuestsDone.Contains(q.Name))));
                     break;
                 case "world/openService" when content.EndsWith("-quest_ender", StringComparison.Ordinal):
-                    if (QuestNpc(self, "quest_ender", content) != null) Reply("QuestTurnIn", QuestsJson(self, ActiveQuests(self)));
+                    if (ServiceNpc(self, "quest_ender", content[..^"-quest_ender".Length]) != null) Reply("QuestTurnIn", QuestsJson(self, ActiveQuests(self)));
                     break;
                 case "quests/accept":
-                    var reason = QuestNpc(self, "quest_giver") == null ? "too_far"
+                    var reason = ServiceNpc(self, "quest_giver") == null ? "too_far"
                         : StandInQuest.All.Any(q => q.Name == content) && !self.Quests.ContainsKey(content) && !self.QuestsDone.Contains(content) ? ""
                         : "not_offered";
                     if (reason.Length == 0) self.Quests[content] = 0;
@@ -240,7 +240,7 @@ public sealed partial class StandInServer
         var picks = parts.Length > 1 ? parts[1].Split(',').Select(p => int.TryParse(p, out var i) ? i : -1).ToList() : [];
         var rewards = quest?.Rewards.Where((r, i) => r.Group == 0 || picks.Contains(i)).ToList() ?? [];
         var reason = quest == null ? "not_active"
-            : QuestNpc(self, "quest_ender") == null ? "too_far"
+            : ServiceNpc(self, "quest_ender") == null ? "too_far"
             : QuestProgress(self, quest) < 1 ? "not_ready"
             : picks.Any(i => i < 0 || i >= quest.Rewards.Length || quest.Rewards[i].Group == 0) ? "invalid_reward_choice"
             : !picks.Select(i => quest.Rewards[i].Group).Order()
@@ -312,20 +312,6 @@ public sealed partial class StandInServer
 
     /// <summary>The GroundHirelings blob of a map as it stands. Called under the lock.</summary>
     private string GroundBlob(StandInMap map) => _ground.TryGetValue(map.Id, out var entries) ? string.Join('|', entries) : map.GroundHirelings;
-
-    /// <summary>An NPC on the character's map offering <paramref name="service"/> within the client's 3-tile
-    /// service reach; with <paramref name="key"/> (map-slot-service) only that NPC.</summary>
-    private static MapNpc? QuestNpc(Character self, string service, string? key = null) =>
-        MapNpcsBlob.Parse(StandInMap.ById[self.Map].Npcs).FirstOrDefault(npc => npc.Services.Contains(service)
-            && (key == null || key == $"{self.Map}-{npc.Slot}-{service}") && TilesAway(self, npc.X, npc.Y) <= 3);
-
-    /// <summary>Chebyshev distance in tiles from the character.</summary>
-    private static int TilesAway(Character self, int x, int y)
-    {
-        var (sx, sy) = WorldAnchor.TileOf(self.X, self.Y);
-        var (tx, ty) = WorldAnchor.TileOf(x, y);
-        return Math.Max(Math.Abs(sx - tx), Math.Abs(sy - ty));
-    }
 
     /// <summary>Puts the item of a bag slot on a hireling; what the column held goes back to the bag.</summary>
     private static void WearOn(Inventory items, Hired hireling, int column, int bagSlot)

@@ -27,7 +27,7 @@ public sealed partial class StandInServer
                 // map-slot-kind of an NPC offering the service.
                 case "world/openService" when content.LastIndexOf('-') is > 0 and var dash && content[(dash + 1)..] is "vendor" or "market":
                     var (key, kind) = (content[..dash], content[(dash + 1)..]);
-                    if (TradeNpc(self, key, kind) is not { } npc) Reply("sqa", NoTrader);
+                    if (ServiceNpc(self, kind, key) is not { } npc) Reply("sqa", NoTrader);
                     else if (kind == "vendor") Reply("zShop", Shop(self, key, npc));
                     else Reply("zMarket", Market());
                     break;
@@ -37,7 +37,7 @@ public sealed partial class StandInServer
                     var (item, qty) = (fields.ElementAtOrDefault(1) ?? "", Number(2));
                     var def = StandInItems.Def(item);
                     var total = (buying ? def.Price : SellPrice(item)) * qty;
-                    var refusal = TradeNpc(self, fields[0], "vendor") == null ? NoTrader
+                    var refusal = ServiceNpc(self, "vendor", fields[0]) == null ? NoTrader
                         : qty is < 1 or > 999 || (buying ? !Stocked(item) : SellPrice(item) == 0) ? $"I don't trade in {item}."
                         : buying && total > self.Gold ? "You don't have enough gold."
                         : buying ? (self.Items.Give(item, qty) ? null : NoRoom)
@@ -55,7 +55,7 @@ public sealed partial class StandInServer
                 case "economy/marketList" or "economy/marketBuy" or "economy/marketCancel":
                     var listing = _listings.Find(l => l.Id == Number(1));
                     var seller = _online.GetValueOrDefault(listing?.Seller ?? "");
-                    var notice = TradeNpc(self, fields[0], "market") == null ? NoTrader
+                    var notice = ServiceNpc(self, "market", fields[0]) == null ? NoTrader
                         : subject == "economy/marketList" ? List(self, fields.ElementAtOrDefault(1) ?? "", Number(2), Number(3))
                         : listing == null ? "* That listing is gone."
                         : subject == "economy/marketBuy" ? Buy(self, listing, Number(2))
@@ -118,11 +118,6 @@ public sealed partial class StandInServer
         foreach (var (to, reply, text) in replies) Push(to, reply, text);
         return true;
     }
-
-    /// <summary>The NPC <c>map-slot</c> on the character's map offering <paramref name="service"/>, within the
-    /// client's 3-tile service reach.</summary>
-    private static MapNpc? TradeNpc(Character self, string key, string service) => MapNpcsBlob.Parse(StandInMap.ById[self.Map].Npcs)
-        .FirstOrDefault(npc => key == $"{self.Map}-{npc.Slot}" && npc.Services.Contains(service) && TilesAway(self, npc.X, npc.Y) <= 3);
 
     /// <summary>Vendors sell every common item of the table that has a price.</summary>
     private static bool Stocked(string item) => StandInItems.ByName.TryGetValue(item, out var def) && def.Tier == "common" && def.Price > 0;

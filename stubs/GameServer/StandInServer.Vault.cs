@@ -94,15 +94,8 @@ public sealed partial class StandInServer
         return true;
     }
 
-    /// <summary>A banker NPC of the character's map within the client's service range (3 tiles, Chebyshev);
-    /// <paramref name="at"/> (<c>map-slot</c>) names which one.</summary>
-    private static bool Banker(Character self, string? at = null)
-    {
-        var (x, y) = WorldAnchor.TileOf(self.X, self.Y);
-        return MapNpcsBlob.Parse(StandInMap.ById[self.Map].Npcs).Any(npc => npc.Services.Contains("banker")
-            && (at == null || at == $"{self.Map}-{npc.Slot}")
-            && WorldAnchor.TileOf(npc.X, npc.Y) is var (nx, ny) && Math.Max(Math.Abs(nx - x), Math.Abs(ny - y)) <= 3);
-    }
+    /// <summary>A banker within the client's service range; <paramref name="at"/> (<c>map-slot</c>) names which one.</summary>
+    private static bool Banker(Character self, string? at = null) => ServiceNpc(self, "banker", at) != null;
 
     /// <summary>Moves <paramref name="count"/> of the stack in <paramref name="slot"/> into the other store, onto
     /// <paramref name="destination"/> when one is named; the refusal, or null once moved.</summary>

@@ -341,6 +341,20 @@ public sealed partial class StandInServer : IDisposable
         .Select(l => l.Character!).Where(c => c != self && c.Map == map.Id)
         .Select(c => $"[{c.Name}*{AvatarWire.BuildAvatar(c.Body, c.X, c.Y, c.Head, c.Dir)}:{c.Name}::::^Good^")));
 
+    /// <summary>An NPC of the character's map offering <paramref name="service"/> within the client's 3-tile
+    /// service reach; with <paramref name="at"/> (<c>map-slot</c>) only that NPC.</summary>
+    private static MapNpc? ServiceNpc(Character self, string service, string? at = null) =>
+        MapNpcsBlob.Parse(StandInMap.ById[self.Map].Npcs).FirstOrDefault(npc => npc.Services.Contains(service)
+            && (at == null || at == $"{self.Map}-{npc.Slot}") && TilesAway(self, npc.X, npc.Y) <= 3);
+
+    /// <summary>Chebyshev distance in tiles from the character.</summary>
+    private static int TilesAway(Character self, int x, int y)
+    {
+        var (sx, sy) = WorldAnchor.TileOf(self.X, self.Y);
+        var (tx, ty) = WorldAnchor.TileOf(x, y);
+        return Math.Max(Math.Abs(sx - tx), Math.Abs(sy - ty));
+    }
+
     private static void Push(Link link, string subject, string text) => link.Send(new MusMessage
     {
         TimeStamp = Environment.TickCount,
