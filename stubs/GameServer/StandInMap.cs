@@ -10,17 +10,17 @@ public sealed record StandInMap(string Id, string Name, int SpawnX, int SpawnY, 
 {
     public const int Cols = 17, Rows = 12;
 
-    /// <summary>Spawn on tile (8,6): the Old Guide two tiles west offers every NPC service, the squire
-    /// two tiles east can be recruited, the rat stands south, the objects one row up the north side (the
-    /// sign clear of the guide's service buttons), the benches to the south and the exit (slot 4) on the
-    /// east edge.</summary>
-    public static readonly StandInMap Town = new("x5y5", "Town", 272, 192,
-        Mobs: "Rat:272:224:40:40",
+    /// <summary>Spawn on tile (10,6): the Old Guide four tiles west, on tile (6,6), offers every NPC
+    /// service within 3 tiles, so his banker is out of reach at the spawn; the squire two tiles east can be
+    /// recruited, the rat stands south, the objects on row 4 (the sign clear of the guide's service
+    /// buttons), the benches to the south and the exit (slot 4) on the east edge.</summary>
+    public static readonly StandInMap Town = new("x5y5", "Town", 336, 192,
+        Mobs: "Rat:336:224:40:40",
         Objects: "mailbox:144:128|sign:80:128|adventurebook:272:128|exit:528:192",
         Exits: new Dictionary<int, (string, int, int)> { [4] = ("x6y5", 48, 192) },
         Npcs: "Wizard:208:192:guide:Old Guide:dialogue,vendor,banker,market,quest_giver,quest_ender",
         Benches: "Blacksmith:144:320|Enhancement:400:320",
-        GroundHirelings: "Squire:336:192:50:50");
+        GroundHirelings: "Squire:400:192:50:50");
 
     public static readonly StandInMap Fields = new("x6y5", "Fields", 48, 192,
         Mobs: "",

@@ -41,12 +41,18 @@ public sealed partial class StandInServer
                     var accepted = click.Length >= 3 && int.TryParse(click[1], out var col) && int.TryParse(click[2], out var row)
                         && fight.Act(self, click[0], col, row, click.ElementAtOrDefault(3) ?? "");
                     var won = fight.Cards.All(c => !c.Mob || c.Hp == 0);
+                    // The action's frames play before its reply, which admits them under its revision.
+                    replies.AddRange(fight.Ops.Select(op => ("BattleQueue", op)));
+                    fight.Ops.Clear();
                     replies.Add(("zBattleAction", fight.Reply(content[(hat + 1)..], accepted ? "accepted" : "rejected", ++fight.Revision, won)));
                     if (accepted && click[0] == "Item") replies.Add(("zInventory", self.Items.Json()));
                     if (won)
                     {
                         slain = (fight.Map, fight.MobSlot);
-                        self.Slew(fight.Cards[0].Class);
+                        // Each hireling who fought gains the mob's worth in experience.
+                        foreach (var hireling in fight.Hirelings) hireling.Xp += fight.Cards[0].MaxHp;
+                        if (self.Slew(fight.Cards[0].Class)) replies.Add(("zQuests", QuestsJson(self, ActiveQuests(self))));
+                        replies.AddRange([("zStats", StatsJson(self)), ("zHirelings", PartyJson(self.Hirelings))]);
                         _slain.Add(slain.Value);
                         self.Fight = null;
                     }
@@ -81,6 +87,12 @@ public sealed partial class StandInServer
     /// Called under the lock.</summary>
     private string LiveMobs(StandInMap map) =>
         string.Join('|', map.Mobs.Split('|').Select((mob, i) => _slain.Contains((map.Id, i + 1)) ? "" : mob));
+
+    /// <summary>The zStats payload. Called under the lock.</summary>
+    private static string StatsJson(Character self) => JsonSerializer.Serialize(new
+    {
+        mob_kills = self.Kills.Values.Sum(), by_mob = self.Kills.Select(k => new { mob = k.Key, kills = k.Value }),
+    });
 }
 
 sealed partial class Character
@@ -105,6 +117,8 @@ sealed class Card(int slot, string @class, string name, int level, int hp, int s
     public bool Mob => Owner == "Computer";
     public int Col { get; set; } = col;
     public int Row { get; set; } = row;
+    public int X => Col * 32 - 16;
+    public int Y => Row * 32 - 32;
     public char Dir { get; set; } = dir;
     /// <summary>Learned skills by name, with their levels.</summary>
     public IReadOnlyDictionary<string, int> Skills { get; init; } = new Dictionary<string, int>();
@@ -113,7 +127,7 @@ sealed class Card(int slot, string @class, string name, int level, int hp, int s
 
     /// <summary>The ':'-separated record of Net/Session/Combatant.cs, at pixel x = 32·col − 16, y = 32·row − 32.</summary>
     public string Wire() => $"{Class}:{name}:{Level}:{Hp}:{MaxHp}:{Sp}:{MaxSp}:0:0:{Strength}:10:10:::::::{(Guarding ? "Guard" : "")}"
-        + $":{Owner}:{Defense}:{Col * 32 - 16}:{Row * 32 - 32}:*::{Defense}:{Dir}:";
+        + $":{Owner}:{Defense}:{X}:{Y}:*::{Defense}:{Dir}:";
 
     public int Distance(int col, int row) => Math.Abs(Col - col) + Math.Abs(Row - row);
 
@@ -126,6 +140,8 @@ sealed class Card(int slot, string @class, string name, int level, int hp, int s
 sealed class Fight(Character self, int mobSlot, string[] mob)
 {
     public const int MovesPerTurn = 3, SkillHeal = 10;
+    /// <summary>Number codes of Net/Session/BattleNumberPalette.cs: healing, and SP restored.</summary>
+    private const int HealCode = 'S', SpRestoreCode = 'K';
 
     public string Map { get; } = self.Map;
     public int MobSlot { get; } = mobSlot;
@@ -138,6 +154,10 @@ sealed class Fight(Character self, int mobSlot, string[] mob)
         .. self.Hirelings.Select((h, i) => new Card(BattleState.FirstPartySlot + 1 + i, h.Class, h.Name, h.Level, h.Stats[0], h.SpMax,
             h.Stats[1], h.Stats[4], self.Name, 7, i % 2 == 0 ? 5 - i / 2 : 7 + i / 2, 'E') { Skills = h.Skills }),
     ];
+    /// <summary>The hirelings fighting, in the order of their cards.</summary>
+    public List<Hired> Hirelings { get; } = [.. self.Hirelings];
+    /// <summary>BattleQueue ops (Net/Session/BattleOp.cs) of what happened since the last reply.</summary>
+    public List<string> Ops { get; } = [];
     public int Active { get; private set; } = BattleState.FirstPartySlot;
     public int Moves { get; private set; } = MovesPerTurn;
     public long Revision { get; set; }
@@ -169,6 +189,7 @@ sealed class Fight(Character self, int mobSlot, string[] mob)
                 Moves--;
                 return true;
             case "Attack" when target is { Mob: true } && actor.Distance(col, row) == 1:
+                Ops.Add($"Act^{actor.Slot}");
                 Hit(actor, target, 1);
                 break;
             // A learned active skill of the card's class kit: one against a foe strikes twice as hard, any
@@ -176,18 +197,32 @@ sealed class Fight(Character self, int mobSlot, string[] mob)
             case "Skill" when actor.Skills.GetValueOrDefault(arg) > 0 && HirelingSkills.Kit(actor.Class)
                 .FirstOrDefault(s => s.Name == arg && s.Kind == SkillKind.Active && actor.Level >= s.UnlockLevel) is { } skill
                 && target != null && target.Mob == skill.RequiresEnemy:
-                if (target.Mob) Hit(actor, target, 2);
-                else target.Hp = Math.Min(target.MaxHp, target.Hp + SkillHeal);
+                Ops.Add($"Act^{actor.Slot}");
+                if (target.Mob) Hit(actor, target, 2, arg);
+                else
+                {
+                    var healed = Math.Min(target.MaxHp - target.Hp, SkillHeal);
+                    target.Hp += healed;
+                    Ops.Add($"Mgc^{arg}|{col}|{row}|{actor.Slot}|{target.Slot}:{healed}:{HealCode}");
+                    Changed(target);
+                }
                 break;
             case "Item" when int.TryParse(arg, out var slot) && self.Items.Slots.TryGetValue(slot, out var held)
                 && StandInItems.Def(held.Item) is { Category: "consumable" } item && target is { Mob: false }:
                 if (held.Count == 1) self.Items.Slots.Remove(slot);
                 else self.Items.Slots[slot] = (held.Item, held.Count - 1);
+                var restoresSp = item.EffectKind == "sp_restore";
+                var before = restoresSp ? target.Sp : target.Hp;
                 if (item.EffectKind == "hp_restore") target.Hp = Math.Min(target.MaxHp, target.Hp + item.EffectAmount);
                 if (item.EffectKind == "sp_restore") target.Sp = Math.Min(target.MaxSp, target.Sp + item.EffectAmount);
+                Ops.Add($"Act^{actor.Slot}");
+                Ops.Add($"FloatNumber^{target.Slot}|{(restoresSp ? target.Sp : target.Hp) - before}|{(restoresSp ? SpRestoreCode : HealCode)}");
+                Changed(target);
                 break;
             case "Defend":
                 actor.Guarding = true;
+                Ops.Add($"Act^{actor.Slot}");
+                Changed(actor);
                 break;
             case "Flee":
                 Fled = true;
@@ -199,12 +234,22 @@ sealed class Fight(Character self, int mobSlot, string[] mob)
         return true;
     }
 
-    private static void Hit(Card attacker, Card target, int times)
+    /// <summary>A strike, or with <paramref name="skill"/> a striking skill; a target brought to 0 is dead.</summary>
+    private void Hit(Card attacker, Card target, int times, string? skill = null)
     {
         attacker.Face(target.Col, target.Row);
         var damage = Math.Max(1, attacker.Strength - target.Defense) * times;
-        target.Hp = Math.Max(0, target.Hp - (target.Guarding ? (damage + 1) / 2 : damage));
+        if (target.Guarding) damage = (damage + 1) / 2;
+        target.Hp = Math.Max(0, target.Hp - damage);
+        Ops.Add(skill == null
+            ? $"Dmg^{target.Slot}:{damage}:{attacker.X}:{attacker.Y}:{target.X}:{target.Y}:{(target.Hp == 0 ? "DEAD" : "")}:{target.Slot}:{target.Owner}"
+            : $"Mgc^{skill}|{target.Col}|{target.Row}|{attacker.Slot}|{target.Slot}:{damage}:0");
+        Changed(target);
+        if (target.Hp == 0) Ops.Add($"Ded^{target.Slot}");
     }
+
+    /// <summary>The card as it now stands.</summary>
+    private void Changed(Card card) => Ops.Add($"Upd^{card.Wire()}|{card.Slot}");
 
     /// <summary>The next living card in slot order takes the turn; the mob walks up to the nearest party
     /// card and strikes it, until a party card's turn comes or one side is down.</summary>
@@ -215,6 +260,7 @@ sealed class Fight(Character self, int mobSlot, string[] mob)
             var next = Cards.Where(c => c.Hp > 0).OrderBy(c => c.Slot <= Active).ThenBy(c => c.Slot).First();
             (Active, Moves, next.Guarding) = (next.Slot, MovesPerTurn, false);
             if (!next.Mob) return;
+            Ops.Add($"Act^{next.Slot}");
             var prey = Cards.Where(c => !c.Mob && c.Hp > 0).MinBy(c => c.Distance(next.Col, next.Row))!;
             for (var step = 0; step < MovesPerTurn && prey.Distance(next.Col, next.Row) > 1; step++)
             {
@@ -224,6 +270,7 @@ sealed class Fight(Character self, int mobSlot, string[] mob)
                 if (col == 0 || prey.Distance(col, row) >= prey.Distance(next.Col, next.Row)) break;
                 next.Face(col, row);
                 (next.Col, next.Row) = (col, row);
+                Ops.Add($"BattleMove^{next.Slot}:{next.X}:{next.Y}:{next.Dir}");
             }
             if (prey.Distance(next.Col, next.Row) == 1) Hit(next, prey, 1);
         }

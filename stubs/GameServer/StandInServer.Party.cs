@@ -36,6 +36,7 @@ sealed class Hired(string @class, string name, int level, int spMax, params int[
     public int SpMax { get; } = spMax;
     public int[] Stats { get; } = stats;
     public int Hp { get; set; } = stats[0];
+    public int Xp { get; set; }
     /// <summary>Worn items by column: weapon, shield, helm, armor, boots, misc.</summary>
     public string[] Equip { get; } = ["", "", "", "", "", ""];
     /// <summary>Skill levels by kit name; an unlocked skill not listed is not learned yet (level 0).</summary>
@@ -60,12 +61,19 @@ sealed partial class Character
     /// <summary>Hirelings resting in the adventure book.</summary>
     public List<Hired> Box { get; } = [];
 
-    /// <summary>Counts a slain mob for the accepted kill quests that target it.</summary>
-    public void Slew(string mob)
+    /// <summary>Slain mobs by name.</summary>
+    public Dictionary<string, int> Kills { get; } = [];
+
+    /// <summary>Counts a slain mob, also for the accepted kill quests that target it; true when such a
+    /// quest advanced.</summary>
+    public bool Slew(string mob)
     {
+        Kills[mob] = Kills.GetValueOrDefault(mob) + 1;
+        var advanced = false;
         foreach (var quest in StandInQuest.All)
             if (quest.Kind == "kill" && quest.Target == mob && Quests.TryGetValue(quest.Name, out var kills))
-                Quests[quest.Name] = kills + 1;
+                (Quests[quest.Name], advanced) = (kills + 1, true);
+        return advanced;
     }
 }
 
@@ -290,8 +298,8 @@ public sealed partial class StandInServer
     {
         hirelings = hirelings.Select((h, i) => new
         {
-            slot = i + 1, @class = h.Class, name = h.Name, level = h.Level, xp = 0, xp_needed = 100 * h.Level,
-            xp_remaining = 100 * h.Level, next_level = h.Level + 1, hp = h.Hp, sp = h.SpMax, sp_max = h.SpMax, speed = 5,
+            slot = i + 1, @class = h.Class, name = h.Name, level = h.Level, xp = h.Xp, xp_needed = 100 * h.Level,
+            xp_remaining = 100 * h.Level - h.Xp, next_level = h.Level + 1, hp = h.Hp, sp = h.SpMax, sp_max = h.SpMax, speed = 5,
             effective = new
             {
                 hp = h.Stats[0], strength = h.Stats[1], intelligence = h.Stats[2], aim = h.Stats[3],

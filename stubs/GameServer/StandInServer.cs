@@ -320,7 +320,7 @@ public sealed partial class StandInServer : IDisposable
                 ("Server Response", $"!!!{self.Name}::{self.Body}-{self.Head}:{map.Id}-x{self.X}y{self.Y}:20/20#10/10#0/30"),
                 ("zCurrency", Currency(self)),
                 ("zInventory", self.Items.Json()),
-                ("zStats", """{"mob_kills":0,"by_mob":[]}"""),
+                ("zStats", StatsJson(self)),
                 ("zQuests", QuestsJson(self, ActiveQuests(self))),
                 ("zCraft", CraftJson(self)),
                 ("zHirelings", PartyJson(self.Hirelings)),

@@ -38,11 +38,9 @@ public class BattleTests
 
     private static (int Col, int Row) Cell(Combatant combatant) => BattleState.CellOf(combatant.X, combatant.Y);
 
-    [Fact]
-    public void AttacksWinTheBattleAndTheRatLeavesTheMap()
+    /// <summary>Engages the rat south of the player and attacks it until the battle is over.</summary>
+    internal static BattleFlow Win(NetSession session)
     {
-        using var standIn = new StandIn();
-        var session = standIn.InWorld();
         var flow = Engage(session);
         for (var turn = 0; session.Battle != null; turn++)
         {
@@ -50,7 +48,22 @@ public class BattleTests
             var (col, row) = Cell(flow.State.At(1));
             Act(session, flow.ClickTile(col, row)?.Message);
         }
-        StandIn.Until(session, () => session.World!.Mobs.Count == 0);
+        return flow;
+    }
+
+    [Fact]
+    public void AttacksWinTheBattleAndTheRatLeavesTheMap()
+    {
+        using var standIn = new StandIn();
+        var session = standIn.InWorld();
+        var world = session.World!;
+        var log = Win(session).Log;
+        Assert.Contains("Hero attacked Rat for 10 damage.", log);
+        Assert.Contains("Rat attacked Hero for 2 damage.", log);
+        Assert.Equal(["Rat was defeated.", "Battle ended."], log.TakeLast(2));
+        StandIn.Until(session, () => world.Mobs.Count == 0 && world.PlayerStats.MobKills == 1);
+        Assert.Equal(("Rat", 1L), (world.PlayerStats.ByMob.Single().Mob, world.PlayerStats.ByMob.Single().Kills));
+        StandIn.Until(session, () => world.Party.Single().Exp == 40);
         Assert.Empty(standIn.InWorld("vera@example.com", "vera").World!.Mobs);
     }
 

@@ -12,11 +12,18 @@ public class PartyTests
         using var standIn = new StandIn();
         var session = standIn.InWorld();
         var world = session.World!;
+        StandIn.ToGuide(session);
         session.Send(world.BuildOpenService(1, "quest_giver"));
         StandIn.Until(session, () => world.Offer != null);
         session.Send(world.WindowFeatures.Get<QuestOfferFeature>().Accept("rats_cellar")!);
         StandIn.Until(session, () => world.Offer == null);
         Assert.Equal("Rats in the Cellar", world.Journal.Selected!.Title);
+
+        // Back on the spawn, south of which the rat stands; the kill shows in the journal at once.
+        session.SendAll(world.BuildLocalStep(304, 192, 336, 192, 'E'));
+        BattleTests.Win(session);
+        StandIn.Until(session, () => world.Journal.Selected!.TurnInReady);
+        Assert.Equal(("Rat", 1, 1), world.Journal.Selected!.Objectives.Select(o => (o.Label, o.Progress, o.Count)).Single());
 
         world.Journal.RequestAbandon();
         session.Send(world.Journal.ConfirmAbandon()!);
@@ -29,9 +36,10 @@ public class PartyTests
         using var standIn = new StandIn();
         var session = standIn.InWorld();
         var world = session.World!;
+        StandIn.ToGuide(session);
         session.Send(world.BuildOpenService(1, "quest_giver"));
         StandIn.Until(session, () => world.Offer != null);
-        session.SendAll(world.BuildLocalStep(272, 192, 400, 192, 'E'));
+        session.SendAll(world.BuildLocalStep(304, 192, 400, 192, 'E'));
         session.Send(world.WindowFeatures.Get<QuestOfferFeature>().Accept("rats_cellar")!);
         StandIn.Until(session, () => world.OfferRefusal == "too_far");
         Assert.Empty(world.Journal.Entries);
@@ -132,6 +140,7 @@ public class PartyTests
     private static void TurnInGreeting(NetSession session, string pick)
     {
         var world = session.World!;
+        StandIn.ToGuide(session);
         session.Send(world.BuildOpenService(1, "quest_giver"));
         StandIn.Until(session, () => world.Offer != null);
         session.Send(world.WindowFeatures.Get<QuestOfferFeature>().Accept("greet_guide")!);

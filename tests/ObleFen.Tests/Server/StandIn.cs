@@ -41,6 +41,10 @@ internal sealed class StandIn : IDisposable
         return session;
     }
 
+    /// <summary>Steps from the spawn onto tile (9,6), within the Old Guide's 3-tile service reach.</summary>
+    public static void ToGuide(NetSession session) =>
+        session.SendAll(session.World!.BuildLocalStep(session.World.SelfX, session.World.SelfY, 304, 192, 'W'));
+
     /// <summary>Pumps every 10 ms until <paramref name="done"/> holds; fails after 10 s.</summary>
     public static void Until(NetSession session, Func<bool> done)
     {

@@ -10,6 +10,7 @@ public class TradeTests
     private static WorldFlow AtShop(NetSession session)
     {
         var world = session.World!;
+        StandIn.ToGuide(session);
         session.Send(world.BuildOpenService(1, "vendor"));
         StandIn.Until(session, () => world.ShopView != null);
         return world;
@@ -28,6 +29,7 @@ public class TradeTests
     private static MarketFeature AtMarket(NetSession session)
     {
         var market = session.World!.WindowFeatures.Get<MarketFeature>();
+        StandIn.ToGuide(session);
         session.Send(session.World.BuildOpenService(1, "market"));
         StandIn.Until(session, () => market.Snapshot != null);
         return market;

@@ -10,6 +10,7 @@ public class VaultTests
     private static VaultSessionState AtBanker(NetSession session)
     {
         var vaults = session.World!.WindowFeatures.Get<VaultSessionState>();
+        StandIn.ToGuide(session);
         session.Send(session.World.BuildOpenService(1, "banker"));
         StandIn.Until(session, () => vaults.Personal.Open && vaults.Bags.Count > 0);
         return vaults;

@@ -64,7 +64,7 @@ public class WorldTests
         var version = world.SelfPositionVersion;
         session.Send(WorldFlow.BuildEdgeExit('N', 272, 0));
         StandIn.Until(session, () => world.SelfPositionVersion > version);
-        Assert.Equal(("x5y5", 272, 192), (world.Map.MapId, world.SelfX, world.SelfY));
+        Assert.Equal(("x5y5", 336, 192), (world.Map.MapId, world.SelfX, world.SelfY));
     }
 
     [Fact]
@@ -99,6 +99,7 @@ public class WorldTests
         session.Send(world.BuildReadSign(world.MapObjects.Single(o => o.Name == "sign").Slot));
         StandIn.Until(session, () => world.Speech is { IsSign: true, Text: "Town. The Fields lie east." });
 
+        StandIn.ToGuide(session);
         session.Send(world.BuildOpenService(world.MapNpcs.Single().Slot, "dialogue"));
         StandIn.Until(session, () => world.Speech is { Name: "Old Guide", IsSign: false });
         Assert.Contains(world.Chat.Lines(ChatTab.Local), l => l.Text == $"Old Guide says \"{world.Speech!.Text}\"");
