@@ -20,6 +20,7 @@ public static class StandInItems
         new("Rat Tail", "quest", "common", true, 0),
         new("Iron Sword", "weapon", "common", false, 40, EquipSlot: "weapon"),
         new("Iron Sword +1", "weapon", "uncommon", false, 80, EquipSlot: "weapon"),
+        new("Iron Sword +2", "weapon", "rare", false, 160, EquipSlot: "weapon"),
         new("Leather Armor", "armor", "common", false, 30, EquipSlot: "armor"),
         new("Book of Cleave", "book", "common", false, 60, TargetSkill: "Cleave"),
         new("Rucksack", "container", "common", false, 25, BagCapacity: 10),

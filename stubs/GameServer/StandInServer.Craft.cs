@@ -29,9 +29,10 @@ public sealed partial class StandInServer
 
     private static readonly Recipe[] Recipes = [new("Iron Sword", "Blacksmith", 1, 10, 25, ("Iron Ore", 2))];
 
-    /// <summary>Taking an item to its +1 grade costs ore and gold; a failure loses only those.</summary>
+    /// <summary>Taking an item to its next grade costs ore and gold; a failure loses only those. The chance
+    /// of success falls by <see cref="EnhanceChanceLoss"/> points a grade the item already has.</summary>
     private const string EnhanceOre = "Iron Ore";
-    private const int EnhanceOreCount = 1, EnhanceGold = 20, EnhanceChance = 100;
+    private const int EnhanceOreCount = 1, EnhanceGold = 20, EnhanceChanceLoss = 100;
 
     /// <summary>True when the subject is one of this area's.</summary>
     private bool Craft(Link link, Character self, string subject, string content)
@@ -101,13 +102,22 @@ public sealed partial class StandInServer
             : [("zCraftResult", result), ("zCraft", CraftJson(self)), ("zInventory", self.Items.Json()), ("zCurrency", Currency(self))];
     }
 
-    /// <summary>One quote per carried item that has a +1 grade.</summary>
+    /// <summary>An item's next grade ("Iron Sword" → "Iron Sword +1" → "Iron Sword +2") and the chance of
+    /// reaching it.</summary>
+    private static (string Target, int Chance) NextGrade(string item)
+    {
+        var plus = item.LastIndexOf(" +", StringComparison.Ordinal);
+        var grade = plus > 0 && int.TryParse(item[(plus + 2)..], out var g) ? g : 0;
+        return ($"{(grade > 0 ? item[..plus] : item)} +{grade + 1}", Math.Max(0, 100 - EnhanceChanceLoss * grade));
+    }
+
+    /// <summary>One quote per carried item that has a next grade.</summary>
     private static string EnhancementJson(Character self) => JsonSerializer.Serialize(new
     {
-        items = self.Items.Slots.Where(s => StandInItems.ByName.ContainsKey(s.Value.Item + " +1")).Select(s => new
+        items = self.Items.Slots.Where(s => StandInItems.ByName.ContainsKey(NextGrade(s.Value.Item).Target)).Select(s => new
         {
-            slot = s.Key, item = s.Value.Item, target = s.Value.Item + " +1", failure = "nothing lost", chance = EnhanceChance,
-            materialCount = EnhanceOreCount, gold = EnhanceGold, ore = EnhanceOre, verdant = "",
+            slot = s.Key, item = s.Value.Item, target = NextGrade(s.Value.Item).Target, failure = "nothing lost",
+            chance = NextGrade(s.Value.Item).Chance, materialCount = EnhanceOreCount, gold = EnhanceGold, ore = EnhanceOre, verdant = "",
         }),
     });
 
@@ -116,7 +126,7 @@ public sealed partial class StandInServer
     {
         var fields = content.Split('|');
         var slot = fields.Length > 1 && int.TryParse(fields[0], out var s) ? s : 0;
-        var target = fields.Length > 1 ? fields[1] + " +1" : "";
+        var (target, chance) = fields.Length > 1 ? NextGrade(fields[1]) : ("", 0);
         var refusal = !self.Items.Slots.TryGetValue(slot, out var held) || held.Item != fields[1] || !StandInItems.ByName.ContainsKey(target)
                 ? "That cannot be enhanced."
             : !AtBench(self, Bench.EnhancementCraft) ? "Stand at an Enhancement bench."
@@ -127,7 +137,7 @@ public sealed partial class StandInServer
             return [("zEnhancementResult", JsonSerializer.Serialize(new { accepted = false, success = false, message = refusal }))];
         self.Items.Take(EnhanceOre, EnhanceOreCount);
         self.Gold -= EnhanceGold;
-        var success = Random.Shared.Next(100) < EnhanceChance;
+        var success = Random.Shared.Next(100) < chance;
         if (success) self.Items.Slots[slot] = (target, held.Count);
         var message = success ? $"Your {held.Item} is now {target}." : $"The {held.Item} resists; nothing else is lost.";
         return

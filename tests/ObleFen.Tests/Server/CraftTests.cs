@@ -51,6 +51,13 @@ public class CraftTests
         StandIn.Until(session, () => world.Gold == 70);
         Assert.True(world.LastEnhancementResult!.Success);
         Assert.Equal((0, 1, 1), (world.CountOf("Iron Sword"), world.CountOf("Iron Sword +1"), world.CountOf("Iron Ore")));
+
+        // A +1 item has no chance left: the failure spends the ore and gold and the item stays.
+        StandIn.Until(session, () => world.Enhancement is { Items: [{ Item: "Iron Sword +1", Chance: 0 }] });
+        session.Send(world.WindowFeatures.Get<EnhancementFeature>().Submit(world.Enhancement.Items[0])!);
+        StandIn.Until(session, () => world.Gold == 50);
+        Assert.False(world.LastEnhancementResult!.Success);
+        Assert.Equal((1, 0), (world.CountOf("Iron Sword +1"), world.CountOf("Iron Ore")));
     }
 
     [Fact]
