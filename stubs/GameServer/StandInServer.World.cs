@@ -93,6 +93,24 @@ public sealed partial class StandInServer
         return true;
     }
 
+    /// <summary>Tells everyone online that a character entered the world, in a Broadcast that is not speech
+    /// (the Global tab), and the other members of its guild online in a GLDCHT line (the Guild tab).</summary>
+    private void Announce(Character self)
+    {
+        List<(Link To, string Subject, string Text)> lines;
+        lock (_gate)
+        {
+            var guild = GuildOf(self);
+            lines =
+            [
+                .. _online.Values.Select(l => (l, "Broadcast", $"{self.Name} has entered the world.")),
+                .. _online.Values.Where(l => l.Character != self && guild?.Members.ContainsKey(l.Character!.Name) == true)
+                    .Select(l => (l, "GLDCHT", $"{self.Name} is online.")),
+            ];
+        }
+        foreach (var (to, subject, text) in lines) Push(to, subject, text);
+    }
+
     /// <summary>Puts the player on a map: nMp, then the new map (§3c). Called under the lock.</summary>
     private List<(string Subject, string Text)> Arrive(Character self, StandInMap map, int x, int y)
     {

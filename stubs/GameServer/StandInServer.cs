@@ -282,6 +282,7 @@ public sealed partial class StandInServer : IDisposable
         {
             case "users/loadCharacter":
                 foreach (var (reply, text) in Boot(self)) Push(link, reply, text);
+                Announce(self);
                 break;
             case "world/updatePosition":
                 // map*body:x:y:head:dir:…

@@ -72,6 +72,8 @@ public class WorldTests
     {
         using var standIn = new StandIn();
         var (hero, vera) = Both(standIn);
+        StandIn.Until(hero, () => hero.World!.Chat.Lines(ChatTab.Global).Any(l => l.Text == "Vera has entered the world.")
+            && hero.World.Chat.Lines(ChatTab.Guild).Any(l => l.Text == "Vera is online."));
         hero.Send(WorldFlow.BuildSay("hello"));
         StandIn.Until(vera, () => vera.World!.Chat.Lines(ChatTab.Local).Any(l => l.Text == "Hero says \"hello\""));
 
