@@ -15,7 +15,7 @@ sealed partial class Character
 {
     public int CraftXp { get; set; }
     public List<Mail> Inbox { get; } =
-        [new(1, "Old Guide", "system", "Welcome", "Welcome to town! A little something to start you off.", 20, "Mana Draught", 1)];
+        [new(1, "Old Guide", "system", "Welcome", "Welcome to town! A little something to start you off.", 20, "Mana Draught", 1, name)];
     public List<Mail> Sent { get; } = [];
 }
 
@@ -26,6 +26,9 @@ public sealed partial class StandInServer
 
     /// <param name="Xp">The craft xp one make earns.</param>
     private sealed record Recipe(string Product, string Bench, int Level, int Gold, int Xp, params (string Item, int Need)[] Inputs);
+
+    /// <summary>What sending a letter costs, as the compose screen states (Game/Ui/MailboxPanel.cs).</summary>
+    private const int MailFee = 10;
 
     private static readonly Recipe[] Recipes = [new("Iron Sword", "Blacksmith", 1, 10, 25, ("Iron Ore", 2))];
 
@@ -180,7 +183,8 @@ public sealed partial class StandInServer
     }
 
     /// <summary>world/mailboxSend to~subject~body~item~count~gold: the item and gold leave the sender for the
-    /// named character's inbox; <paramref name="flag"/> tells the recipient, if online, its mail count.</summary>
+    /// named character's inbox, and the sender pays the fee; <paramref name="flag"/> tells the recipient, if
+    /// online, its mail count.</summary>
     private List<(string, string)> SendMail(Character self, string content, out (Link Link, string Count)? flag)
     {
         flag = null;
@@ -191,13 +195,14 @@ public sealed partial class StandInServer
                 ? "That letter cannot be sent."
             : to == null ? $"No one is called {f[0]}."
             : self.Items.CountOf(f[3]) < count || self.Gold < gold ? "You don't have what you are sending."
+            : self.Gold < gold + MailFee ? $"You can't pay the {MailFee} gold fee."
             : null;
         if (refusal != null) return [("MailboxText", refusal)];
         var item = count > 0 ? f[3] : "";
         self.Items.Take(item, count);
-        self.Gold -= gold;
+        self.Gold -= gold + MailFee;
         var now = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture);
-        to!.Inbox.Add(new(to.Inbox.Select(m => m.Id).DefaultIfEmpty().Max() + 1, self.Name, "player", f[1], f[2], gold, item, count, SentAt: now));
+        to!.Inbox.Add(new(to.Inbox.Select(m => m.Id).DefaultIfEmpty().Max() + 1, self.Name, "player", f[1], f[2], gold, item, count, to.Name, now));
         self.Sent.Add(new(self.Sent.Count + 1, self.Name, "player", f[1], f[2], gold, item, count, to.Name, now));
         if (_online.TryGetValue(to.Name, out var other)) flag = (other, to.Inbox.Count.ToString(CultureInfo.InvariantCulture));
         return MailDone(self, $"Your letter to {to.Name} is on its way.");

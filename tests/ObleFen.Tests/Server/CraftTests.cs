@@ -88,10 +88,15 @@ public class CraftTests
         StandIn.Until(hero, () => hero.World!.MailboxMessage == "No one is called Nobody.");
 
         hero.Send(WorldFlow.BuildSendMail("Vera", "Ore", "For you", "Iron Ore", 2, 5));
-        StandIn.Until(hero, () => hero.World!.Gold == 95);
+        // 5 gold sent and the 10 gold fee.
+        StandIn.Until(hero, () => hero.World!.Gold == 85);
         Assert.Equal(2, hero.World!.CountOf("Iron Ore"));
         StandIn.Until(vera, () => vera.World!.MailCount == 2);
         vera.Send(vera.World!.BuildOpenMailbox(1));
-        StandIn.Until(vera, () => vera.World.Inbox is [_, { Sender: "Hero", Gold: 5, Items: [{ Name: "Iron Ore", Count: 2 }] }]);
+        StandIn.Until(vera, () => vera.World.Inbox is [_, { Sender: "Hero", Recipient: "Vera", Gold: 5, Items: [{ Name: "Iron Ore", Count: 2 }] }]);
+
+        hero.Send(WorldFlow.BuildSendMail("Vera", "Gold", "All of it", "", 0, 80));
+        StandIn.Until(hero, () => hero.World!.MailboxMessage == "You can't pay the 10 gold fee.");
+        Assert.Equal(85, hero.World!.Gold);
     }
 }
