@@ -42,10 +42,11 @@ sealed class Hired(string @class, string name, int level, int spMax, params int[
     /// <summary>Skill levels by kit name; an unlocked skill not listed is not learned yet (level 0).</summary>
     public Dictionary<string, int> Skills { get; } = [];
 
-    /// <summary>The Knight each party starts with (Cleave unlocked but not learned), or a recruit.</summary>
+    /// <summary>The Knight each party starts with (Cleave unlocked but not learned), or a recruit, named as its
+    /// ground hireling is labelled: by its class.</summary>
     public static Hired Of(string @class)
     {
-        if (@class != "Knight") return new(@class, "Lyra", 1, 0, 50, 10, 4, 8, 10, 4, 2) { Skills = { ["Bandage"] = 1 } };
+        if (@class != "Knight") return new(@class, @class, 1, 0, 50, 10, 4, 8, 10, 4, 2) { Skills = { ["Bandage"] = 1 } };
         var knight = new Hired("Knight", "Aldric", 10, 40, 100, 18, 6, 10, 18, 8, 0) { Skills = { ["Shield Bash"] = 1, ["Taunt"] = 1 } };
         knight.Equip[0] = "Iron Sword";
         return knight;
@@ -312,7 +313,7 @@ public sealed partial class StandInServer
                 tier = HirelingSkills.MacroTierOf(h.Skills.GetValueOrDefault(d.Name)), level_cap = SkillCap,
                 book_cost = 1, book_rarity = "common", next_level_requirement = h.Skills.GetValueOrDefault(d.Name) < SkillCap ? d.UnlockLevel : 0,
                 can_train = h.Level >= d.UnlockLevel && h.Skills.GetValueOrDefault(d.Name) < SkillCap,
-                bands = d.TierBehaviors.Select((text, t) => new { min_level = new[] { 1, 4, 8 }[t], max_level = new[] { 3, 7, SkillCap }[t], description = text }),
+                bands = d.TierBehaviors.Select((text, t) => new { min_level = new[] { 0, 4, 8 }[t], max_level = new[] { 3, 7, SkillCap }[t], description = text }),
             }),
             equip = EquipColumns.Zip(h.Equip).ToDictionary(e => e.First, e => e.Second),
         }),

@@ -103,7 +103,7 @@ public class PartyTests
         var world = session.World!;
         session.Send(world.BuildRecruit(world.RecruitCandidates.Single()));
         StandIn.Until(session, () => world.Party.Count == 2 && world.GroundHirelings.Count == 0);
-        Assert.Equal("Squire", world.Party[1].Class);
+        Assert.Equal(("Squire", "Squire"), (world.Party[1].Class, world.Party[1].Name));
     }
 
     [Fact]
@@ -130,6 +130,8 @@ public class PartyTests
         TurnInGreeting(session, "Book of Cleave/1");
         var world = session.World!;
         var cleave = new SkillBookView(world.Party, world.Books).Sections[0].Skills.Single(s => s.State.Name == "Cleave");
+        // Unlocked at level 0, Cleave reads its first band.
+        Assert.Equal(HirelingSkills.Kit("Knight").Single(s => s.Name == "Cleave").TierBehaviors[0], cleave.Description);
         session.Send(WorldFlow.BuildBookUse(cleave.Books.Single().InvSlot, 1));
         StandIn.Until(session, () => world.Party[0].Skills!.Single(s => s.Name == "Cleave").Level == 1);
         Assert.Empty(world.Books);
