@@ -51,10 +51,10 @@ public sealed class BattleTargetInfo
         _ui.Theme.DrawNineSlice(batch, "ui.tooltip", bounds, Color.White);
 
         var headerLeft = bounds.X + 12;
-        _ui.Text(batch, Truncate(target.Name, 16), headerLeft, bounds.Y + 10, Color.White);
+        _ui.Text(batch, Truncate(target.Name, 16), headerLeft, bounds.Y + 10, Color.White, scale: 1);
         var label = model.LevelLabel;
         // The label is right-aligned with the same 12px inset the name uses on the left.
-        _ui.Text(batch, label, bounds.Right - _ui.Font.Measure(label) - 12, bounds.Y + 10, UiTheme.GoldTint);
+        _ui.Text(batch, label, bounds.Right - _ui.Font.Measure(label) - 12, bounds.Y + 10, UiTheme.GoldTint, scale: 1);
 
         var barY = bounds.Y + 30;
         // The width minus 24 leaves the bar 12px clear of each edge, matching the name inset.
