@@ -49,8 +49,8 @@ public sealed partial class StandInServer
                     if (won)
                     {
                         slain = (fight.Map, fight.MobSlot);
-                        // Each hireling who fought gains the mob's worth in experience.
-                        foreach (var hireling in fight.Hirelings) hireling.Xp += fight.Cards[0].MaxHp;
+                        // Each hireling of the party, all of whom fought, gains the mob's worth in experience.
+                        foreach (var hireling in self.Hirelings) hireling.Xp += fight.Cards[0].MaxHp;
                         if (self.Slew(fight.Cards[0].Class)) replies.Add(("zQuests", QuestsJson(self, ActiveQuests(self))));
                         replies.AddRange([("zStats", StatsJson(self)), ("zHirelings", PartyJson(self.Hirelings))]);
                         _slain.Add(slain.Value);
@@ -154,8 +154,6 @@ sealed class Fight(Character self, int mobSlot, string[] mob)
         .. self.Hirelings.Select((h, i) => new Card(BattleState.FirstPartySlot + 1 + i, h.Class, h.Name, h.Level, h.Stats[0], h.SpMax,
             h.Stats[1], h.Stats[4], self.Name, 7, i % 2 == 0 ? 5 - i / 2 : 7 + i / 2, 'E') { Skills = h.Skills }),
     ];
-    /// <summary>The hirelings fighting, in the order of their cards.</summary>
-    public List<Hired> Hirelings { get; } = [.. self.Hirelings];
     /// <summary>BattleQueue ops (Net/Session/BattleOp.cs) of what happened since the last reply.</summary>
     public List<string> Ops { get; } = [];
     public int Active { get; private set; } = BattleState.FirstPartySlot;
@@ -203,7 +201,7 @@ sealed class Fight(Character self, int mobSlot, string[] mob)
                 {
                     var healed = Math.Min(target.MaxHp - target.Hp, SkillHeal);
                     target.Hp += healed;
-                    Ops.Add($"Mgc^{arg}|{col}|{row}|{actor.Slot}|{target.Slot}:{healed}:{HealCode}");
+                    Ops.Add($"Mgc^{arg}|{target.Col}|{target.Row}|{actor.Slot}|{target.Slot}:{healed}:{HealCode}");
                     Changed(target);
                 }
                 break;

@@ -117,11 +117,12 @@ public sealed partial class StandInServer
     /// <summary>One quote per carried item that has a next grade.</summary>
     private static string EnhancementJson(Character self) => JsonSerializer.Serialize(new
     {
-        items = self.Items.Slots.Where(s => StandInItems.ByName.ContainsKey(NextGrade(s.Value.Item).Target)).Select(s => new
-        {
-            slot = s.Key, item = s.Value.Item, target = NextGrade(s.Value.Item).Target, failure = "nothing lost",
-            chance = NextGrade(s.Value.Item).Chance, materialCount = EnhanceOreCount, gold = EnhanceGold, ore = EnhanceOre, verdant = "",
-        }),
+        items = self.Items.Slots.Select(s => (Held: s, Next: NextGrade(s.Value.Item)))
+            .Where(q => StandInItems.ByName.ContainsKey(q.Next.Target)).Select(q => new
+            {
+                slot = q.Held.Key, item = q.Held.Value.Item, target = q.Next.Target, failure = "nothing lost", chance = q.Next.Chance,
+                materialCount = EnhanceOreCount, gold = EnhanceGold, ore = EnhanceOre, verdant = "",
+            }),
     });
 
     /// <summary>skills/enhance slot|item|0|0.</summary>
