@@ -12,9 +12,7 @@ public class PartyTests
         using var standIn = new StandIn();
         var session = standIn.InWorld();
         var world = session.World!;
-        StandIn.ToGuide(session);
-        session.Send(world.BuildOpenService(1, "quest_giver"));
-        StandIn.Until(session, () => world.Offer != null);
+        OpenOffer(session);
         session.Send(world.WindowFeatures.Get<QuestOfferFeature>().Accept("rats_cellar")!);
         StandIn.Until(session, () => world.Offer == null);
         Assert.Equal("Rats in the Cellar", world.Journal.Selected!.Title);
@@ -36,9 +34,7 @@ public class PartyTests
         using var standIn = new StandIn();
         var session = standIn.InWorld();
         var world = session.World!;
-        StandIn.ToGuide(session);
-        session.Send(world.BuildOpenService(1, "quest_giver"));
-        StandIn.Until(session, () => world.Offer != null);
+        OpenOffer(session);
         session.SendAll(world.BuildLocalStep(304, 192, 400, 192, 'E'));
         session.Send(world.WindowFeatures.Get<QuestOfferFeature>().Accept("rats_cellar")!);
         StandIn.Until(session, () => world.OfferRefusal == "too_far");
@@ -137,14 +133,20 @@ public class PartyTests
         Assert.Empty(world.Books);
     }
 
+    /// <summary>Steps up to the Old Guide and waits for his quest offer.</summary>
+    private static void OpenOffer(NetSession session)
+    {
+        StandIn.ToGuide(session);
+        session.Send(session.World!.BuildOpenService(1, "quest_giver"));
+        StandIn.Until(session, () => session.World.Offer != null);
+    }
+
     /// <summary>Takes the Old Guide's greeting quest, which is ready at once, and hands it in with the
     /// choice reward <paramref name="pick"/>.</summary>
     private static void TurnInGreeting(NetSession session, string pick)
     {
         var world = session.World!;
-        StandIn.ToGuide(session);
-        session.Send(world.BuildOpenService(1, "quest_giver"));
-        StandIn.Until(session, () => world.Offer != null);
+        OpenOffer(session);
         session.Send(world.WindowFeatures.Get<QuestOfferFeature>().Accept("greet_guide")!);
         StandIn.Until(session, () => world.Journal.Entries.Count == 1);
         session.Send(world.BuildOpenService(1, "quest_ender"));
