@@ -496,8 +496,7 @@ public sealed class NetSession : IDisposable
                     // An owed respawn is acknowledged once the battle is gone.
                     if (_awaitingBattleRespawn)
                     {
-                        if (Battle == null)
-                            Send(new OutgoingMessage("combat/respawn", "system.script", "X"));
+                        Send(new OutgoingMessage("combat/respawn", "system.script", "X"));
                     }
                     else if (Battle != null)
                     {
