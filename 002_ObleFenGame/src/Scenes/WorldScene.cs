@@ -605,17 +605,17 @@ public sealed class WorldScene : IScene, IDisposable
         // focus; only their focused flag changes. Settings, map, character, craft and journal
         // react only when focused.
         OutgoingMessage? inventoryIntent = _inventory.HandleInput(
-            _windows.PointerFor(_inventory, pointer),
+            _windows.PointerFor(_inventory, raw),
             keys,
             focused == _inventory,
             textActive: false);
         if (inventoryIntent is not null) _session.Send(inventoryIntent);
 
         OutgoingMessage? hirelingIntent = _hireling.Update(
-            _windows.PointerFor(_hireling, pointer),
+            _windows.PointerFor(_hireling, raw),
             focused == _hireling);
         if (hirelingIntent is not null) _session.Send(hirelingIntent);
-        if (_skills.Update(_windows.PointerFor(_skills, pointer), keys, focused == _skills) is { } back)
+        if (_skills.Update(_windows.PointerFor(_skills, raw), keys, focused == _skills) is { } back)
             _session.Send(WorldFlow.BuildBookUse(back.Item1, back.Item2));
         if (focused == _craft && _craft.Update(pointer) is { } recipe)
         {
@@ -627,7 +627,7 @@ public sealed class WorldScene : IScene, IDisposable
         }
         foreach (IServerWindow window in _serverWindows)
         {
-            if (window.Update(_windows.PointerFor(window, pointer), keys, focused == window) is { } outgoing)
+            if (window.Update(_windows.PointerFor(window, raw), keys, focused == window) is { } outgoing)
                 _session.Send(outgoing);
         }
         if (focused == _journal && _journal.Update(pointer, keys) is { } telegram) _session.Send(telegram);
