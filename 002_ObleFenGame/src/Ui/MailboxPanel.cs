@@ -127,10 +127,11 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
             RevealSelection();
         }
 
+        string? chosenItem = _itemIndex >= 0 && _itemIndex < _attachables.Length ? _attachables[_itemIndex] : null;
         _attachables = AttachableNames(flow);
-        // The attachable list is rebuilt every frame. An index beyond its new length falls back to
-        // no item.
-        if (_itemIndex >= _attachables.Length) _itemIndex = -1;
+        // The attachable list is rebuilt every frame. The chosen name is looked up again, and a
+        // name no longer present falls back to no item.
+        _itemIndex = chosenItem is null ? -1 : System.Array.IndexOf(_attachables, chosenItem);
         if (_statusMessage != flow.MailboxMessage || _statusWidth != Layout.Message.Width)
         {
             _statusMessage = flow.MailboxMessage;
