@@ -18,7 +18,7 @@ public readonly struct PointerTracker
     private readonly ButtonState _previousRight;
     private readonly ButtonState _currentRight;
     /// <summary>
-    /// The raw cumulative wheel value, kept so the next frame can take a difference.
+    /// The cumulative wheel value up to the last whole notch counted, kept so the next frame can take a difference.
     /// </summary>
     private readonly int _scrollValue;
 
@@ -108,7 +108,7 @@ public readonly struct PointerTracker
             sceneX,
             sceneY,
             inside,
-            state.ScrollWheelValue,
+            _scrollValue + scroll * 120,
             scroll);
     }
 }
