@@ -111,7 +111,7 @@ public sealed class BattleClashSystem
                         Rectangle bounds = LargeMobSpriteLayout.CanvasBounds(
                             WorldMobSpriteLayout.PlaceholderBounds(x, position.Y, marker.Size), bodyBounds);
                         // Centre horizontally on the scaled body rather than on the marker's X.
-                        x = bounds.Left + bodyBounds.Width / 2;
+                        x = bounds.Left + bounds.Width / 2;
                         top = bounds.Top;
                     }
                     else
