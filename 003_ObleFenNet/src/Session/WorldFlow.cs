@@ -174,7 +174,7 @@ public sealed class WorldFlow
         // Example: x=64 gives (64-16)/32=1.5, which becomes column 1, anchor 48; y=48 gives 1.5,
         // which becomes row 2, anchor 64. A cols or rows below 1 makes Math.Clamp throw, since the
         // upper bound drops below zero.
-        var col = (int)Math.Clamp(Math.Round((x - originX) / tile, MidpointRounding.ToNegativeInfinity), 0, cols - 1);
+        var col = (int)Math.Clamp(Math.Ceiling((x - originX) / tile - 0.5), 0, cols - 1);
         var row = (int)Math.Clamp(Math.Round((y - originY) / tile, MidpointRounding.AwayFromZero), 0, rows - 1);
         return (originX + col * 32, originY + row * 32);
     }
