@@ -1,5 +1,7 @@
 using Xunit;
+using Microsoft.Xna.Framework.Input;
 using ObleFen.Game;
+using ObleFen.Game.Ui;
 using ObleFen.Net.Session;
 
 namespace ObleFen.Tests.Server;
@@ -98,5 +100,17 @@ public class CraftTests
         hero.Send(WorldFlow.BuildSendMail("Vera", "Gold", "All of it", "", 0, 80));
         StandIn.Until(hero, () => hero.World!.MailboxMessage == "You can't pay the 10 gold fee.");
         Assert.Equal(85, hero.World!.Gold);
+
+        // A letter keeps its chosen item when an item listed before it leaves the bag.
+        var world = hero.World!;
+        var panel = new MailboxPanel(null!);
+        hero.Send(world.BuildOpenMailbox(1));
+        StandIn.Until(hero, () => world.Inbox is not null);
+        panel.Update(default(KeyTracker).Next(new KeyboardState(Keys.C)), world);
+        panel.AttachFromInventory(world, world.InventoryNames.ToList().IndexOf("Iron Ore"));
+        hero.Send(WorldFlow.BuildSendMail("Vera", "Potions", "", "Healing Potion", 3, 0));
+        StandIn.Until(hero, () => world.CountOf("Healing Potion") == 0);
+        Assert.Equal([WorldFlow.BuildSendMail("", "", "", "Iron Ore", 2, 0)],
+            panel.Update(default(KeyTracker).Next(new KeyboardState(Keys.Enter)), world));
     }
 }
