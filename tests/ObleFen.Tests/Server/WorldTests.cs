@@ -65,6 +65,9 @@ public class WorldTests
         session.Send(WorldFlow.BuildEdgeExit('N', 272, 0));
         StandIn.Until(session, () => world.SelfPositionVersion > version);
         Assert.Equal(("x5y5", 336, 192), (world.Map.MapId, world.SelfX, world.SelfY));
+        // A pushed point past a tile's middle goes to the nearest tile centre.
+        world.Handle("nMp", "system.script", "x5y5-360-200");
+        Assert.Equal((368, 192), (world.SelfX, world.SelfY));
     }
 
     [Fact]
