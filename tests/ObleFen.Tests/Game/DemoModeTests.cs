@@ -23,7 +23,7 @@ public sealed class DemoModeTests
     [Fact]
     public async Task EveryDemoModeWritesAShotWithContent()
     {
-        var game = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "ObleFen.Tests"), "002_ObleFenGame"), "ObleFen.Game.dll");
+        var game = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "ObleFen.Tests"), "ObleFen.Game"), "ObleFen.Game.dll");
         var dir = Directory.CreateTempSubdirectory("fenvofen-demo-").FullName;
         var failures = new ConcurrentBag<string>();
         await Parallel.ForEachAsync(Modes, new ParallelOptions { MaxDegreeOfParallelism = 6 }, async (mode, _) =>
