@@ -1,5 +1,5 @@
 // Stand-in for the game's server: the items it knows, and a character's carried items, written as the
-// zInventory JSON the client reads (Net/Wire/InventoryPayload.Items.cs keys).
+// zInventory JSON the client reads (ObleFen.Net/src/Wire/InventoryPayload.Items.cs keys).
 using System.Text.Json;
 
 namespace ObleFen.GameServer;

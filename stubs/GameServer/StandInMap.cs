@@ -1,5 +1,5 @@
-// Stand-in for the game's server: its two maps, written as the wire blobs the client parses
-// (PROTOCOL.md §3b). Positions are tile anchors in pixels: x = 16 + 32·col, y = 32·row.
+// Stand-in for the game's server: its two maps, written as the wire blobs the client parses.
+// Positions are tile anchors in pixels: x = 16 + 32·col, y = 32·row.
 using System.Text.Json;
 
 namespace ObleFen.GameServer;

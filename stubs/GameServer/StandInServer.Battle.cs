@@ -1,4 +1,4 @@
-// Stand-in for the game's server: the Battle subjects of PROTOCOL.md §3c-3d. A battle is one character's
+// Stand-in for the game's server: the Battle subjects. A battle is one character's
 // party against one map mob on the map's own grid; the turn goes round the living cards in slot order.
 using System.Text.Json;
 using ObleFen.Net.Lingo;
@@ -125,7 +125,7 @@ sealed class Card(int slot, string @class, string name, int level, int hp, int s
     /// <summary>Set by Defend: damage taken is halved until the card's next turn.</summary>
     public bool Guarding { get; set; }
 
-    /// <summary>The ':'-separated record of Net/Session/Combatant.cs, at pixel x = 32·col − 16, y = 32·row − 32.</summary>
+    /// <summary>The ':'-separated record of ObleFen.Net/src/Session/Combatant.cs, at pixel x = 32·col − 16, y = 32·row − 32.</summary>
     public string Wire() => $"{Class}:{name}:{Level}:{Hp}:{MaxHp}:{Sp}:{MaxSp}:0:0:{Strength}:10:10:::::::{(Guarding ? "Guard" : "")}"
         + $":{Owner}:{Defense}:{X}:{Y}:*::{Defense}:{Dir}:";
 
@@ -140,7 +140,7 @@ sealed class Card(int slot, string @class, string name, int level, int hp, int s
 sealed class Fight(Character self, int mobSlot, string[] mob)
 {
     public const int MovesPerTurn = 3, SkillHeal = 10;
-    /// <summary>Number codes of Net/Session/BattleNumberPalette.cs: healing, and SP restored.</summary>
+    /// <summary>Number codes of ObleFen.Net/src/Session/BattleNumberPalette.cs: healing, and SP restored.</summary>
     private const int HealCode = 'S', SpRestoreCode = 'K';
 
     public string Map { get; } = self.Map;
@@ -154,7 +154,7 @@ sealed class Fight(Character self, int mobSlot, string[] mob)
         .. self.Hirelings.Select((h, i) => new Card(BattleState.FirstPartySlot + 1 + i, h.Class, h.Name, h.Level, h.Stats[0], h.SpMax,
             h.Stats[1], h.Stats[4], self.Name, 7, i % 2 == 0 ? 5 - i / 2 : 7 + i / 2, 'E') { Skills = h.Skills }),
     ];
-    /// <summary>BattleQueue ops (Net/Session/BattleOp.cs) of what happened since the last reply.</summary>
+    /// <summary>BattleQueue ops (ObleFen.Net/src/Session/BattleOp.cs) of what happened since the last reply.</summary>
     public List<string> Ops { get; } = [];
     public int Active { get; private set; } = BattleState.FirstPartySlot;
     public int Moves { get; private set; } = MovesPerTurn;

@@ -1,4 +1,4 @@
-// Stand-in for the game's server: the Craft subjects of PROTOCOL.md §3c-3d: crafting at a bench, enhancing
+// Stand-in for the game's server: the Craft subjects: crafting at a bench, enhancing
 // at the Enhancement bench, and the mailbox.
 using System.Globalization;
 using System.Text.Json;
@@ -27,7 +27,7 @@ public sealed partial class StandInServer
     /// <param name="Xp">The craft xp one make earns.</param>
     private sealed record Recipe(string Product, string Bench, int Level, int Gold, int Xp, params (string Item, int Need)[] Inputs);
 
-    /// <summary>What sending a letter costs, as the compose screen states (Game/Ui/MailboxPanel.cs).</summary>
+    /// <summary>What sending a letter costs, as the compose screen states (ObleFen.Game/src/Ui/MailboxPanel.cs).</summary>
     private const int MailFee = 10;
 
     private static readonly Recipe[] Recipes = [new("Iron Sword", "Blacksmith", 1, 10, 25, ("Iron Ore", 2))];

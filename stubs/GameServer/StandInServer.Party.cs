@@ -1,4 +1,4 @@
-// Stand-in for the game's server: the Party subjects of PROTOCOL.md §3c-3d (quests, hirelings, the
+// Stand-in for the game's server: the Party subjects (quests, hirelings, the
 // adventure book, skill books fed to a hireling).
 using System.Globalization;
 using System.Text.Json;

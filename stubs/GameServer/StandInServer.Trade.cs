@@ -1,4 +1,4 @@
-// Stand-in for the game's server: the Trade subjects of PROTOCOL.md §3c-3d: the NPC shop (gold), the
+// Stand-in for the game's server: the Trade subjects: the NPC shop (gold), the
 // server-wide market (cash), actions on carried items and bags, and item details.
 using System.Globalization;
 using System.Text.Json;

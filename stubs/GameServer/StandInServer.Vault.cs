@@ -1,4 +1,4 @@
-// Stand-in for the game's server: the Vault subjects of PROTOCOL.md §3c-3d.
+// Stand-in for the game's server: the Vault subjects.
 using System.Globalization;
 using System.Text.Json;
 using ObleFen.Net.Wire;

@@ -1,4 +1,4 @@
-// Stand-in for the game's server: the World subjects of PROTOCOL.md §3c: the move queue, walking off
+// Stand-in for the game's server: the World subjects: the move queue, walking off
 // the grid into the neighbouring map, chat, signs and NPC dialogue.
 using ObleFen.Net.Lingo;
 using ObleFen.Net.Protocol;
@@ -111,7 +111,7 @@ public sealed partial class StandInServer
         foreach (var (to, subject, text) in lines) Push(to, subject, text);
     }
 
-    /// <summary>Puts the player on a map: nMp, then the new map (§3c). Called under the lock.</summary>
+    /// <summary>Puts the player on a map: nMp, then the new map. Called under the lock.</summary>
     private List<(string Subject, string Text)> Arrive(Character self, StandInMap map, int x, int y)
     {
         (self.Map, self.X, self.Y) = (map.Id, x, y);

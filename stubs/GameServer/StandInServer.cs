@@ -1,5 +1,5 @@
-// Stand-in for the game's server, which is not in this tree: the HTTP sign-in calls (PROTOCOL.md §3a)
-// and MUS over TCP (§2, §3b, §4) on 127.0.0.1, sharing one in-memory table of accounts and tokens.
+// Stand-in for the game's server, which is not in this tree: the HTTP sign-in calls
+// and MUS over TCP on 127.0.0.1, sharing one in-memory table of accounts and tokens.
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -210,7 +210,7 @@ public sealed partial class StandInServer : IDisposable
         }
     }
 
-    /// <summary>userID names a character, password is a token of the account that owns it (§3a). A second
+    /// <summary>userID names a character, password is a token of the account that owns it. A second
     /// logon of the same character replaces the first connection.</summary>
     private void Logon(Link link, MusMessage message)
     {
@@ -257,7 +257,7 @@ public sealed partial class StandInServer : IDisposable
     }
 
     /// <summary>To "@group": every member, the sender too; otherwise the user of that name. The sender
-    /// is always the logged-on name.</summary>
+    /// is the logged-on name for a player's message, system.script for the server's own.</summary>
     private void Relay(string sender, string recipient, MusMessage message)
     {
         Link[] targets;
@@ -292,7 +292,7 @@ public sealed partial class StandInServer : IDisposable
                         (self.X, self.Y, self.Dir) = (avatar.X, avatar.Y, avatar.Dir);
                 break;
             case "world/exit":
-                // map-slot of an exit object: nMp, then the new map (§3c).
+                // map-slot of an exit object: nMp, then the new map.
                 var dash = content.LastIndexOf('-');
                 List<(string Subject, string Text)> moved = [];
                 lock (_gate)
@@ -310,7 +310,7 @@ public sealed partial class StandInServer : IDisposable
         }
     }
 
-    /// <summary>The answer to users/loadCharacter (§3b), MapFile last.</summary>
+    /// <summary>The answer to users/loadCharacter, MapFile last.</summary>
     private List<(string Subject, string Text)> Boot(Character self)
     {
         lock (_gate)

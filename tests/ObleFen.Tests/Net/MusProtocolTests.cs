@@ -13,7 +13,6 @@ namespace ObleFen.Tests.Net;
 
 public sealed class MusProtocolTests
 {
-    // PROTOCOL.md §2.6
     private static readonly byte[] LogonFrame = Convert.FromHexString(
         "7200000000780000000000000000000000054c6f676f6e00000000044865726f" +
         "000000010000000653797374656d8cbd61ca1153a056f86cd8cb0c418e400693" +
