@@ -2,7 +2,7 @@ using System.IO.Compression;
 
 namespace ObleFen.Assets.Pak;
 
-/// <summary>Writes a prepared <c>.fpak</c> archive, one entry per emitted member.</summary>
+/// <summary>Writes a prepared <c>game.pak</c> zip archive, one entry per emitted member.</summary>
 public static class PakWriter
 {
 	/// <summary>Write <paramref name="content"/> to <paramref name="pakPath"/> (overwriting).</summary>

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace ObleFen.Net.Wire;
 
 /// <summary>
-/// The structured food/drink effect (spec 0023) — <c>kind</c> / <c>amount</c> / <c>hpAmount</c> / <c>spAmount</c> from
+/// The structured food/drink effect — <c>kind</c> / <c>amount</c> / <c>hpAmount</c> / <c>spAmount</c> from
 /// an <c>18-r OK NNNN {json}</c> reply. Mirrors the client's <c>ConsumableEffectData</c>; the <c>kind</c> decides how
 /// each shape shows.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace ObleFen.Net.Wire;
 
 /// <summary>
-/// One recipe in the craft snapshot's <c>recipes</c> list (spec 0016) — mirrors the server's
+/// One recipe in the craft snapshot's <c>recipes</c> list — mirrors the server's
 /// <c>Fenvofen.Shared.CraftRecipe</c>. <see cref="SubstituteTier" />, <see cref="Substitutes" /> and
 /// <see cref="Catalog" /> default to empty when not set.
 /// </summary>

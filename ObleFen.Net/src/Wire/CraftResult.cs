@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace ObleFen.Net.Wire;
 
 /// <summary>
-/// The reply body of a successful <c>18-c OK</c> craft (spec 0016) — the JSON mirrors the server's
+/// The reply body of a successful <c>18-c OK</c> craft — the JSON mirrors the server's
 /// <c>Fenvofen.Shared.CraftResult</c>: what your hands made, and the quip the hearer speaks. <see cref="Parse" /> is
 /// strict (null on a body without the fields) and never throws.
 /// </summary>

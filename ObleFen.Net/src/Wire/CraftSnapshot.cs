@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace ObleFen.Net.Wire;
 
 /// <summary>
-/// The reply body of <c>18-s OK</c>, <c>18-q OK</c> and the bare <c>18-s</c> push (spec 0016) — mirrors the server's
+/// The reply body of <c>18-s OK</c>, <c>18-q OK</c> and the bare <c>18-s</c> push — mirrors the server's
 /// <c>Fenvofen.Shared.CraftSnapshot</c>. Parses the HAVE count, the learned flag, the catalogue data and the
 /// per-variant split (tradeable/vendorSellable/questKey) of each material.
 /// <para>

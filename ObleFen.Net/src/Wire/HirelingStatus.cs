@@ -5,7 +5,7 @@ namespace ObleFen.Net.Wire
 {
     /// <summary>
     /// A hireling stat block — HP pool and the five base stats, plus Evasion. Shared by
-    /// <see cref="HirelingDecl"/> (the loyalty charter) and <see cref="HirelingTraining"/>
+    /// <see cref="Hireling"/> and <see cref="HirelingTraining"/>
     /// (SOE Opcode 112 / <c>CharTrainingData</c>): the two encode the same <c>hEvt</c> shape —
     /// <c>uMaxHP/STR/INT/DEX/DEF/MDEF/EVAS</c> — in a different order, and the names below fix
     /// the convention rather than trusting each record's positional reads.

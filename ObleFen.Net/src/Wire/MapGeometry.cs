@@ -44,8 +44,7 @@ public sealed class MapGeometry
         List<IReadOnlyList<IReadOnlyList<string>>>? edited = null;
         foreach (SceneTile t in tiles)
         {
-            int layerIdx = t.Layer;
-            bool layerValid = layerIdx is >= 1 and <= 4;
+            bool layerValid = t.Layer is >= 1 and <= 4;
             if (!layerValid || t.Col < 1 || t.Col > Cols || t.Row < 1 || t.Row > Rows)
             {
                 continue;

@@ -10,15 +10,15 @@ public static class MobsBlob {
   public static IReadOnlyList<PresentMob> Parse(string blob) {
     var mobs = new List<PresentMob>();
     // A null blob is read as empty and gives an empty list.
-    var items = (blob ?? "").Split('|');
+    var entries = (blob ?? "").Split('|');
     // Empty entries are skipped but still count, so `index + 1` is the entry's 1-based position in
     // the raw blob.
-    for (var index = 0; index < items.Length; index++) {
-      if (items[index].Length == 0) {
+    for (var index = 0; index < entries.Length; index++) {
+      if (entries[index].Length == 0) {
         continue;
       }
 
-      var fields = items[index].Split(':');
+      var fields = entries[index].Split(':');
       // Entries with fewer than five fields or an empty first field are dropped without error.
       if (fields.Length >= 5 && fields[0].Length > 0) {
         // Only the exact text "1" sets a flag. A missing trailing field passes null to the

@@ -4,7 +4,7 @@ namespace ObleFen.Net.Wire;
 
 /// <summary>
 /// `quests` bundled on login, `offer_quest`, `status_update` and some
-/// `actor_quest` broadcasts (design/quests-ui.md). The `rewards` array
+/// `actor_quest` broadcasts. The `rewards` array
 /// is read by the shared <see cref="QuestReward"/> reader.
 /// </summary>
 public sealed record OfferedQuest(
@@ -18,7 +18,7 @@ public sealed record OfferedQuest(
     public QuestDetails Details { get; init; } = QuestDetails.Empty;
 }
 
-/// <summary>Decoders for the `offered` key payload (design/quests-ui.md).</summary>
+/// <summary>Decoders for the `offered` key payload.</summary>
 public static class QuestOffer
 {
     /// <summary>The `quests` array; empty when absent or malformed.
@@ -113,7 +113,7 @@ public sealed record QuestReward(string Kind, string Payload, int ChoiceGroup)
         {
             // This runs for every kind but only item and craft_xp use the result; the other kinds
             // format the raw Payload.
-            var (currency, count) = SplitPayload();
+            var (name, count) = SplitPayload();
             // An item with count 0 or 1 shows the bare name, and craft_xp with count 0 shows no xp
             // text. An unknown kind falls back to "kind payload".
             return Kind switch
@@ -121,11 +121,11 @@ public sealed record QuestReward(string Kind, string Payload, int ChoiceGroup)
                 "skill_book" => $"Choose one bound {Payload} skill book",
                 "gold" => $"{(Payload.Length > 0 ? Payload : "0")} Gold",
                 "item" => count > 1
-                    ? $"{currency} x{count.ToString(System.Globalization.CultureInfo.InvariantCulture)}"
-                    : currency,
+                    ? $"{name} x{count.ToString(System.Globalization.CultureInfo.InvariantCulture)}"
+                    : name,
                 "craft_xp" => count > 0
-                    ? $"{currency} +{count.ToString(System.Globalization.CultureInfo.InvariantCulture)} craft xp"
-                    : currency,
+                    ? $"{name} +{count.ToString(System.Globalization.CultureInfo.InvariantCulture)} craft xp"
+                    : name,
                 _ => Payload.Length > 0 ? $"{Kind} {Payload}" : Kind,
             };
         }
@@ -176,7 +176,7 @@ public sealed record ActiveQuest(
 }
 
 /// <summary>
-/// Decoder for the `quests` key (design/quests-ui.md): the actor's quest
+/// Decoder for the `quests` key: the actor's quest
 /// log — one record per accepted quest across both repeatability classes.
 /// </summary>
 public static class QuestsPayload

@@ -45,10 +45,10 @@ public static class ServerResponseBlob
 
         // This splits at the first '-'. With no '-', the whole field is the left part and the
         // right part is "".
-        var (totalRows, selectedRows) = SplitPair(fields[2], '-');
+        var (body, head) = SplitPair(fields[2], '-');
         // Splitting at the last '-' keeps '-' inside map names. For example, "Old-Town-x12y7"
         // gives "Old-Town" and "x12y7".
-        var (namePart, posPart) = SplitMapField(fields[3]);
+        var (mapId, posPart) = SplitMapField(fields[3]);
         var (x, y) = ParseXy(posPart);
         var bars = fields[4].Split('#');
         // There must be exactly three bars (HP, MP, SP). Two or four parts are rejected rather
@@ -64,9 +64,9 @@ public static class ServerResponseBlob
 
         return new CharacterBoot(
             fields[0],
-            totalRows,
-            selectedRows,
-            namePart,
+            body,
+            head,
+            mapId,
             x,
             y,
             hpCur,

@@ -8,7 +8,7 @@ namespace ObleFen.Net.Wire
         /// <summary>
         /// Only 3 survives. Null and every other size become 1.
         /// </summary>
-        public static int Size(int? value) => value == 3 ? 3 : 1;
+        public static int Size(int? value) => value == MobFootprint.LargeSize ? MobFootprint.LargeSize : 1;
         public static int Size(string? value) => Size(value == "3" ? 3 : null);
         public static char Facing(string? value) => TryFacing(value, out var direction) ? direction : 'S';
         /// <summary>
