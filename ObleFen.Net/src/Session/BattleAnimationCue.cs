@@ -4,8 +4,8 @@ using System.Text.Json.Serialization;
 namespace ObleFen.Net.Session;
 
 /// <summary>
-/// Wire shape of the #34 battle-animation cue JSON. Decoupled from OpenFENVOFEN's
-/// BattleAnimation model on purpose — the wire-shape rename is a separate kestrel
+/// Wire shape of the battle-animation cue JSON. Decoupled from OpenFENVOFEN's
+/// BattleAnimation model on purpose — the wire-shape rename is a separate task
 /// PR; this client only needs its own (snake_case here) to drive battles.html's
 /// mid-battle animation overlay.
 /// </summary>
@@ -48,9 +48,9 @@ public sealed record BattleAnimationCue(
 
     /// <summary>
     /// Parses a BattleAnimation cue JSON object. Returns the structured Animation
-    /// when the payload looks like a #34 cue; otherwise falls back to Unknown so
+    /// when the payload looks like a cue; otherwise falls back to Unknown so
     /// future/unsupported cue types stay visible in pages instead of silently
-    /// dropping (mirrors BattleActionCue.Parse).
+    /// dropping (mirrors BattleOp.Parse).
     /// </summary>
     public static BattleOp Parse(string data)
     {

@@ -4,11 +4,11 @@ namespace ObleFen.Net.Session;
 
 /// <summary>
 /// One battle-field item as a battle client caches it, parsed from a
-/// <see cref="BattleOp.FieldItem"/> setup tuple. Mirrors FSO's battle-local Item
+/// <see cref="BattleOp.Load"/> setup tuple. Mirrors FSO's battle-local Item
 /// (CBattleWindow.h: iSlot/cName/iLocH/iLocV/iAmount/Graph); Graph's identity
 /// comes from its SpritesPath:item folder, which after a top-two resolve is the
 /// parsed name ("biggun"/"biggun1"...) — spriteKey carries that through to art.
-/// The map-scale live surface is <see cref="Kestrel.Graph.ItemRecord"/>.
+/// The map-scale live surface is <see cref="ObleFen.Net.Wire.MapItem"/>.
 /// </summary>
 public sealed record BattleFieldItem(int Slot, string Name, int LocH, int LocV, int Amount, string SpriteKey)
 {
@@ -20,7 +20,7 @@ public sealed record BattleFieldItem(int Slot, string Name, int LocH, int LocV, 
     }
 
     /// <summary>
-    /// Parses "Name:H:V:Z:Amount" (owner legacy ItemRecord form; "Name:H:V" pre-#36,
+    /// Parses "Name:H:V:Z:Amount" (owner legacy ItemRecord form; "Name:H:V",
     /// Z/Amount default 0). Returns null for an empty tuple (the client ref's idle
     /// skip) or a malformed record (fewer than three colon-joined fields).
     /// </summary>

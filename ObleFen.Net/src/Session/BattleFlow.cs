@@ -510,8 +510,8 @@ public sealed class BattleFlow
         {
             return false;
         }
-        var (column, row1) = BattleState.CellOf(actor.X, actor.Y);
-        return AttackReachesFrom(column, row1, col, row);
+        var (actorCol, actorRow) = BattleState.CellOf(actor.X, actor.Y);
+        return AttackReachesFrom(actorCol, actorRow, col, row);
     }
 
     private bool AttackReachesFrom(int actorCol, int actorRow, int col, int row)
@@ -542,11 +542,11 @@ public sealed class BattleFlow
             return false;
         }
         int step = Math.Sign(col - actorCol);
-        int row2Step = Math.Sign(row - actorRow);
+        int rowStep = Math.Sign(row - actorRow);
         for (int i = 1; i < distance; i++)
         {
             // Cells here are 1-based while IsBlockedTile takes 0-based indices, hence the -1.
-            if (IsBlockedTile(actorCol + step * i - 1, actorRow + row2Step * i - 1))
+            if (IsBlockedTile(actorCol + step * i - 1, actorRow + rowStep * i - 1))
             {
                 return false;
             }
@@ -624,8 +624,7 @@ public sealed class BattleFlow
                 return [];
             }
 
-            var pursue = BuildPursue(col, row);
-            var pursueRequest = RequestAction(pursue);
+            var pursueRequest = RequestAction(BuildPursue(col, row));
             return pursueRequest is null ? [] : [pursueRequest];
         }
         // SetTarget is never called when the turn is not local and no walk step is in flight.
@@ -854,7 +853,7 @@ public sealed class BattleFlow
     public static OutgoingMessage BuildMove(int col, int row) => Click("Move", col, row);
     /// <summary>Trail pursuit to a cell.</summary>
     public static OutgoingMessage BuildPursue(int col, int row) =>
-        new("combat/battleClick", "system.script", $"{"Pursue-"}{col}-{row}");
+        new("combat/battleClick", "system.script", $"{BattleActionRequests.PursuePrefix}{col}-{row}");
     public static OutgoingMessage BuildAttack(int col, int row) => Click("Attack", col, row);
 
     /// <summary>
@@ -1125,7 +1124,7 @@ public sealed class BattleFlow
         // Pursuit is recognised by the "Pursue-" prefix that BuildPursue writes, so the two must
         // change together. It is read here, before Resolve runs below.
         bool pursuing = matched &&
-            InFlightAction!.Content.StartsWith("Pursue-", StringComparison.Ordinal);
+            InFlightAction!.Content.StartsWith(BattleActionRequests.PursuePrefix, StringComparison.Ordinal);
         // The turn owner is read before any snapshot applies, so the checks below can tell whether
         // this reply moved the turn to another slot.
         int turnSlot = State.ActiveSlot;
@@ -1314,18 +1313,18 @@ public sealed class BattleFlow
         // "<arena>_<mobSprite>_<worldMap>"; a shorter form names only the
         // arena. Without an arena name nothing is fetched.
         string body = content.StartsWith('^') ? content[1..] : content;
-        string[] otherParts = body.Split('_');
-        if (otherParts.Length >= 3)
+        string[] parts = body.Split('_');
+        if (parts.Length >= 3)
         {
-            ArenaMap = otherParts[0];
-            MobSprite = int.TryParse(otherParts[1], out int parsed) ? parsed : 0;
-            WorldMap = otherParts[2];
+            ArenaMap = parts[0];
+            MobSprite = int.TryParse(parts[1], out int parsed) ? parsed : 0;
+            WorldMap = parts[2];
         }
-        else if (otherParts.Length >= 1)
+        else if (parts.Length >= 1)
         {
             // Split always returns at least one element, so shorter forms take the whole body as
             // the arena name.
-            ArenaMap = otherParts[0];
+            ArenaMap = parts[0];
         }
 
         if (ArenaMap.Length == 0)

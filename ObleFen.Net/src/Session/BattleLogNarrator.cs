@@ -322,7 +322,7 @@ internal sealed class BattleLogNarrator
     {
         _log.Add(line);
         // The log keeps the newest 50 lines; the chat tab still receives every line.
-        if (_log.Count > 50) _log.RemoveAt(0);
+        if (_log.Count > BattleFlow.LogCapacity) _log.RemoveAt(0);
         Chat.Append(ChatTab.Battle, new(1, line, null, rgb));
     }
 

@@ -103,8 +103,8 @@ public abstract record BattleOp
     {
         // The slot comes after the last '|', so the record itself may contain '|'. For example,
         // "a|b|7" gives Record "a|b" and Slot 7. A non-numeric tail gives slot 0.
-        var transport = data.LastIndexOf('|');
-        return transport < 0 ? new Upd(data, 0) : new Upd(data[..transport], Int(data[(transport + 1)..]));
+        var separator = data.LastIndexOf('|');
+        return separator < 0 ? new Upd(data, 0) : new Upd(data[..separator], Int(data[(separator + 1)..]));
     }
     /// <summary>
     /// A trailing '$' marks a party wipe, and the text before it is the owner. For example, "Bob$"

@@ -178,7 +178,7 @@ internal sealed class BattlePlaybackSequencer
         }
     }
 
-    /// <summary>At MFIN, only the last loaded batch's audio and state may still run.</summary>
+    /// <summary>At battle end, only the last loaded batch's audio and state may still run.</summary>
     public void FlushOnEnd() => Flush(-1);
 
     public void DiscardBuffered() => Flush(null);

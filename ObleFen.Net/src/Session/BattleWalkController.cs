@@ -12,7 +12,7 @@ internal sealed partial class BattleWalkController
     private int _movesBeforeStep;
     private bool _moveConfirmed;
     private int? _confirmedMoves;
-    private ((int Col, int Row) Target, bool AllowNormalization)?
+    private ((int Col, int Row) Target, bool AllowPathWalk)?
         _replacementTarget;
 
     public BattleWalkController(
@@ -120,7 +120,7 @@ internal sealed partial class BattleWalkController
         // A superseded move resumes toward the remembered target, or else toward the last queued
         // cell with path walking allowed.
         var replacement = _replacementTarget ??
-            (_path.Count > 0 ? (_path.Last(), AllowNormalization: true) : null);
+            (_path.Count > 0 ? (_path.Last(), AllowPathWalk: true) : null);
         bool sameSlot = _state.ActiveSlot == _slot;
         Reset();
         _moveConfirmed = false;
@@ -130,7 +130,7 @@ internal sealed partial class BattleWalkController
         if (!sameSlot || replacement is null) return;
         foreach (var cell in AllowedPathTo(
             replacement.Value.Target,
-            replacement.Value.AllowNormalization))
+            replacement.Value.AllowPathWalk))
             _path.Enqueue(cell);
     }
 
@@ -173,12 +173,11 @@ internal sealed partial class BattleWalkController
     {
         // A Nxt continues the walk only if this step's Move was confirmed for the same slot and
         // moves dropped by exactly one. For example, 4 before the step and Nxt reporting 3.
-        bool continuesNormalized = op is BattleOp.Nxt nxt &&
+        LastAdvanceContinuesMove = op is BattleOp.Nxt nxt &&
             _step is not null &&
             _moveConfirmed &&
             nxt.Slot == _slot &&
             nxt.Moves == _movesBeforeStep - 1;
-        LastAdvanceContinuesMove = continuesNormalized;
         if (op is BattleOp.Nxt) { _moveConfirmed = false; _confirmedMoves = null; }
         if (_step is { } step)
         {
@@ -202,7 +201,7 @@ internal sealed partial class BattleWalkController
                         _replacementTarget = null;
                         foreach (var cell in AllowedPathTo(
                             replacement.Target,
-                            replacement.AllowNormalization)) _path.Enqueue(cell);
+                            replacement.AllowPathWalk)) _path.Enqueue(cell);
                     }
                 }
                 else Reset();

@@ -159,13 +159,11 @@ public sealed class BootFlow
 
     private IReadOnlyList<OutgoingMessage> HandleServerResponse(string content)
     {
-        var payload = ServerResponseBlob.Classify(content);
-        switch (payload)
+        switch (ServerResponseBlob.Classify(content))
         {
             case ServerResponseKind.Boot:
                 // Boot records the character but leaves State alone; InWorld waits for MapFile.
-                var boot = ServerResponseBlob.ParseBoot(content);
-                Character = boot;
+                Character = ServerResponseBlob.ParseBoot(content);
                 return [];
             case ServerResponseKind.Nonexistant:
                 // Nothing is sent here; the next request comes from the creation form.

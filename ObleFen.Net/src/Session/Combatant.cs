@@ -69,8 +69,7 @@ public sealed record Combatant(
         int curHp = System.Math.Clamp(Int(f, 3), 0, maxHp);
         // hasFacing reports whether token 26 parsed; Dir takes whatever TryFacing wrote either
         // way.
-        var facing = SpritePresentation.TryFacing(At(f, FacingIndex), out var dir);
-        hasFacing = facing;
+        hasFacing = SpritePresentation.TryFacing(At(f, FacingIndex), out var dir);
         return new Combatant(
             Slot: slot,
             Class: At(f, 0),

@@ -13,7 +13,7 @@ public sealed record HeldConsumable(int Slot, string Name, string Tier, int Coun
 }
 
 /// <summary>
-/// A clientbook the character is carrying and can present to a teacher. The
+/// A skill book the character is carrying and can present to a teacher. The
 /// slot is one-based and wire-exact.
 /// </summary>
 public sealed record HeldBook(int Slot, string Name, string TargetSkill, string Tier, int Count);

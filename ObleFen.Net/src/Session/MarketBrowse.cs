@@ -2,7 +2,7 @@ using ObleFen.Net.Wire;
 
 namespace ObleFen.Net.Session;
 
-/// <summary>How the auction list is narrowed and ordered for display (§5.1). The filters
+/// <summary>How the auction list is narrowed and ordered for display. The filters
 /// view the board; they do not change it, so the folder holds one of these per session.</summary>
 public sealed class MarketBrowse(Func<string, ItemInfo> catalog)
 {
@@ -53,7 +53,7 @@ public sealed class MarketBrowse(Func<string, ItemInfo> catalog)
         return true;
     }
 
-    /// <summary>The operative's own listings, for keeping track of what they have posted.</summary>
+    /// <summary>The player's own listings, for keeping track of what they have posted.</summary>
     public static IReadOnlyList<MarketListing> Mine(IReadOnlyList<MarketListing> listings, string me) =>
         [.. listings.Where(l => string.Equals(l.Seller, me, StringComparison.OrdinalIgnoreCase))
                     .OrderBy(l => l.Item, StringComparer.OrdinalIgnoreCase)

@@ -2,8 +2,8 @@ using ObleFen.Net.Wire;
 
 namespace ObleFen.Net.Session;
 
-/// <summary>The auction board (§5.1): one Market window per session, keyed by the NPC whose
-/// board is open (§3.7).</summary>
+/// <summary>The auction board: one Market window per session, keyed by the NPC whose
+/// board is open.</summary>
 public sealed class MarketFeature : ServerWindowState<MarketDef>, IServerWindowFeature
 {
     readonly WindowFeatureContext context;

@@ -4,7 +4,7 @@ using ObleFen.Net.Lingo;
 namespace ObleFen.Net.Session;
 
 /// <summary>An outbound director message. <see cref="ActionId"/> carries a round's nonce
-/// (<c>^&lt;id&gt;</c>) for a bank round the server echoes back (§4.6).</summary>
+/// (<c>^&lt;id&gt;</c>) for a bank round the server echoes back.</summary>
 public sealed record OutgoingMessage(string Subject, string Recipient, string Content)
 {
     /// <summary>

@@ -2,8 +2,8 @@ using ObleFen.Net.Wire;
 
 namespace ObleFen.Net.Session;
 
-/// <summary>The author's positional slot order for the hireling arrangement (§4.14.7,
-/// §13.5.1.1): a traversal order for reading, never a mutation of the roster. A move
+/// <summary>The author's positional slot order for the hireling arrangement:
+/// a traversal order for reading, never a mutation of the roster. A move
 /// transposes two positions; the generation-0 list is the identity order.</summary>
 public sealed class PartyFormation
 {

@@ -3,9 +3,9 @@ using ObleFen.Net.Wire;
 namespace ObleFen.Net.Session;
 
 /// <summary>The other players this client knows about, folded from the add/move/remove
-/// broadcasts of the step protocol (§4.14.2). It holds no connection: the host reconnect
+/// broadcasts of the step protocol. It holds no connection: the host reconnect
 /// path uses it without one. Server positions arrive as <see cref="MoveStep"/>s and queue
-/// onto the peer for the animator to play one per tick (§4.14.1).</summary>
+/// onto the peer for the animator to play one per tick.</summary>
 public sealed class PeerRoster(string self)
 {
     /// <summary>
@@ -25,7 +25,7 @@ public sealed class PeerRoster(string self)
             if (pl.Name != self) Upsert(pl.Name, AvatarWire.BuildAvatar(pl.Body, pl.X, pl.Y, pl.Head, 'S'));
     }
 
-    /// <summary>A new map: starting state; the server settles them by step broadcast (§6.3).</summary>
+    /// <summary>A new map: starting state; the server settles them by step broadcast.</summary>
     public void Reset(MapSnapshot map)
     {
         // Clearing first keeps players from the old map out of the new one.
@@ -33,7 +33,7 @@ public sealed class PeerRoster(string self)
         Seed(map);
     }
 
-    /// <summary>Add or refresh a peer from an avatar (`coworker` directory) payload.</summary>
+    /// <summary>Add or refresh a peer from an avatar payload.</summary>
     public void Upsert(string name, string content)
     {
         var av = AvatarWire.ParseAvatar(content);
@@ -45,7 +45,7 @@ public sealed class PeerRoster(string self)
         if (idx >= 0)
         {
             // A re-broadcast must not snap a peer mid-stride onto a position the animator
-            // has not reached (§4.14.1): a stepping peer keeps its tile and direction and
+            // has not reached: a stepping peer keeps its tile and direction and
             // takes only the outfit.
             var p = _peers[idx];
             _peers[idx] = p with
@@ -72,7 +72,7 @@ public sealed class PeerRoster(string self)
         WorldPeer target;
         if (idx >= 0)
         {
-            // A backward step keeps facing (§4.14.3): travel moves the sprite one tile, not
+            // A backward step keeps facing: travel moves the sprite one tile, not
             // its heading, so the old direction is the right fallback.
             target = _peers[idx] with
             {
@@ -85,8 +85,8 @@ public sealed class PeerRoster(string self)
         }
         else
         {
-            // A step for a peer we never saw: accept the tile and face south (§4.14.1);
-            // the avatar that introduces them follows and completes the outfit (§4.14.3).
+            // A step for a peer we never saw: accept the tile and face south;
+            // the avatar that introduces them follows and completes the outfit.
             target = new WorldPeer(step.Name, "", "", step.NewX, step.NewY, 'S')
             {
                 HasAppliedStep = true,

@@ -2,7 +2,7 @@ using ObleFen.Net.Wire;
 
 namespace ObleFen.Net.Session;
 
-/// <summary>A dismissal core prepared but the host has not yet applied.</summary>
+/// <summary>A confirmed dismissal the host has not yet applied.</summary>
 internal sealed record PendingHirelingDismissal(IReadOnlyList<Hireling> OriginalRoster, int RemovedIndex, int SelectionIndex)
 {
     public bool MatchesOriginal(IReadOnlyList<Hireling> roster) => Matches(roster, removed: false);

@@ -3,7 +3,7 @@ using System;
 namespace ObleFen.Net.Session;
 
 /// <summary>The legacy singleton's lifecycle shared by the status surface and the five
-/// live-reply windows (§4.3.1). There is no request identity: Begin-then-block restores the
+/// live-reply windows. There is no request identity: Begin-then-block restores the
 /// single-reply contract, so a physical failure completes the pending reply rather than
 /// splitting state between a caller future and that global contract.</summary>
 public sealed class PendingReply

@@ -2,9 +2,9 @@ using ObleFen.Net.Wire;
 
 namespace ObleFen.Net.Session;
 
-/// <summary>The operative's ongoing business and the who/what they had to see done with it (§4.6).
-/// <see cref="Changed"/> fires when a push replaces the folder or the row under the cursor
-/// moves; abandonment is confirmed in place, on the row the operative named.</summary>
+/// <summary>The player's active quests and their objectives.
+/// <see cref="Changed"/> fires when a push replaces the journal or the row under the cursor
+/// moves; abandonment is confirmed in place, on the row the player named.</summary>
 public sealed class QuestJournal
 {
     /// <summary>

@@ -2,19 +2,19 @@ using ObleFen.Net.Wire;
 
 namespace ObleFen.Net.Session;
 
-/// <summary>One territory's pending quest offer (§4.8): one per session, at most one in
-/// flight, and the Take call refuses while one is (§12.14). Leaving the territory dismisses
+/// <summary>One map's pending quest offer: one per session, at most one in
+/// flight, and Accept refuses while one is. Leaving the map dismisses
 /// it without refusing the quest.</summary>
 public sealed class QuestOfferFeature : ServerWindowState<IReadOnlyList<OfferedQuest>>, IServerWindowFeature
 {
     public string Refusal { get; private set; } = "";
     public string RefusalQuest { get; private set; } = "";
 
-    /// <summary>Leaving the territory withdraws the offer (§4.8): no reply sent, never a
+    /// <summary>Leaving the map withdraws the offer: no reply sent, never a
     /// refusal.</summary>
     public void LeaveMap() => Close();
 
-    /// <returns>The accept line, or null when the Take call is refused.</returns>
+    /// <returns>The accept line, or null when Accept is refused.</returns>
     public OutgoingMessage? Accept(string quest)
     {
         // The quest name is the reply key, so only an accept reply naming that quest settles it.
@@ -29,7 +29,7 @@ public sealed class QuestOfferFeature : ServerWindowState<IReadOnlyList<OfferedQ
         ClearSnapshot();
         Refusal = "";
         RefusalQuest = "";
-        // Closing also frees the pending reply, so a late reply for an earlier Take no longer
+        // Closing also frees the pending reply, so a late reply for an earlier Accept no longer
         // matches and is ignored.
         Reply.Complete();
     }
@@ -47,7 +47,7 @@ public sealed class QuestOfferFeature : ServerWindowState<IReadOnlyList<OfferedQ
                  Reply.Matches(reply.Quest))
         {
             // On acceptance the offer closes. On refusal it stays open with the reason recorded,
-            // and another Take is allowed.
+            // and another Accept is allowed.
             if (reply.Ok) Close();
             else
             {

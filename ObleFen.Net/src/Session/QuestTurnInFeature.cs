@@ -2,7 +2,7 @@ using ObleFen.Net.Wire;
 
 namespace ObleFen.Net.Session;
 
-/// <summary>Quest turn-in dialogues for <see cref="ClientSession"/>.</summary>
+/// <summary>Quest turn-in dialogues for <see cref="WorldFlow"/>.</summary>
 public sealed class QuestTurnInFeature : ServerWindowState<QuestTurnInDialogue>, IServerWindowFeature
 {
     /// <summary>

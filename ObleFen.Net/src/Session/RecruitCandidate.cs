@@ -2,7 +2,7 @@ namespace ObleFen.Net.Session;
 
 /// <summary>
 /// How the recruit macro addresses a follower: either a personal spawn
-/// (map + entity id) or a shared-slot spender, which carries its slot so
+/// (map + entity id) or a shared-slot ground hireling, which carries its slot so
 /// the macro can name it.
 /// </summary>
 public abstract record RecruitAddress

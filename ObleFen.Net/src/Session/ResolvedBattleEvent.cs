@@ -84,8 +84,8 @@ public sealed record ResolvedBattleEvent(
         // an empty amount does not parse and stays unanimated.
         return magic.Anim != "Thorns" &&
                hit.Code == 0 &&
-               int.TryParse(hit.Amount, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var thorns)
-            ? resolved with { AnimateAttack = true, AttackAmount = thorns.ToString(System.Globalization.CultureInfo.InvariantCulture) }
+               int.TryParse(hit.Amount, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var parsed)
+            ? resolved with { AnimateAttack = true, AttackAmount = parsed.ToString(System.Globalization.CultureInfo.InvariantCulture) }
             : resolved;
     }
 

@@ -19,5 +19,5 @@ public readonly record struct SalaHit(PersonalEntity Blocker, BattleTarget? Batt
     /// <summary>
     /// Only a MobSize of 3 can be clicked; otherwise this is null even when BattleTarget is set.
     /// </summary>
-    public BattleTarget? ClickBattleTarget => MobSize == 3 ? BattleTarget : null;
+    public BattleTarget? ClickBattleTarget => MobSize == MobFootprint.LargeSize ? BattleTarget : null;
 }

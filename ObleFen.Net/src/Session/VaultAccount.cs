@@ -2,10 +2,10 @@ using ObleFen.Net.Wire;
 
 namespace ObleFen.Net.Session;
 
-/// <summary>One of the bank's two accounts (§5.5): the keeper's ledger and holdings by default,
-/// the operative's vault when the director names one (§4.6.1). All mutation and balance requests
+/// <summary>One of the bank's two accounts: the keeper's ledger and holdings by default,
+/// the operative's vault when the director names one. All mutation and balance requests
 /// go through this seam, which is why the ready, payer, and ledger invariants hold for both
-/// containers without parallel session fields (docs/native-windows.md "One Account Seam").</summary>
+/// containers without parallel session fields.</summary>
 internal abstract class VaultAccount(VaultSessionState state)
 {
     /// <summary>
@@ -14,19 +14,19 @@ internal abstract class VaultAccount(VaultSessionState state)
     /// </summary>
     protected VaultSessionState State { get; } = state;
 
-    /// <summary>True for the guild bank, whose balance is withdraw-only (§5.5).</summary>
+    /// <summary>True for the guild bank, whose balance is withdraw-only.</summary>
     public abstract bool IsGuild { get; }
-    /// <summary>The wire container word: <c>vault</c> or <c>guild</c> (§4.6.1).</summary>
+    /// <summary>The wire container word: <c>vault</c> or <c>guild</c>.</summary>
     public abstract string Container { get; }
     /// <summary>The reply subject this container's grid arrives on: <c>zVault</c> or <c>zGuild</c>.</summary>
     public abstract string GridSubject { get; }
-    /// <summary>This account's own snapshot (§5.5), never its counterpart's.</summary>
+    /// <summary>This account's own snapshot, never its counterpart's.</summary>
     public abstract VaultGrid Grid { get; }
     /// <summary>The standing, or null while the guild bank is sealed by the score rule.</summary>
     public abstract int? Balance { get; }
 
     /// <summary>The identity this account's ledger is keyed by. A guild ledger needs the operative's
-    /// membership to be known before it can open on the right guild (§4.6.1).</summary>
+    /// membership to be known before it can open on the right guild.</summary>
     public abstract string Identity { get; }
 
     /// <summary>
@@ -45,7 +45,7 @@ internal abstract class VaultAccount(VaultSessionState state)
 
     /// <summary>True when <paramref name="content"/> is the named refusal of this account's own
     /// gold transfer. A guild withdrawal is bounded by the balance, so only deposits share a
-    /// refusal across containers; the server's vault withdrawal names the shortfall (§4.6.1).</summary>
+    /// refusal across containers; the server's vault withdrawal names the shortfall.</summary>
     public virtual bool IsGoldRefusal(string content, bool deposit) =>
         deposit && content == Phrases.ServerErrorWithPrefix("Not enough cash");
 

@@ -331,7 +331,7 @@ public sealed class WorldFlow
 
     // Banked gold, mirrored from a bare sqa ("120").
     public int BankedGold { get => _vaults.BankedGold; private set => _vaults.BankedGold = value; }
-    /// <summary>The in-scope landlord's listing board; null outside one.</summary>
+    /// <summary>The in-scope market NPC's listing board; null outside one.</summary>
     public ObleFen.Net.Wire.MarketDef Market => WindowFeatures.Get<MarketFeature>().Snapshot;
     /// <summary>The NPC the open board belongs to.</summary>
     public string MarketNpc => WindowFeatures.Get<MarketFeature>().Npc;
@@ -427,7 +427,7 @@ public sealed class WorldFlow
     public static OutgoingMessage BuildProfessionChange(int slot, string profession) =>
         new("items/use", "system.script", $"{slot}:{profession}");
 
-    /// <summary>List a packet on the in-scope landlord's board.</summary>
+    /// <summary>List an item on the in-scope market NPC's board.</summary>
     public static OutgoingMessage BuildMarketList(string marketKey, string item, int units, int price) =>
         new("economy/marketList", "system.script", $"{marketKey}:{item}:{units}:{price}");
 
@@ -676,10 +676,9 @@ public sealed class WorldFlow
         switch (subject)
         {
             case "sqa":
-                var balance = BankBalanceMessage.Parse(content);
                 // Non-numeric sqa text leaves banked gold unchanged and still reaches chat and
                 // speech.
-                if (balance is { } gold) { BankedGold = gold; }  // bare gold; refreshes the banner
+                if (BankBalanceMessage.Parse(content) is { } gold) { BankedGold = gold; }  // bare gold; refreshes the banner
                 Chat.Ingest(subject, content);
                 ObserveSpeech(subject, content);
                 return [];
@@ -687,9 +686,8 @@ public sealed class WorldFlow
                 BattlePresence.Apply(Map.MapId, content);
                 return [];
             case "cGameTime":
-                var phase = GameTimeMessage.Parse(content);
                 // A message that fails to parse keeps the last known phase.
-                SkyPhase = phase ?? SkyPhase;
+                SkyPhase = GameTimeMessage.Parse(content) ?? SkyPhase;
                 return [];
             case "ImHere":
                 // Our own announce comes back through the group and is ignored rather than added
