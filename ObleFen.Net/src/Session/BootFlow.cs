@@ -34,7 +34,7 @@ public sealed class BootFlow
     public string Currency { get; private set; } = "";
     /// <summary>Server zCraft roster, published once during character boot.</summary>
     public string Craft { get; private set; } = "";
-    /// <summary>Server zGameTime, published during character boot before the map blob.</summary>
+    /// <summary>Server cGameTime, published during character boot before the map blob.</summary>
     public string GameTime { get; private set; } = "";
     /// <summary>The character's alignment keyword.</summary>
     public string Alignment { get; private set; } = "^Good^";
