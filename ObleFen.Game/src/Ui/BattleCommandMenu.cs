@@ -33,7 +33,7 @@ public sealed class BattleCommandMenu
         Btn.Attack, Btn.OpenSkills, Btn.OpenItems, Btn.Defend, Btn.Flee];
 
     private readonly UiContext _ui;
-    private BattleHudLayout _layout = new(17, 12, 1088, 768);
+    private BattleHudLayout _layout = new(17, 12, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight);
 
     // The interactive hit-boxes for the current model.
     private readonly List<(Rectangle Bounds, Btn Id, string Name, int Slot, bool Enabled)> _buttons = [];
@@ -137,8 +137,7 @@ public sealed class BattleCommandMenu
         // one, while a click fires on the first enabled one.
         for (var i = 0; i < _buttons.Count; i++)
         {
-            var b = _buttons[i];
-            if (!b.Bounds.Contains(pointer.X, pointer.Y)) continue;
+            if (!_buttons[i].Bounds.Contains(pointer.X, pointer.Y)) continue;
             // Hovering is reported only while the pointer is inside the window, though _hover
             // still follows the coordinates.
             Hovering = pointer.Inside;
@@ -314,7 +313,7 @@ public sealed class BattleCommandMenu
         var width = Math.Max(_ui.Font.Measure(top), _ui.Font.Measure(note)) + 16;
         // Sits 10 px right of the row but shifts left to end at x 1088: width 150 beside a row
         // ending at 1000 starts at 938. Height 24 fits one line, and 44 adds the note at +24.
-        var hint = new Rectangle(Math.Min(bounds.Right + 10, 1088 - width), bounds.Y,
+        var hint = new Rectangle(Math.Min(bounds.Right + 10, FenvofenGame.LogicalWidth - width), bounds.Y,
             width, note.Length == 0 ? 24 : 44);
         canvas.DrawNineSlice("ui.tooltip", hint, Color.White);
         canvas.Text(top, hint.X + 8, hint.Y + 4, Color.White);
@@ -390,8 +389,7 @@ public sealed class BattleCommandMenu
                 canvas.Text(cost, costX, r.Y + 4,
                     s.Unaffordable ? Color.Red : UiChrome.Muted);
             // The subtitle (lore line) gets the whole row beneath the name.
-            var subtitle = s.Subtitle;
-            canvas.Text(subtitle, iconBounds.Right + 8, r.Y + 18, UiChrome.Muted);
+            canvas.Text(s.Subtitle, iconBounds.Right + 8, r.Y + 18, UiChrome.Muted);
         }
     }
 

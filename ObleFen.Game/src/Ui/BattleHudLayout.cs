@@ -42,14 +42,14 @@ public sealed class BattleHudLayout
     private readonly int _cols;
     private readonly int _rows;
 
-    public BattleHudLayout(int cols, int rows, int width = 1088, int height = 768)
+    public BattleHudLayout(int cols, int rows, int width = FenvofenGame.LogicalWidth, int height = FenvofenGame.LogicalHeight)
     {
         _cols = cols;
         _rows = rows;
         WindowBounds = new Rectangle(0, 0, width, height);
         // The chat box is 460x122, centred horizontally and 6 px above the bottom edge; at
         // 1088x768 it sits at (314, 640).
-        ChatBounds = new Rectangle((width - 460) / 2, height - 6 - 122, 460, 122);
+        ChatBounds = new Rectangle((width - ChatPanel.PanelWidth) / 2, height - ChatPanel.BottomMargin - ChatPanel.PanelHeight, ChatPanel.PanelWidth, ChatPanel.PanelHeight);
         TurnStripBounds = new Rectangle((width - TurnStripWidth) / 2, 8, TurnStripWidth, TurnCellHeight);
         // The party column is sized for five rows: 26 + 5 * (74 + 3) = 411 px tall.
         PartyBounds = new Rectangle(width - PartyWidth, 8, PartyWidth, PartyTitleHeight + 5 * (PartyRowHeight + PartyRowGap));

@@ -45,7 +45,7 @@ public sealed class BattlePartyPanel
 
     // Idle rows settle to a quiet shell so the arena owns the screen during a
     // long enemy turn; full alpha only reappears on hover or a vitals change.
-    public float ChromeAlpha => _fade.Alpha(0.2f);
+    public float ChromeAlpha => _fade.Alpha(HudFade.ChromeIdle);
     public BattleEffectTextLayout TooltipLayout => _tooltip.Layout;
     public Rectangle AuraTooltipBounds => _auraCard.Bounds;
     internal IReadOnlySet<Point> RangeCellsFor(BattleAuraView aura) => _auraCache.RangeCells(aura);
@@ -173,7 +173,7 @@ public sealed class BattlePartyPanel
             UiChrome.DataWell(canvas, box, active, ChromeAlpha);
             DrawSlot(canvas, box, combatant, active);
             DrawEffects(canvas, row, state.EffectsAt(combatant.Slot),
-                (combatant.Dead ? 0.4f : 1f) * _fade.Alpha(0.85f), layout);
+                (combatant.Dead ? 0.4f : 1f) * _fade.Alpha(HudFade.ContentIdle), layout);
         }
     }
 
@@ -187,7 +187,7 @@ public sealed class BattlePartyPanel
 
     private void DrawSlot(IUiCanvas canvas, Rectangle box, Combatant c, bool active)
     {
-        float dim = (c.Dead ? 0.4f : 1f) * _fade.Alpha(0.85f);
+        float dim = (c.Dead ? 0.4f : 1f) * _fade.Alpha(HudFade.ContentIdle);
         canvas.Text(Truncate(c.Name, 12), box.X + 8, box.Y + 5,
             (active ? UiTheme.GoldTint : Color.White) * dim);
         string label = c.LevelLabel;

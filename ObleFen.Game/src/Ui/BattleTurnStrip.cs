@@ -21,7 +21,7 @@ public sealed class BattleTurnStrip
     /// Plate and slot chrome pass 0.2 here, while name and side text pass 0.85, so the two fade
     /// separately.
     /// </summary>
-    public float ChromeAlpha => _fade.Alpha(0.2f);
+    public float ChromeAlpha => _fade.Alpha(HudFade.ChromeIdle);
 
     /// <param name="ui">Fonts/slices, which must outlive this.</param>
     public BattleTurnStrip(UiContext ui) => _ui = ui;
@@ -74,12 +74,12 @@ public sealed class BattleTurnStrip
             var namePosition = layout.CellNamePosition(index);
             canvas.TextCentered(
                 name, namePosition.X, namePosition.Y,
-                (entry.Active ? UiTheme.GoldTint : Tint(entry)) * _fade.Alpha(0.85f));
+                (entry.Active ? UiTheme.GoldTint : Tint(entry)) * _fade.Alpha(HudFade.ContentIdle));
 
             DrawPortrait(canvas, entry, layout.CellPortraitBounds(index));
             var side = Side(entry);
             var sidePosition = layout.CellSidePosition(index);
-            canvas.TextCentered(side, sidePosition.X, sidePosition.Y, Tint(entry) * _fade.Alpha(0.85f));
+            canvas.TextCentered(side, sidePosition.X, sidePosition.Y, Tint(entry) * _fade.Alpha(HudFade.ContentIdle));
         }
 
         if (layout.PlusBounds is { } plus)

@@ -12,7 +12,7 @@ namespace ObleFen.Game.Ui;
 /// </summary>
 public readonly struct BattleUnitLabelLayout
 {
-    /// <param name="x">Pixel x, as <see cref="BattleState.Locations"/> stores it.</param>
+    /// <param name="x">Pixel x, as <see cref="Combatant.X"/> stores it.</param>
     /// <param name="y">Pixel y.</param>
     /// <remarks>Uses the flat placeholder frame as the sprite bounds.</remarks>
     public BattleUnitLabelLayout(int x, int y)
@@ -48,9 +48,9 @@ public readonly struct BattleUnitLabelLayout
     {
         // The 8 extra pixels are 4px of padding per side, matching the text drawn at plate.X + 4.
         // For example, 50px of text gives a 58px plate.
-        var width = Math.Min(textWidth + 8, 1088);
+        var width = Math.Min(textWidth + 8, FenvofenGame.LogicalWidth);
         return new Rectangle(
-            Math.Clamp(SpriteBounds.Center.X - width / 2, 0, 1088 - width),
+            Math.Clamp(SpriteBounds.Center.X - width / 2, 0, FenvofenGame.LogicalWidth - width),
             Math.Clamp(SpriteBounds.Top - 22, 0, 748),
             width,
             20);

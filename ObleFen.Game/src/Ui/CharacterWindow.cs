@@ -96,7 +96,7 @@ public sealed class CharacterWindow : IWindow, IKeyboardTarget
         // The height changes with the tab, so the position is passed back through
         // WindowLayout.Clamp with the new Size and a 1088×768 area.
         var p = WindowLayout.Clamp(new WindowPos(Position.X, Position.Y),
-                                   Size.X, Size.Y, 1088, 768);
+                                   Size.X, Size.Y, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight);
         Position = new Point(p.X, p.Y);
     }
     public void Toggle() => Open = !Open;

@@ -35,15 +35,15 @@ public static class ChatLayout
                 int to = Math.Min(wrapped.Start + wrapped.Text.Length, senderAt + (m.Sender?.Length ?? 0));
                 (int Start, int Length) highlight = senderAt >= 0 && to > from
                     ? (from - wrapped.Start, to - from) : (0, 0);
-                int sigilLeft = 0;
-                int sigilRight = 0;
+                int senderOffset = 0;
+                int afterSenderOffset = 0;
                 if (highlight.Length > 0)
                 {
-                    sigilLeft = measure(wrapped.Text[..highlight.Start]);
-                    sigilRight = sigilLeft + measure(wrapped.Text.Substring(highlight.Start, highlight.Length));
+                    senderOffset = measure(wrapped.Text[..highlight.Start]);
+                    afterSenderOffset = senderOffset + measure(wrapped.Text.Substring(highlight.Start, highlight.Length));
                 }
                 rows.Add(new ChatRow(m, wrapped.Text, wrapped.Start, color, highlight,
-                    sigilLeft, sigilRight));
+                    senderOffset, afterSenderOffset));
             }
         }
         return rows;

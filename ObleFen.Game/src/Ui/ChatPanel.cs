@@ -276,8 +276,8 @@ public sealed class ChatPanel
     public void Draw(IUiCanvas canvas, ChatModel chat, Rectangle block)
     {
         // The frame and the text fade on separate curves through the same reveal.
-        float chrome = _fade.Alpha(0.2f);
-        float content = _fade.Alpha(0.85f);
+        float chrome = _fade.Alpha(HudFade.ChromeIdle);
+        float content = _fade.Alpha(HudFade.ContentIdle);
 
         canvas.DrawNineSlice("ui.panel", block, Color.White * chrome);
 

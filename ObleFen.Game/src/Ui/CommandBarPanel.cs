@@ -59,8 +59,8 @@ public sealed class CommandBarPanel
 
     public void Draw(IUiCanvas canvas)
     {
-        var bg = _fade.Alpha(0.2f);
-        var iconAlpha = _fade.Alpha(0.85f);
+        var bg = _fade.Alpha(HudFade.ChromeIdle);
+        var iconAlpha = _fade.Alpha(HudFade.ContentIdle);
         // The backing panel reaches 6 px past the bar on every side: 440 by 56 px.
         canvas.DrawNineSlice("ui.panel", new Rectangle(X0 - 6, Y - 6, BarWidth + 12, BtnSize + 12), Color.White * bg);
         for (var i = 0; i < CommandBar.Buttons.Count; i++)

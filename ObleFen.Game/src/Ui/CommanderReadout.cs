@@ -64,8 +64,8 @@ public sealed class CommanderReadout
     {
         var model = Model;
         if (model is null) return;
-        var bg = _fade.Alpha(0.2f);
-        var text = _fade.Alpha(0.85f);
+        var bg = _fade.Alpha(HudFade.ChromeIdle);
+        var text = _fade.Alpha(HudFade.ContentIdle);
         _ui.Theme.DrawNineSlice(batch, "ui.panel", model.Bounds, Color.White * bg);
         _ui.Theme.DrawNineSlice(batch, "ui.divider.vertical", model.Divider, Color.White * bg);
         _ui.TextShadowed(batch, model.Name, model.NameRow.X, model.NameRow.Y, Color.White, text, UiTextRoles.Small);
@@ -77,8 +77,8 @@ public sealed class CommanderReadout
     // A small atlas glyph with a label row.
     private void DrawIconRow(SpriteBatch batch, string iconKey, string text, int x, int y, Color tint, float alpha)
     {
-        _ui.Theme.DrawIcon(batch, iconKey, new Rectangle(x, y, 14, 14), Color.White * alpha);
+        _ui.Theme.DrawIcon(batch, iconKey, new Rectangle(x, y, BasicInfoPlateModel.IconSize, BasicInfoPlateModel.IconSize), Color.White * alpha);
         // The label starts 20 px in: a 14 px icon plus a 6 px gap.
-        _ui.TextShadowed(batch, text, x + 20, y, tint, alpha, UiTextRoles.Small);
+        _ui.TextShadowed(batch, text, x + BasicInfoPlateModel.IconAdvance, y, tint, alpha, UiTextRoles.Small);
     }
 }

@@ -44,7 +44,7 @@ public sealed class ContextMenuPanel : IKeyboardTarget
         // Keeps the whole menu inside 1024 by 768; with 3 entries the height is 74, so y is at
         // most 694 and x at most 892.
         _anchor = new Point(Math.Clamp(x, 0, 1024 - MenuWidth),
-            Math.Clamp(y, 0, 768 - height));
+            Math.Clamp(y, 0, FenvofenGame.LogicalHeight - height));
         IsOpen = true;
     }
 

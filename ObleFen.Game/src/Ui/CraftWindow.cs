@@ -34,7 +34,7 @@ public sealed class CraftWindow : IWindow, IKeyboardTarget
     public CraftLayout Layout { get; private set; }
     public bool Open { get; private set; }
     public string Key => "craft";
-    public Point Size => new(720, 640);
+    public Point Size => new(CraftLayout.Width, CraftLayout.Height);
     private Point _position = new(184, 64);
     /// <summary>
     /// Layout rectangles are absolute, so moving the window rebuilds them, but only when the
@@ -62,17 +62,17 @@ public sealed class CraftWindow : IWindow, IKeyboardTarget
     {
         if (!Open) return;
         var sameFlow = ReferenceEquals(_flow, flow);
-        var sameBuddy = ReferenceEquals(Model.Snapshot, flow.Crafting);
+        var sameSnapshot = ReferenceEquals(Model.Snapshot, flow.Crafting);
         // Only an inventory revision change within the same flow counts. The first refresh from a
         // new flow never closes the picker this way.
         var automaticStateChanged = sameFlow && _inventoryRevision != flow.InventoryRevision;
-        if (!sameBuddy) _choiceRefresh.AcceptSnapshot();
+        if (!sameSnapshot) _choiceRefresh.AcceptSnapshot();
         if (automaticStateChanged)
         {
             Picker = null;
             // When the snapshot instance also changed, AcceptSnapshot above is the only call made;
             // Invalidate runs only when the inventory moved but the snapshot did not.
-            if (sameBuddy) _choiceRefresh.Invalidate();
+            if (sameSnapshot) _choiceRefresh.Invalidate();
         }
         _inventoryRevision = flow.InventoryRevision;
         // Bench crafts go into the scratch set first so they can be compared with _nearbyCrafts
@@ -159,7 +159,7 @@ public sealed class CraftWindow : IWindow, IKeyboardTarget
         // craft clicks are ignored.
         if (_choiceRefresh.Awaiting) return null;
         if (layout.Body.Contains(_mouse) && pointer.ScrollDelta != 0)
-        { _scroll = Math.Clamp(_scroll - pointer.ScrollDelta * 28, 0, layout.MaxScroll); RebuildLayout(); layout = Layout; }
+        { _scroll = Math.Clamp(_scroll - pointer.ScrollDelta * CraftLayout.ScrollStep, 0, layout.MaxScroll); RebuildLayout(); layout = Layout; }
         if (pointer.Clicked)
         {
             var changed = false;
@@ -202,8 +202,7 @@ public sealed class CraftWindow : IWindow, IKeyboardTarget
         if (!Open) return;
         var layout = Layout;
         canvas.DrawNineSlice("ui.panel", Bounds, Color.White);
-        var titleBar = TitleChrome;
-        titleBar.Draw(canvas, _ui.Font, "CRAFT", _mouse);
+        TitleChrome.Draw(canvas, _ui.Font, "CRAFT", _mouse);
         // A null snapshot reads as loading and an empty profession as "None".
         Status(canvas, layout.Profession, "PROFESSION", Model.Snapshot is null ? "Loading…" : Model.Snapshot.Profession.Length == 0 ? "None" : Model.Snapshot.Profession);
         Status(canvas, layout.Level, "CRAFT LV", Model.Snapshot?.CraftLevel.ToString(CultureInfo.InvariantCulture) ?? "—");

@@ -10,8 +10,8 @@ public sealed class DialogueBox
 {
     // The box is deliberately centred horizontally: with no portrait the text
     // needs the free space on BOTH sides, not a wide box pressed to one edge.
-    public static Rectangle Bounds => new(ScreenSideInset, 768 - ScreenBottomInset - BoxHeight,
-                                          1088 - 2 * ScreenSideInset, BoxHeight);
+    public static Rectangle Bounds => new(ScreenSideInset, FenvofenGame.LogicalHeight - ScreenBottomInset - BoxHeight,
+                                          FenvofenGame.LogicalWidth - 2 * ScreenSideInset, BoxHeight);
     // Classic ServerMessage over a readable talking panel. The atlas owns both the
     // nine-slice panel and this textured name plate, so no procedural chrome remains.
     private const int ScreenSideInset = 64, ScreenBottomInset = 50, BoxHeight = 232;
@@ -111,8 +111,8 @@ public sealed class DialogueBox
         // With 4 rows the height is 62 + 4*32 = 190.
         int signHeight = 62 + rows.Length * RowHeight;
         // Centred horizontally: (1088 - 332) / 2 = 378.
-        _panelBounds = new((1088 - signWidth) / 2,
-                           768 - ScreenBottomInset - signHeight,
+        _panelBounds = new((FenvofenGame.LogicalWidth - signWidth) / 2,
+                           FenvofenGame.LogicalHeight - ScreenBottomInset - signHeight,
                            signWidth, signHeight);
         _textBounds = new(_panelBounds.Left + SignInset,
                           _panelBounds.Top + PortraitTopInset + NamePlateHeight + SignHeaderGap,

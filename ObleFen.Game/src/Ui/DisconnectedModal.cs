@@ -26,7 +26,7 @@ public sealed class DisconnectedModal(UiContext ui)
     public void Draw(IUiCanvas canvas, bool reconnecting)
     {
         // The dimming backdrop covers the whole 1088x768 screen at 70% black.
-        canvas.DrawNineSlice("ui.backdrop", new(0, 0, 1088, 768), MgColor.Black * .7f);
+        canvas.DrawNineSlice("ui.backdrop", new(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), MgColor.Black * .7f);
         AuthChrome.Panel(canvas, ui.Font, Panel, "CONNECTION LOST");
         canvas.TextCentered("Disconnected from server", Panel.Center.X, Panel.Y + 64, MgColor.White);
         canvas.TextCentered(reconnecting ? "Reconnecting..." : "Reconnect to continue your journey.", Panel.Center.X, Panel.Y + 100, UiChrome.Muted);

@@ -37,8 +37,7 @@ public sealed class EnhancementWindow(UiContext ui, WorldFlow flow) : IServerWin
     public void DrawTitleBar(IUiCanvas canvas)
     {
         if (!Open) return;
-        var chrome = TitleChrome;
-        chrome.Draw(canvas, ui.Font, "ENHANCEMENT ANVIL", _mouse);
+        TitleChrome.Draw(canvas, ui.Font, "ENHANCEMENT ANVIL", _mouse);
     }
     public void Refresh(WorldFlow flow)
     {

@@ -55,7 +55,7 @@ public sealed class HirelingWindow : IWindow, IKeyboardTarget
     public bool Open => _sheet.Open;
     public int Slot => _sheet.Slot;
     public string Key { get { return "hireling"; } }
-    public Point Size { get { return new Point(1040, 664); } }
+    public Point Size { get { return new Point(HirelingWindowLayout.Width, HirelingWindowLayout.Height); } }
     public Rectangle Bounds { get { return new Rectangle(Position, Size); } }
     /// <summary>
     /// The layout is rebuilt from Bounds on every access, so moving Position moves every hit box
@@ -208,8 +208,8 @@ public sealed class HirelingWindow : IWindow, IKeyboardTarget
         {
             // The catalog entry is read for the same column as the hovered item, so the tooltip
             // matches the slot under the pointer.
-            var imported = view.Hireling.EquipmentInfoAt(EquipColumnAt(_mouse.X, _mouse.Y))?.Catalog;
-            DrawTooltip(canvas, itemName, hoveredInfo, imported, layout);
+            var catalog = view.Hireling.EquipmentInfoAt(EquipColumnAt(_mouse.X, _mouse.Y))?.Catalog;
+            DrawTooltip(canvas, itemName, hoveredInfo, catalog, layout);
         }
     }
 
@@ -298,8 +298,7 @@ public sealed class HirelingWindow : IWindow, IKeyboardTarget
         // The scrollbar appears only when the rows overflow the viewport.
         if (lines > layout.VisibleSkillRows)
         {
-            var track = layout.SkillScrollTrack;
-            Chrome(canvas, "ui.scrollbar.track", track);
+            Chrome(canvas, "ui.scrollbar.track", layout.SkillScrollTrack);
             Chrome(canvas, "ui.scrollbar.thumb", layout.SkillScrollThumb(lines, _firstSkillRow));
         }
     }
@@ -319,8 +318,8 @@ public sealed class HirelingWindow : IWindow, IKeyboardTarget
             Chrome(canvas, equipped.Length > 0 ? "ui.slot.filled" : "ui.slot.empty", box);
             if (equipped.Length > 0)
             {
-                var imported = view.Hireling.EquipmentInfoAt(column)?.Catalog;
-                if (!UiTheme.DrawItemIcon(canvas, ItemSprites.Key(imported), ItemSprites.FrameTier(imported), box, Color.White, null))
+                var catalog = view.Hireling.EquipmentInfoAt(column)?.Catalog;
+                if (!UiTheme.DrawItemIcon(canvas, ItemSprites.Key(catalog), ItemSprites.FrameTier(catalog), box, Color.White, null))
                     TextIn(canvas, equipped[..1], layout.EquipEmptyMark(column), UiChrome.Muted);
             }
             else TextIn(canvas, "+", layout.EquipEmptyMark(column), UiChrome.Muted);

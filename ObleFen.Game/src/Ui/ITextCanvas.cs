@@ -15,7 +15,7 @@ public interface ITextCanvas
     /// </summary>
     void Text(string text, int x, int y, Color? color = null, int scale = 1);
 
-    /// <summary>One line clipped INTERIOR-only to a rect (Flash TextField + UIMask; INPUT_FX_DISPATCH.md §5.1)
+    /// <summary>One line clipped INTERIOR-only to a rect (Flash TextField + UIMask)
     /// — a long value can never bleed past the mask edge. Implementations that cannot clip fall back to
     /// <see cref="Text"/> (no clip configured rule).</summary>
     void TextClipped(string text, int x, int y, Color color, Rectangle bounds, int scale = 1);

@@ -3,18 +3,18 @@ using Microsoft.Xna.Framework;
 namespace ObleFen.Game.Ui;
 
 /// <summary>
-/// Common lifecycle for a client window — <see cref="Window"/> (modal, named exactly as the client names it, INTERFACES.md INV-8)
-/// and <see cref="Panel"/> (a fixed panel that is always present). Disjoint regions (INV-10): a window never draws into another's.
+/// Common lifecycle for a client window — a window (modal, named exactly as the client names it)
+/// and a panel (a fixed panel that is always present). Disjoint regions: a window never draws into another's.
 /// </summary>
 public interface IWindow : IKeyboardTarget
 {
-    /// <summary>Client-native window name (INV-8) — the registry key and the id sent to the server (INV-9).</summary>
+    /// <summary>Client-native window name — the registry key and the id sent to the server.</summary>
     string Key { get; }
     /// <summary>
     /// Whether the window is currently shown.
     /// </summary>
     bool Open { get; }
-    /// <summary>Top-left corner in virtual (pixel) space, for windows that can be dragged (INPUT_MODEL.md dragging).</summary>
+    /// <summary>Top-left corner in virtual (pixel) space, for windows that can be dragged.</summary>
     Point Position { get; set; }
     /// <summary>
     /// Extent in the same virtual pixel space as Position.

@@ -559,8 +559,8 @@ public sealed class InventoryPanel : IWindow, IKeyboardTarget
         else if (info.EffectKind.Length > 0) rows.Add(new(ItemPresentation.Display(info.EffectKind, "—"), info.EffectAmount.ToString(System.Globalization.CultureInfo.InvariantCulture), true, false));
         if (info.Grip.Length > 0) rows.Add(new("Grip", ItemPresentation.Display(info.Grip, "—"), true, false));
         if (info.TargetSkill.Length > 0) rows.Add(new("Teaches", info.TargetSkill, true, false));
-        foreach (var (suffixLabel, suffixValue, suffixSuccess) in ItemEffects.ModifierFields(info.SpecialModifiers))
-            rows.Add(new(suffixLabel, suffixValue, true, suffixSuccess));
+        foreach (var (suffixLabel, suffixValue, suffixBeneficial) in ItemEffects.ModifierFields(info.SpecialModifiers))
+            rows.Add(new(suffixLabel, suffixValue, true, suffixBeneficial));
         if (info.AllowedClasses.Count > 0) rows.Add(new("Usable", string.Join(", ", info.AllowedClasses), true, false));
         return rows;
     }
@@ -613,10 +613,10 @@ public sealed class InventoryPanel : IWindow, IKeyboardTarget
         bool promptReason = _tooltipReason.Length > 0;
         // A reason tooltip never exceeds the window height minus 16. An item tooltip is capped at
         // 768.
-        int height = Math.Min(promptReason ? Bounds.Height - 16 : 768, content.Count * LineHeight + 16);
+        int height = Math.Min(promptReason ? Bounds.Height - 16 : FenvofenGame.LogicalHeight, content.Count * LineHeight + 16);
         // A reason tooltip sits above the primary button and stays inside the window. An item
         // tooltip is offset 16, 22 from the cursor and clamped to fixed limits.
-        var bounds = promptReason ? new Rectangle(Math.Clamp(PrimaryButton.Left, Bounds.Left + 8, Bounds.Right - 8 - TooltipWidth), Math.Max(Bounds.Top + 8, PrimaryButton.Top - 8 - height), TooltipWidth, height) : new(Math.Clamp(_mouse.X + 16, 0, 848), Math.Clamp(_mouse.Y + 22, 0, 768 - height), TooltipWidth, height);
+        var bounds = promptReason ? new Rectangle(Math.Clamp(PrimaryButton.Left, Bounds.Left + 8, Bounds.Right - 8 - TooltipWidth), Math.Max(Bounds.Top + 8, PrimaryButton.Top - 8 - height), TooltipWidth, height) : new(Math.Clamp(_mouse.X + 16, 0, 848), Math.Clamp(_mouse.Y + 22, 0, FenvofenGame.LogicalHeight - height), TooltipWidth, height);
         canvas.DrawNineSlice("ui.tooltip", bounds);
         // Lines that do not fit the height are dropped.
         for (int i = 0; i < content.Count && (i + 1) * LineHeight + 8 <= bounds.Height; i++)

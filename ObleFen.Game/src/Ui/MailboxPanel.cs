@@ -182,7 +182,7 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
         if (keys.Pressed(Keys.Up)) { Model.MoveSelection(-1); RevealSelection(); }
         if (keys.Pressed(Keys.Down)) { Model.MoveSelection(1); RevealSelection(); }
         if (pointer.Clicked)
-            for (int visible = 0; visible < Math.Min(8, Model.Rows.Count - _firstRow); visible++)
+            for (int visible = 0; visible < Math.Min(MailboxLayout.VisibleRows, Model.Rows.Count - _firstRow); visible++)
             {
                 if (!Layout.Row(visible).Contains(point)) continue;
                 Model.Select(_firstRow + visible);
@@ -195,7 +195,7 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
             _firstRow = Math.Clamp(
                 _firstRow - pointer.ScrollDelta,
                 0,
-                Math.Max(0, Model.Rows.Count - 8));
+                Math.Max(0, Model.Rows.Count - MailboxLayout.VisibleRows));
         if (keys.Pressed(Keys.Enter)) Open(flow);
         return [];
     }
@@ -264,9 +264,9 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
     /// </summary>
     void RevealSelection()
     {
-        _firstRow = Math.Clamp(_firstRow, 0, Math.Max(0, Model.Rows.Count - 8));
+        _firstRow = Math.Clamp(_firstRow, 0, Math.Max(0, Model.Rows.Count - MailboxLayout.VisibleRows));
         if (Model.Index < _firstRow) _firstRow = Model.Index;
-        if (Model.Index >= _firstRow + 8) _firstRow = Model.Index - 8 + 1;
+        if (Model.Index >= _firstRow + MailboxLayout.VisibleRows) _firstRow = Model.Index - MailboxLayout.VisibleRows + 1;
     }
 
     IReadOnlyList<OutgoingMessage> UpdateRead(KeyTracker keys, PointerTracker pointer, WorldFlow flow)
@@ -403,8 +403,7 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
     {
         if (flow.Inbox is null) return;
         canvas.DrawNineSlice("ui.panel", Bounds, Color.White);
-        WindowTitleBar titleChrome = TitleChrome;
-        titleChrome.Draw(canvas, _ui.Font, "MAILBOX", _mouse);
+        TitleChrome.Draw(canvas, _ui.Font, "MAILBOX", _mouse);
         canvas.DrawNineSlice("ui.inset", Layout.Sidebar, Color.White);
         Button(canvas, Layout.Compose, "+ COMPOSE", active: true);
         Button(canvas, Layout.Inbox, Model.InboxCount > 0 ? $"Inbox ({Model.InboxCount})" : "Inbox",
@@ -460,7 +459,7 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
         }
         Label(canvas, Model.Folder.ToString().ToUpperInvariant(),
             new Rectangle(Layout.Main.X, Layout.Main.Y, Layout.Main.Width, 24), UiTheme.GoldTint);
-        for (int visible = 0; visible < Math.Min(8, Model.Rows.Count - _firstRow); visible++)
+        for (int visible = 0; visible < Math.Min(MailboxLayout.VisibleRows, Model.Rows.Count - _firstRow); visible++)
         {
             MailMessage mail = Model.Rows[_firstRow + visible];
             Rectangle row = Layout.Row(visible);

@@ -48,8 +48,7 @@ public sealed class MapWindow(UiContext ui) : IWindow, IKeyboardTarget
             return;
         }
 
-        var chrome = TitleChrome;
-        chrome.Draw(canvas, ui.Font, "MAP", _mouse);
+        TitleChrome.Draw(canvas, ui.Font, "MAP", _mouse);
     }
 
     public void Close() => Open = false;

@@ -27,10 +27,10 @@ public sealed class MarketLayout
         Func<string, int> measure,
         int scroll)
     {
-        var content = WindowTitleBar.ForWindow(bounds);
+        var titleBar = WindowTitleBar.ForWindow(bounds);
         var left = bounds.X + 14;
         var width = bounds.Width - 28;
-        var tabY = content.Bounds.Bottom + 8;
+        var tabY = titleBar.Bounds.Bottom + 8;
         BrowseTab = new Rectangle(left, tabY, 90, 22);
         OwnTab = new Rectangle(left + 96, tabY, 110, 22);
         Search = new Rectangle(left, tabY + FilterRowHeight + ChipGap, 200, 20);

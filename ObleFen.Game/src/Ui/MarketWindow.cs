@@ -63,8 +63,7 @@ public sealed class MarketWindow : IServerWindow, IWindow, IKeyboardTarget
     {
         if (!Open)
             return;
-        var chrome = TitleChrome;
-        chrome.Draw(canvas, _ui.Font, "MARKET", _mouse);
+        TitleChrome.Draw(canvas, _ui.Font, "MARKET", _mouse);
     }
 
     /// <summary>
@@ -143,10 +142,9 @@ public sealed class MarketWindow : IServerWindow, IWindow, IKeyboardTarget
 
         if (pointer.Clicked)
         {
-            var chrome = TitleChrome;
             // Close is tested first, so a click that closes the window never also acts on its
             // content.
-            if (chrome.HitClose(_mouse))
+            if (TitleChrome.HitClose(_mouse))
             {
                 Close();
                 return null;

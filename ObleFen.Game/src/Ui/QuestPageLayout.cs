@@ -52,8 +52,8 @@ public sealed record QuestPageLayout(
     /// This centres the window in 1088x768: ((1088 - 720) / 2, (768 - 624) / 2) = (184, 72).
     /// </summary>
     public static Point DefaultPosition => new(
-        (1088 - WindowSize.X) / 2,
-        (768 - WindowSize.Y) / 2);
+        (FenvofenGame.LogicalWidth - WindowSize.X) / 2,
+        (FenvofenGame.LogicalHeight - WindowSize.Y) / 2);
 
     public static Rectangle HeaderBounds(Rectangle bounds)
         => WindowTitleBar.ForWindow(bounds).Bounds;

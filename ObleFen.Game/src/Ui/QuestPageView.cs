@@ -89,8 +89,8 @@ public sealed class QuestPageView
         // outside the page bounds or outside the client.
         _mouse = bounds.Contains(pointer.X, pointer.Y) && pointer.Inside ? new Point(pointer.X, pointer.Y) : new Point(-1, -1);
         // Keyboard navigation in this scroll region advances by a visible page.
-        int scroll = (keys.Pressed(Keys.PageDown) ? layout.Body.Height - 32 : 0)
-                   - (keys.Pressed(Keys.PageUp) ? layout.Body.Height - 32 : 0);
+        int scroll = (keys.Pressed(Keys.PageDown) ? layout.Body.Height - QuestPageLayout.PageScrollOverlap : 0)
+                   - (keys.Pressed(Keys.PageUp) ? layout.Body.Height - QuestPageLayout.PageScrollOverlap : 0);
         // The wheel over the list scrolls only the list. Otherwise, over the body, it adds to the
         // body scroll. Each wheel unit moves 32 pixels.
         if (layout.List.Contains(_mouse) && pointer.ScrollDelta != 0)
@@ -99,10 +99,10 @@ public sealed class QuestPageView
             // 200-pixel list gives a maximum of 120. Max(0) keeps the upper bound at or above the
             // lower one, which Math.Clamp requires.
             _listScroll = Math.Clamp(layout.ListScroll - pointer.ScrollDelta * 32, 0,
-                Math.Max(0, count * 32 - layout.List.Height));
+                Math.Max(0, count * QuestPageLayout.ListRowHeight - layout.List.Height));
         }
         else if (layout.Body.Contains(_mouse))
-            scroll -= pointer.ScrollDelta * 32;
+            scroll -= pointer.ScrollDelta * QuestPageLayout.BodyScrollStep;
         // For example, 900 pixels of content in a 400-pixel body allows scrolling from 0 to 500.
         // Content shorter than the body stays at 0.
         _scroll = Math.Clamp(layout.Scroll + scroll, 0, Math.Max(0, layout.ContentHeight - layout.Body.Height));
@@ -211,7 +211,7 @@ public sealed class QuestPageView
                 // The text is narrowed by 176 pixels so it stops 16 pixels before the meter, which
                 // starts 160 pixels from the row's right edge. Max(1) keeps the clip width
                 // positive on narrow rows.
-                var textClip = new Rectangle(entry.Rect.X, entry.Rect.Y, Math.Max(1, entry.Rect.Width - 176), entry.Rect.Height);
+                var textClip = new Rectangle(entry.Rect.X, entry.Rect.Y, Math.Max(1, entry.Rect.Width - QuestPageLayout.ObjectiveProgressGutter), entry.Rect.Height);
                 canvas.TextClipped(entry.Text, textClip.X, textClip.Y, UiTheme.ParchmentInk,
                     Rectangle.Intersect(textClip, layout.Body));
             }
@@ -292,7 +292,7 @@ public sealed class QuestPageView
         var textBounds = QuestPageLayout.RewardTextBounds(rect);
         // Each prelaid text row is 16 pixels below the previous one.
         for (int i = 0; i < entry.RewardTextRows.Count; i++)
-            canvas.TextClipped(entry.RewardTextRows[i], textBounds.X, textBounds.Y + i * 16, Color.White, rect);
+            canvas.TextClipped(entry.RewardTextRows[i], textBounds.X, textBounds.Y + i * QuestPageLayout.TextLineHeight, Color.White, rect);
     }
 
     private void DrawTooltip(IUiCanvas canvas, WorldFlow flow, QuestPageLayout layout)

@@ -234,8 +234,7 @@ public sealed partial class SettingsWindow : IWindow, IKeyboardTarget
             return;
         }
         canvas.DrawNineSlice("ui.panel", Bounds, Color.White);
-        var title = TitleChrome;
-        title.Draw(canvas, ui.Font, "SETTINGS", _mouse);
+        TitleChrome.Draw(canvas, ui.Font, "SETTINGS", _mouse);
         canvas.Text("CONTROLS", Position.X + 20, Position.Y + 40, UiTheme.GoldTint, 1);
         for (int index = 0; index < _contexts.Length; index++)
         {

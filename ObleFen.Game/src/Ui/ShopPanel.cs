@@ -166,8 +166,7 @@ public sealed class ShopPanel : IKeyboardTarget
         if (flow.ShopView is null || Model.Shop is not { } shop) return;
         var currency = CurrencyPresentation(shop);
         canvas.DrawNineSlice("ui.panel", Layout.Bounds);
-        var title = TitleChrome;
-        title.Draw(canvas, _ui.Font, "SHOP", _titleMouse);
+        TitleChrome.Draw(canvas, _ui.Font, "SHOP", _titleMouse);
         canvas.DrawNineSlice("ui.inset", Layout.Header);
         canvas.DrawNineSlice("ui.slot.filled", Layout.Portrait);
         Text(canvas, shop.Name, Layout.Identity, Color.White, true, 2);

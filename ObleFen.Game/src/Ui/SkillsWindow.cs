@@ -37,7 +37,7 @@ public sealed class SkillsWindow : IWindow, IKeyboardTarget
 
 	public bool Open { get; private set; }
 	public string Key => "skills";
-	public Point Size => new(760, 640);
+	public Point Size => new(SkillBookLayout.Width, SkillBookLayout.Height);
 
 	private Point _position = new(264, 64);
 	public Point Position

@@ -7,7 +7,7 @@ namespace ObleFen.Game.Ui;
 /// The gear's own surface: a small two-row menu, Settings then Logout.
 /// Reached by the gear on the command bar and by the in-world gear button
 /// in battle. Fixed bounds, like the shop window -- not registered with the
-/// draggable <see cref="WindowStack"/>.
+/// draggable <see cref="WindowManager"/>.
 ///
 /// Layout: a 160-wide popup whose bottom-right corner sits just above the
 /// opener's top-right corner, with 30px rows on a 4px pad.
@@ -53,7 +53,7 @@ public sealed class SystemMenuPanel
     /// Rows run top to bottom: Settings, then Logout.
     /// </summary>
     static Rectangle BoundsAt(Rectangle anchor) =>
-        new(anchor.Right - MenuWidth, anchor.Top - MenuHeight - 4, MenuWidth, MenuHeight);
+        new(anchor.Right - MenuWidth, anchor.Top - MenuHeight - LauncherGap, MenuWidth, MenuHeight);
 
     /// <summary>
     /// Row 0 starts at Bounds.Y + 4 and row 1 at Bounds.Y + 34. Each row is 152 wide, so the two

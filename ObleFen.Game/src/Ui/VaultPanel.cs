@@ -370,8 +370,7 @@ public abstract partial class VaultPanel : IServerWindow, IWindow, IKeyboardTarg
     {
         if (!Open) return;
         canvas.DrawNineSlice("ui.panel", Bounds);
-        var titleChrome = TitleChrome;
-        titleChrome.Draw(
+        TitleChrome.Draw(
             canvas,
             _ui.Font,
             _model.IsGuild ? "GUILD VAULT" : "VAULT",
@@ -429,7 +428,7 @@ public abstract partial class VaultPanel : IServerWindow, IWindow, IKeyboardTarg
                 InventoryBagOrigin,
                 "YOUR BAGS",
                 _model.InventoryBags,
-                BagSlotRow.SlotAt(InventoryBagOrigin, _mouse.X, _mouse.Y, 5),
+                BagSlotRow.SlotAt(InventoryBagOrigin, _mouse.X, _mouse.Y, BagSlotRow.Slots),
                 true);
         }
 

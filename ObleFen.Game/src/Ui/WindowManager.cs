@@ -147,7 +147,7 @@ public sealed class WindowManager
     private void Raise(IWindow w) { _z.Remove(w); _z.Add(w); }
 
     /// <summary>Dragging can never lose a window off screen.</summary>
-    private static Point Clamp(IWindow w, Point pos) => new(Math.Clamp(pos.X, 0, Math.Max(0, 1088 - w.Size.X)), Math.Clamp(pos.Y, 0, Math.Max(0, 768 - w.Size.Y)));
+    private static Point Clamp(IWindow w, Point pos) => new(Math.Clamp(pos.X, 0, Math.Max(0, FenvofenGame.LogicalWidth - w.Size.X)), Math.Clamp(pos.Y, 0, Math.Max(0, FenvofenGame.LogicalHeight - w.Size.Y)));
 }
 
 /// <summary>One-shot refresh latch: a request is taken once, and only while the window is open.</summary>

@@ -40,11 +40,11 @@ public sealed class WorldNotice(UiContext ui)
         // Alpha stays 1 through tick 180, is 0.5 at tick 210, and the notice expires at 240.
         float alpha = Math.Clamp((LifetimeTicks - _ticks) / (float)FadeTicks, 0f, 1f);
         // Two rows give a 56 px panel: 20 per row plus 8 padding top and bottom.
-        int panelHeight = _rows.Count * 20 + 16;
+        int panelHeight = _rows.Count * RowHeight + 16;
         // The panel is 832 wide from x 128, centred on x 544, with 16 px either side of the 800 px
         // text.
-        canvas.DrawNineSlice("ui.panel", new Rectangle(128, 24, 832, panelHeight), Color.White * alpha);
-        for (int i = 0; i < _rows.Count; i++) canvas.TextCentered(_rows[i], 544, 32 + i * 20, Color.White * alpha);
+        canvas.DrawNineSlice("ui.panel", new Rectangle(128, PanelTop, PanelWidth, panelHeight), Color.White * alpha);
+        for (int i = 0; i < _rows.Count; i++) canvas.TextCentered(_rows[i], 544, 32 + i * RowHeight, Color.White * alpha);
     }
 
     private const int HoldTicks = 180;
