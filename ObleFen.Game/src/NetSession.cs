@@ -181,7 +181,7 @@ public sealed class NetSession : IDisposable
         });
     }
 
-    // Start the remembered-login request without blocking MainMenu construction. The synchronous native
+    // Start the remembered-login request without blocking LoginScene construction. The synchronous native
     // vault read and HTTP request run on a worker; the frame loop applies the result through the existing
     // AuthFlow transition rules. Present an empty remembered state until the worker reports one.
     public void InitializeRememberedLogin(string email)
@@ -532,8 +532,7 @@ public sealed class NetSession : IDisposable
 
     public void SendCreate(string bodyHead, string characterClass)
     {
-        var message = Flow.BuildCreateRequest(Flow.UserName, _password, bodyHead, characterClass);
-        Send(message);
+        Send(Flow.BuildCreateRequest(Flow.UserName, _password, bodyHead, characterClass));
     }
 
     public void Send(OutgoingMessage message)

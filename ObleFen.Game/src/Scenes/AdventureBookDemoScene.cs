@@ -84,8 +84,7 @@ public sealed class AdventureBookDemoScene : IScene
     {
         // The backdrop fills the whole 1088x768 canvas and is drawn first, so the panel sits over
         // it.
-        var frame = new Rectangle(0, 0, 1088, 768);
-        _ui.Theme.DrawNineSlice(batch, "ui.backdrop", frame, Color.White);
+        _ui.Theme.DrawNineSlice(batch, "ui.backdrop", new Rectangle(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), Color.White);
         _panel.Draw(batch, _flow);
     }
 }

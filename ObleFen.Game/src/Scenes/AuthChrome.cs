@@ -16,7 +16,7 @@ internal static class AuthChrome
     public static readonly Color Info = new(120, 180, 235);
 
     /// <summary>Backdrop stretched across the whole canvas.</summary>
-    public static void Backdrop(IUiCanvas canvas) => canvas.DrawNineSlice("ui.backdrop", new Rectangle(0, 0, 1088, 768));
+    public static void Backdrop(IUiCanvas canvas) => canvas.DrawNineSlice("ui.backdrop", new Rectangle(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight));
 
     public static void Heading(IUiCanvas canvas, string text)
     {

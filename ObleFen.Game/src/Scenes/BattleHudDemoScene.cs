@@ -27,7 +27,7 @@ public sealed class BattleHudDemoScene : IScene
     /// The layout is 34 by 24 cells over 1088 by 768 pixels, so each cell is 32 pixels (34 * 32 =
     /// 1088, 24 * 32 = 768). This matches the grid drawn below and the zGeometry fixture.
     /// </summary>
-    private readonly BattleHudLayout _layout = new(34, 24, 1088, 768);
+    private readonly BattleHudLayout _layout = new(34, 24, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight);
     private BattleUnitLabelVisibility _unitLabels;
 
     public BattleHudDemoScene(UiContext ui)
@@ -90,7 +90,7 @@ public sealed class BattleHudDemoScene : IScene
     /// <summary>Draw the mock command board on the backdrop.</summary>
     public void Draw(SpriteBatch batch)
     {
-        _ui.Theme.DrawNineSlice(batch, "ui.backdrop", new(0, 0, 1088, 768), Color.White);
+        _ui.Theme.DrawNineSlice(batch, "ui.backdrop", new(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), Color.White);
 
         // Draw expects the batch to be open on entry. It swaps to a world-space batch here and
         // reopens a screen-space one before returning.
@@ -103,9 +103,9 @@ public sealed class BattleHudDemoScene : IScene
         // The loop uses <= so there are Cols + 1 vertical lines; the last one, at x = 1088, closes
         // the right edge.
         for (int column = 0; column <= _flow.State.Cols; column++)
-            _ui.FillWorldRect(batch, new(column * 32, 0, 1, _flow.State.Rows * 32), line);
+            _ui.FillWorldRect(batch, new(column * TileLayers.TileSize, 0, 1, _flow.State.Rows * TileLayers.TileSize), line);
         for (int row = 0; row <= _flow.State.Rows; row++)
-            _ui.FillWorldRect(batch, new(0, row * 32, _flow.State.Cols * 32, 1), line);
+            _ui.FillWorldRect(batch, new(0, row * TileLayers.TileSize, _flow.State.Cols * TileLayers.TileSize, 1), line);
         if (_flow.State.Active is Combatant actor)
         {
             // Drawing offsets cells by one, (col - 1) * 32, and the neighbour boxes below use the
@@ -116,7 +116,7 @@ public sealed class BattleHudDemoScene : IScene
                 (col - 1, row), (col + 1, row), (col, row - 1), (col, row + 1)
             })
             {
-                var target = new Rectangle((targetCol - 1) * 32, (targetRow - 1) * 32, 32, 32);
+                var target = new Rectangle((targetCol - 1) * TileLayers.TileSize, (targetRow - 1) * TileLayers.TileSize, TileLayers.TileSize, TileLayers.TileSize);
                 // The solid highlight marks only orthogonal neighbours that hold a living mob;
                 // other neighbours get a faint outline.
                 if (_flow.State.Combatants.Any(c => !c.Dead && c.IsMob && BattleState.CellOf(c.X, c.Y) == (targetCol, targetRow)))
@@ -133,8 +133,8 @@ public sealed class BattleHudDemoScene : IScene
         foreach (var combatant in _flow.State.Combatants)
         {
             var (column, row) = BattleState.CellOf(combatant.X, combatant.Y);
-            int drawX = (column - 1) * 32;
-            int drawY = (row - 1) * 32;
+            int drawX = (column - 1) * TileLayers.TileSize;
+            int drawY = (row - 1) * TileLayers.TileSize;
             // If no sprite is found, a 16x22 placeholder is inset at 8,6 inside the 32-pixel cell.
             if (!_ui.DrawAnchored(batch, combatant.Class + "-F1-S", combatant.X, combatant.Y, Color.White))
                 _ui.FillWorldRect(batch, new(drawX + 8, drawY + 6, 16, 22), combatant.IsMob ? Color.IndianRed : Color.CornflowerBlue);

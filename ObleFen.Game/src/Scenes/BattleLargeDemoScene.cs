@@ -22,7 +22,7 @@ public sealed class BattleLargeDemoScene : IScene, IDisposable
         // frame whatever the real mouse does.
         _hover = new PointerTracker().Next(
             new MouseState(496, 336, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released),
-            new(0, 0, 1088, 768), 1);
+            new(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), 1);
         _session.EnterBattle("large-demo", BattleTarget.Shared(1));
         var flow = _session.Battle;
         var slots = new string[70];

@@ -55,7 +55,7 @@ public sealed partial class BattleScene : IScene, IDisposable
     private readonly Queue<(ResolvedBattleEvent, ResolvedBattleHit)> _fallbackNumbers = new Queue<(ResolvedBattleEvent, ResolvedBattleHit)>();
     private readonly HashSet<string> _warmedItems = new HashSet<string>(StringComparer.Ordinal);
     private readonly HashSet<string> _warmedFx = new HashSet<string>(StringComparer.Ordinal);
-    private BattleHudLayout _layout = new BattleHudLayout(17, 12, 1088, 768);
+    private BattleHudLayout _layout = new BattleHudLayout(17, 12, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight);
     private int _layoutCols = 17;
     private int _layoutRows = 12;
     private BattleUnitLabelVisibility _unitLabels;
@@ -174,7 +174,7 @@ public sealed partial class BattleScene : IScene, IDisposable
                     // Added after StartAnimation has set its own count, so every started op holds
                     // playback at least 3 ticks: a Move totals 27 + 3 = 30, a Dmg 48 + 3 = 51, a
                     // Trails or Load op just 3.
-                    _animTicks += 3;
+                    _animTicks += MinOpTicks;
                     break;
                 }
             }
@@ -183,7 +183,7 @@ public sealed partial class BattleScene : IScene, IDisposable
         // The HUD layout is rebuilt only when the grid size changes.
         if (Columns != _layoutCols || Rows != _layoutRows)
         {
-            _layout = new BattleHudLayout(Columns, Rows, 1088, 768);
+            _layout = new BattleHudLayout(Columns, Rows, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight);
             _layoutCols = Columns;
             _layoutRows = Rows;
         }
@@ -369,7 +369,7 @@ public sealed partial class BattleScene : IScene, IDisposable
         {
             var position = _world.Get<Position>(activeEntity);
             // Under the soles: the glow that marks whose turn is playing.
-            int ax = position.X, ay = position.Y + 32 - 8;
+            int ax = position.X, ay = position.Y + TileSize - 8;
             var color = active.IsMob
                 ? Color.Salmon
                 : new Color(255, 216, 96);
@@ -436,7 +436,7 @@ public sealed partial class BattleScene : IScene, IDisposable
                 if (effect.Tick >= 0)
                 {
                     // The same 9-ticks-per-frame rule; effects with a negative tick are not drawn.
-                    atlas?.DrawAnchored(batch, $"{effect.Prefix}-{effect.Tick / 9 + 1}", position.X, position.Y);
+                    atlas?.DrawAnchored(batch, $"{effect.Prefix}-{effect.Tick / SkillAnimationSystem.FrameTicks + 1}", position.X, position.Y);
                 }
             });
             if (_hitTick > 0)
@@ -1236,8 +1236,7 @@ public sealed partial class BattleScene : IScene, IDisposable
                 else if (_commandMenu.ShowingItems && row < menu.Items.Count)
                 {
                     CancelWalk();
-                    int slot = menu.Items[row].Slot;
-                    _armedCast = null; _armedItem = slot;
+                    _armedCast = null; _armedItem = menu.Items[row].Slot;
                     _commandMenu.CloseSubmenu();
                 }
             }
@@ -1259,9 +1258,9 @@ public sealed partial class BattleScene : IScene, IDisposable
             && hover is not null)
         {
             // An untargeted cast or an item that cannot be submitted yet cancels the walk instead.
-            bool selfTargetCast = _armedCast is { Targeting: not null } targetedCast
+            bool castHasTargeting = _armedCast is { Targeting: not null } targetedCast
                 && targetedCast.Targeting is not null;
-            if ((_armedCast is not null && !selfTargetCast || _armedItem > 0)
+            if ((_armedCast is not null && !castHasTargeting || _armedItem > 0)
                 && !_flow.CanSubmitTarget(_animTicks == 0))
             {
                 CancelWalk();
@@ -1344,8 +1343,7 @@ public sealed partial class BattleScene : IScene, IDisposable
             case BattleChoiceKind.Item:
             {
                 CancelWalk();
-                int itemSlot = choice.ItemSlot;
-                _armedCast = null; _armedItem = itemSlot;
+                _armedCast = null; _armedItem = choice.ItemSlot;
                 break;
             }
             case BattleChoiceKind.Defend:

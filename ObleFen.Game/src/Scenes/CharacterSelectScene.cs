@@ -7,7 +7,7 @@ using Microsoft.Xna.Framework.Input;
 
 namespace ObleFen.Game.Scenes;
 
-/// <summary>The character list: up to three slots (design.md:596, 611); the highlighted slot plays on Enter or click, an empty one opens creation.</summary>
+/// <summary>The character list: up to three slots; the highlighted slot plays on Enter or click, an empty one opens creation.</summary>
 public sealed class CharacterSelectScene : IScene
 {
     private const int SlotCount = 3;

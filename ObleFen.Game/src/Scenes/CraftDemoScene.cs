@@ -66,7 +66,7 @@ public sealed class CraftDemoScene : IScene
 
     public void Draw(IUiCanvas canvas)
     {
-        canvas.DrawNineSlice("ui.backdrop", new(0, 0, 1088, 768), Color.White);
+        canvas.DrawNineSlice("ui.backdrop", new(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), Color.White);
         _window.Draw(canvas);
     }
 }

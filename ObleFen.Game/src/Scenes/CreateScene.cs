@@ -6,11 +6,11 @@ using Microsoft.Xna.Framework.Input;
 
 namespace ObleFen.Game.Scenes;
 
-/// <summary>New-character form: name, body, head (design.md:599). Enter creates; Esc goes back.</summary>
+/// <summary>New-character form: name, body, head. Enter creates; Esc goes back.</summary>
 public sealed class CreateScene : IScene
 {
-    private static readonly string[] Bodies = ["MaleGBod"]; // server::Auth::BODY_MODEL - the only body that exists
-    private static readonly string[] Heads = ["Head1", "Head2", "Head3", "Head4"]; // UploadedGraphics::Heads
+    private static readonly string[] Bodies = ["MaleGBod"]; // the only body that exists
+    private static readonly string[] Heads = ["Head1", "Head2", "Head3", "Head4"];
 
     /// <summary>
     /// RowCount must match the number of rows, since Up/Down wrap modulo it.

@@ -5,9 +5,9 @@ using Microsoft.Xna.Framework.Graphics;
 namespace ObleFen.Game.Scenes;
 
 /// <summary>
-/// A client state in the Game.swf lifecycle (ROLE.md). The first three are the Auto flow (connect → login → server window → world); the
-/// rest are interactive states — character creation and map selection (ROLE.md "CHARACTER CREATION"), nation
-/// selection on a fresh account (WorldExperience.CreateNation), and full character deletion. One scene is
+/// A client state in the Game.swf lifecycle. The first three are the Auto flow (connect → login → server window → world); the
+/// rest are interactive states — character creation and map selection, nation
+/// selection on a fresh account, and full character deletion. One scene is
 /// active at a time; a scene asks to be replaced by returning its successor from NextScene (null = stay).
 /// </summary>
 public interface IScene

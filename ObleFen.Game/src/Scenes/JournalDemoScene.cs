@@ -78,7 +78,7 @@ public sealed class JournalDemoScene : IScene, IDisposable
 
     public void Draw(SpriteBatch batch)
     {
-        _ui.Theme.DrawNineSlice(batch, "ui.backdrop", new(0, 0, 1088, 768), Color.White);
+        _ui.Theme.DrawNineSlice(batch, "ui.backdrop", new(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), Color.White);
         _window.Draw(batch, _flow, true);
         // The bar draws last, over the window.
         _bar.Draw(batch);

@@ -26,9 +26,9 @@ public sealed class MailboxDemoScene : IScene
         _panel = new(ui);
         // The plain "mailbox" state loads empty mail and sent folders. Every other state uses the
         // folder fixture.
-        var emptyDaily = state == "mailbox" ? """{"mail":{},"sent":{}}""" :
+        var mailboxReply = state == "mailbox" ? """{"mail":{},"sent":{}}""" :
             DemoFixtures.Read("mailbox-folders");
-        _flow.Handle("zMailbox", "system.script", emptyDaily);
+        _flow.Handle("zMailbox", "system.script", mailboxReply);
         // A first update with default input lets the panel take in the mailbox reply before any
         // folder switch or scripted key.
         _panel.Update(default, default, _flow);

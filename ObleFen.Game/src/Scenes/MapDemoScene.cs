@@ -26,8 +26,7 @@ public sealed class MapDemoScene : IScene
     public void OnTextInput(char character) { }
     public void Draw(SpriteBatch batch)
     {
-        var backdrop = new Rectangle(0, 0, 1088, 768);
-        _ui.Theme.DrawNineSlice(batch, "ui.backdrop", backdrop, Color.White);
+        _ui.Theme.DrawNineSlice(batch, "ui.backdrop", new Rectangle(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), Color.White);
         _named.Draw(batch, "dark_forest", "Dark Forest");
         // An empty map id and name draw the window's unknown-map state.
         _unknown.Draw(batch, "", "");

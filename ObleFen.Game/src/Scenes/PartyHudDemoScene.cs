@@ -99,7 +99,7 @@ public sealed class PartyHudDemoScene : IScene
     public void Draw(SpriteBatch batch)
     {
         _ui.Theme.DrawNineSlice(batch, "ui.backdrop", new Rectangle(0, 0,
-            1088, 768), Color.White);
+            FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), Color.White);
         _party.Draw(batch, _world);
         _commander.Draw(batch);
         _commandBar.Draw(batch);
@@ -131,8 +131,7 @@ public sealed class PartyHudDemoScene : IScene
             16, 0, "", "", "", "");
         // The roster is handled before inventory and item replies. Later replies may refer to its
         // hirelings.
-        var roster = DemoFixtures.Read("party-roster");
-        world.Handle("zHirelings", "system.script", roster);
+        world.Handle("zHirelings", "system.script", DemoFixtures.Read("party-roster"));
         world.Handle("zInventory", "system.script", DemoFixtures.Read("party-inventory"));
         world.Handle("zBags", "system.script", DemoFixtures.Read("party-bags"));
         world.Handle("zItemInfo", "system.script", DemoFixtures.Read("potion-inspection"));

@@ -43,7 +43,7 @@ public sealed class PersonalHirelingDemoScene : IScene, IDisposable
         // and scale 1. Update passes this pointer on and ignores the real one.
         _hover = new PointerTracker().Next(new MouseState(400, hirelingTileY - 50, 0,
             ButtonState.Released, ButtonState.Released, ButtonState.Released,
-            ButtonState.Released, ButtonState.Released), new(0, 0, 1088, 768), 1);
+            ButtonState.Released, ButtonState.Released), new(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), 1);
     }
 
     public IScene NextScene() => this;

@@ -45,7 +45,7 @@ public sealed class QuestOfferDemoScene : IScene
         }
         _window = new QuestOfferWindow(ui, _flow);
         // Centres the dialog on the 1088x768 canvas. A 400x300 window lands at (344, 234).
-        _window.Position = new Point((1088 - _window.Size.X) / 2, (768 - _window.Size.Y) / 2);
+        _window.Position = new Point((FenvofenGame.LogicalWidth - _window.Size.X) / 2, (FenvofenGame.LogicalHeight - _window.Size.Y) / 2);
         _window.Show();
     }
 
@@ -61,8 +61,7 @@ public sealed class QuestOfferDemoScene : IScene
     public void Draw(SpriteBatch batch)
     {
         var theme = _ui.Theme;
-        var full = new Rectangle(0, 0, 1088, 768);
-        theme.DrawNineSlice(batch, "ui.backdrop", full, Color.White);
+        theme.DrawNineSlice(batch, "ui.backdrop", new Rectangle(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), Color.White);
         var npc = new Rectangle(120, 588, 32, 48);
         theme.DrawNineSlice(batch, "ui.slot.filled", npc, Color.White);
         var button = new Rectangle(npc.Center.X - 32, npc.Y - 30, 64, 18);

@@ -123,8 +123,7 @@ public sealed class QuestTurnInDemoScene : IScene
 
     public void Draw(IUiCanvas canvas)
     {
-        var full = new Rectangle(0, 0, 1088, 768);
-        canvas.DrawNineSlice("ui.backdrop", full, Color.White);
+        canvas.DrawNineSlice("ui.backdrop", new Rectangle(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), Color.White);
         var npc = new Rectangle(100, 578, 72, 22);
         canvas.DrawNineSlice("ui.button.normal", npc, Color.White);
         canvas.TextCentered("Turn In", npc.Center.X, npc.Y + 5, Color.White);

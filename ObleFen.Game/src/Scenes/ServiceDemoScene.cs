@@ -90,7 +90,7 @@ public sealed class ServiceDemoScene : IScene
 
     public void Draw(IUiCanvas canvas)
     {
-        canvas.DrawNineSlice("ui.backdrop", new Rectangle(0, 0, 1088, 768), Color.White);
+        canvas.DrawNineSlice("ui.backdrop", new Rectangle(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), Color.White);
         _vault?.Draw(canvas);
         _market?.Draw(canvas, _flow);
         _shop?.Draw(canvas, _flow);

@@ -54,8 +54,7 @@ public sealed class UiKitDemoScene : IScene
     {
         // Fixed layout: the panels span x 64..624 and 664..1024, which leaves a 64 px margin on
         // both sides of the 1088 wide backdrop.
-        var bounds = new Rectangle(0, 0, 1088, 768);
-        canvas.DrawNineSlice("ui.backdrop", bounds, Color.White);
+        canvas.DrawNineSlice("ui.backdrop", new Rectangle(0, 0, FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight), Color.White);
 
         DrawChromePanel(canvas, new Rectangle(64, 64, 560, 620));
         DrawSkillPanel(canvas, new Rectangle(664, 64, 360, 620));

@@ -177,7 +177,7 @@ public sealed class WorldScene : IScene, IDisposable
         // taking it afterwards would turn the restored layout into the baseline.
         _defaultWindowLayout = _windows.Layout();
         // 1088 × 768 is the same frame the mail badge and the debug key list are placed against.
-        _windows.Apply(ui.Settings.RestoreWindows(_defaultWindowLayout, _windows.Sizes(), 1088, 768));
+        _windows.Apply(ui.Settings.RestoreWindows(_defaultWindowLayout, _windows.Sizes(), FenvofenGame.LogicalWidth, FenvofenGame.LogicalHeight));
         _shop = new ShopPanel(ui, null);
         _mailbox = new MailboxPanel(ui);
         _adventureBook = new AdventureBookPanel(ui, null);
@@ -615,8 +615,8 @@ public sealed class WorldScene : IScene, IDisposable
             _windows.PointerFor(_hireling, raw),
             focused == _hireling);
         if (hirelingIntent is not null) _session.Send(hirelingIntent);
-        if (_skills.Update(_windows.PointerFor(_skills, raw), keys, focused == _skills) is { } back)
-            _session.Send(WorldFlow.BuildBookUse(back.Item1, back.Item2));
+        if (_skills.Update(_windows.PointerFor(_skills, raw), keys, focused == _skills) is { } bookUse)
+            _session.Send(WorldFlow.BuildBookUse(bookUse.Item1, bookUse.Item2));
         if (focused == _craft && _craft.Update(pointer) is { } recipe)
         {
             // The old craft notice is cleared and the window refreshed before the request goes
@@ -799,7 +799,7 @@ public sealed class WorldScene : IScene, IDisposable
         // Each line is 11 px, with one more line for the overflow note. For 25 keys: 18 shown, h =
         // 16 + 198 + 11 = 225, top = 768 − 225 − 6 = 537.
         int h = 16 + shown * 11 + (_missingKeys.Count > 18 ? 11 : 0);
-        var rect = new Rectangle(480, 768 - h - 6, 320, h);
+        var rect = new Rectangle(480, FenvofenGame.LogicalHeight - h - 6, 320, h);
         _ui.FillWorldRect(batch, rect, Color.Black * 0.75f);
         _ui.Text(batch, $"MISSING KEYS: {_missingKeys.Count}",
             rect.X + 4, rect.Y + 3, Color.Orange);
@@ -884,10 +884,10 @@ public sealed class WorldScene : IScene, IDisposable
         RequestItemInfo(_inventory.SelectedName);
         // The hovered item of a focused server window or of the journal; other focused windows
         // give none.
-        string? journal = _windows.Focused is IServerWindow server
+        string? focusedItem = _windows.Focused is IServerWindow server
             ? server.HoveredItem
             : _windows.Focused == _journal ? _journal.HoveredItem : null;
-        RequestItemInfo(journal);
+        RequestItemInfo(focusedItem);
         RequestItemInfo(HoveredItemBareName());
     }
 
@@ -902,8 +902,8 @@ public sealed class WorldScene : IScene, IDisposable
     /// tooltip right now.</summary>
     private string? HoveredItemBareName()
     {
-        if (_windows.Focused == _hireling && _hireling.HoveredItem is { } stat)
-            return stat;
+        if (_windows.Focused == _hireling && _hireling.HoveredItem is { } item)
+            return item;
         int slot = _inventory.HoverSlot;
         IReadOnlyList<string> names = _flow.InventoryNames;
         if (slot < 0 || slot >= names.Count) return null;
@@ -1016,8 +1016,8 @@ public sealed class WorldScene : IScene, IDisposable
                 WarmMob(entity.Name);
                 // Blockers draw their idle frame first and fall back to the bare sprite name, so
                 // both are warmed. The name set keeps the second warm to once per sprite.
-                if (_ui.Atlas is { } partyWarm && _warmedBlockerSprites.Add(entity.Name))
-                    partyWarm.Warm([entity.Name], []);
+                if (_ui.Atlas is { } atlas && _warmedBlockerSprites.Add(entity.Name))
+                    atlas.Warm([entity.Name], []);
             }
             else if (entity.IsMob) WarmMob(entity.Name);
             else if (entity.IsHireling) WarmStandingSprite(entity.Name);
@@ -1212,7 +1212,7 @@ public sealed class WorldScene : IScene, IDisposable
         if (_flow.MailCount <= 0 || _flow.Inbox is not null) return;
         string label = $"MAIL {_flow.MailCount}";
         int w = _ui.Font.Measure(label) + 20;
-        var rect = new Rectangle(1088 - w - 10, 10, w, 24);
+        var rect = new Rectangle(FenvofenGame.LogicalWidth - w - 10, 10, w, 24);
         _ui.Theme.DrawNineSlice(batch, "ui.button.normal", rect, Color.White);
         _ui.TextCentered(batch, label, rect.Center.X, rect.Center.Y - 6, UiTheme.GoldTint, 1);
     }
@@ -1452,10 +1452,10 @@ public sealed class WorldScene : IScene, IDisposable
         {
             // Walk is passed by ref, so the tick increment sticks.
             walk.Tick++;
-            int progress = Math.Min(walk.Tick, 22);
-            pos.X = walk.FromX + (walk.ToX - walk.FromX) * progress / 22;
-            pos.Y = walk.FromY + (walk.ToY - walk.FromY) * progress / 22;
-            if (walk.Tick < 22) return;
+            int progress = Math.Min(walk.Tick, Walk.Ticks);
+            pos.X = walk.FromX + (walk.ToX - walk.FromX) * progress / Walk.Ticks;
+            pos.Y = walk.FromY + (walk.ToY - walk.FromY) * progress / Walk.Ticks;
+            if (walk.Tick < Walk.Ticks) return;
             done.Add(entity);
             if (entity == _self)
             {
@@ -1533,11 +1533,11 @@ public sealed class WorldScene : IScene, IDisposable
             AddAvatarKeys(keys, player.Body, player.Head);
 
         // The wash layer is warmed as overhead art and checked too.
-        List<string> inFrontExpected = [.. _tileLayers[WashLayer].Select(t => t.Name)];
-        atlas.Warm(keys, inFrontExpected);
+        List<string> overheadKeys = [.. _tileLayers[WashLayer].Select(t => t.Name)];
+        atlas.Warm(keys, overheadKeys);
         // The missing list is deduplicated and sorted ordinally, so the debug overlay reads the
         // same from tick to tick.
-        return [.. keys.Concat(inFrontExpected).Distinct(StringComparer.Ordinal)
+        return [.. keys.Concat(overheadKeys).Distinct(StringComparer.Ordinal)
             .Where(k => !atlas.Has(k))
             .OrderBy(k => k, StringComparer.Ordinal)];
     }

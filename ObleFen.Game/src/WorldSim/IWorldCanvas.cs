@@ -5,7 +5,7 @@ namespace ObleFen.Game.WorldSim;
 /// <summary>
 /// The drawing surface a scene's components need beyond text: the pak atlas + filled
 /// panels (server window bodies, skill rows) and text that may right-align. Implemented
-/// by any game-loop scene — ActionTestScene here, the Server/World scenes thereafter.
+/// by SpriteBatchWorldCanvas.
 /// </summary>
 public interface IWorldCanvas
 {
@@ -14,12 +14,12 @@ public interface IWorldCanvas
     /// </summary>
     bool HasAtlas { get; }
 
-    /// <summary>Frame for a mob's idle/step/dance clip (PC_MOB_RENDERING.md §4:
-    /// fixed-duration state clips + fixed-fps nine-frame dance loop).</summary>
+    /// <summary>Frame for a mob's idle/step/dance clip
+    /// (fixed-duration state clips + fixed-fps nine-frame dance loop).</summary>
     string MobIdleFrame(string sprite, char direction, bool dances, int animationTick);
 
     /// <summary>Frame for an NPC's unconditional 6fps idle-frame loop
-    /// (PLAYER_SKIN_PIPELINE.md: the loop plays on every NPC by itself; extra
+    /// (the loop plays on every NPC by itself; extra
     /// frames chain first and unwind once per cycle).</summary>
     string NpcIdleFrame(string sprite, int animationTick);
     /// <summary>
