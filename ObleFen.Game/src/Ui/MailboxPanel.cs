@@ -61,6 +61,8 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
     string _to = "", _subject = "", _body = "", _count = "1", _gold = "0";
     int _itemIndex = -1;
     string[] _attachables = [];
+    /// <summary>The attachable name the item index points at, or null for no item.</summary>
+    string? ChosenItem => _itemIndex >= 0 && _itemIndex < _attachables.Length ? _attachables[_itemIndex] : null;
 
     /// <summary>
     /// Rows fit whole lines only. The 16-pixel line height is used when there is no UI context.
@@ -127,7 +129,7 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
             RevealSelection();
         }
 
-        string? chosenItem = _itemIndex >= 0 && _itemIndex < _attachables.Length ? _attachables[_itemIndex] : null;
+        string? chosenItem = ChosenItem;
         _attachables = AttachableNames(flow);
         // The attachable list is rebuilt every frame. The chosen name is looked up again, and a
         // name no longer present falls back to no item.
@@ -333,7 +335,7 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
         // Enter sends from whichever field has focus, including the body.
         if (keys.Pressed(Keys.Enter) || (pointer.Clicked && Layout.Send.Contains(pointer.X, pointer.Y)))
         {
-            string givenItem = _itemIndex >= 0 && _itemIndex < _attachables.Length ? _attachables[_itemIndex] : "";
+            string givenItem = ChosenItem ?? "";
             // No item means a count of 0. With an item the count is at least 1, so an empty or "0"
             // quantity field sends 1.
             int givenCount = givenItem.Length == 0 ? 0 : Math.Max(1, ParseInt(_count));
@@ -537,8 +539,7 @@ public sealed class MailboxPanel(UiContext ui) : IKeyboardTarget
     {
         Label(canvas, "COMPOSE A LETTER", new Rectangle(Layout.Main.X, Layout.Main.Y, Layout.Main.Width, 24), UiTheme.GoldTint);
         string[] labels = ["To", "Subject", "Body", "Item", "Qty", "Gold"];
-        string itemText = _itemIndex >= 0 && _itemIndex < _attachables.Length
-            ? "< " + _attachables[_itemIndex] + " >" : "< none >";
+        string itemText = ChosenItem is { } item ? "< " + item + " >" : "< none >";
         string[] values = [_to, _subject, _body, itemText, _count, _gold];
         for (int field = 0; field < TotalFields; field++)
         {
