@@ -165,7 +165,7 @@ public sealed partial class StandInServer
     private static object MailJson(Mail m) => new
     {
         id = m.Id, sender = m.Sender, kind = m.Kind, subject = m.Subject, body = m.Body, gold = m.Gold, cash = 0,
-        items = m.Count > 0 ? new[] { new { name = m.Item, count = m.Count } } : [], recipient = m.Recipient, sentAt = m.SentAt,
+        items = m.Count > 0 ? new[] { new { name = m.Item, count = m.Count } } : [], recipient = m.Recipient, sent_at = m.SentAt,
     };
 
     private static List<(string, string)> MailDone(Character self, string message) =>

@@ -119,7 +119,7 @@ public static class MailboxInbox
         [JsonPropertyName("cash")] public int Cash { get; init; }
         [JsonPropertyName("items")] public JsonElement Items { get; init; }
         [JsonPropertyName("recipient")] public string? Recipient { get; init; }
-        [JsonPropertyName("sentAt")] public string? SentAt { get; init; }
+        [JsonPropertyName("sent_at")] public string? SentAt { get; init; }
         /// <summary>
         /// An absent delivered flag counts as delivered. An explicit null throws, so that row is
         /// dropped.

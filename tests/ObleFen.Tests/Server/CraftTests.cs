@@ -95,7 +95,7 @@ public class CraftTests
         Assert.Equal(2, hero.World!.CountOf("Iron Ore"));
         StandIn.Until(vera, () => vera.World!.MailCount == 2);
         vera.Send(vera.World!.BuildOpenMailbox(1));
-        StandIn.Until(vera, () => vera.World.Inbox is [_, { Sender: "Hero", Recipient: "Vera", Gold: 5, Items: [{ Name: "Iron Ore", Count: 2 }] }]);
+        StandIn.Until(vera, () => vera.World.Inbox is [_, { Sender: "Hero", Recipient: "Vera", Gold: 5, SentAt: not "", Items: [{ Name: "Iron Ore", Count: 2 }] }]);
 
         hero.Send(WorldFlow.BuildSendMail("Vera", "Gold", "All of it", "", 0, 80));
         StandIn.Until(hero, () => hero.World!.MailboxMessage == "You can't pay the 10 gold fee.");
